@@ -555,7 +555,7 @@ namespace NaturalOcean
             sea.SetVector(idLaceMix, new Vector4(Mathf.SmoothStep(0f, 1f, laceTurned), LaceStretch, 0f, 0f));
             // travelling streaks in the lace's own direction, growing with the wind
             sea.SetVector(idStreak, new Vector4(Mathf.Clamp01((wind - 13f) / 17f) * 0.14f * Streaks, 1f / StreakWide, 1f / StreakLong, 0f));
-            var streakAt = StreakAt(at, laceWay), streakAtB = StreakAt(at, laceNext);
+            Vector4 streakAt = StreakAt(at, laceWay), streakAtB = StreakAt(at, laceNext);
             sea.SetVector(idStreakAt, new Vector4(streakAt.x, streakAt.y, streakAtB.x, streakAtB.y));
         }
 
