@@ -182,7 +182,8 @@ namespace Example
             Follow();
 
             MapView.MapIsEnabled = o.Map;
-            if (!float.IsNaN(o.Wind))
+            if (float.IsNaN(o.Wind)) Keystone.Weather.Clear();
+            else
                 Keystone.Weather.Set(new Keystone.WeatherHere { Wind = new Vector3d(o.Wind, 0.0, 0.0), Rain = o.Rain },
                     new Keystone.WeatherShade { Sun = 1f - 0.6f * o.Rain, Sky = 1f - 0.4f * o.Rain, Grey = o.Rain, SunDimmed = o.Rain > 0f });
         }
@@ -257,6 +258,23 @@ namespace Example
             AddonLoader.Start(KSPAddon.Startup.Flight);
         }
 
+        // Out of the flight, as the game leaves a scene: the flight's objects go, its addons with them.
+        public void Leave()
+        {
+            GameEvents.onGameSceneLoadRequested.Fire(GameScenes.SPACECENTER);
+            foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            {
+                KSPAddon addon = b.GetType().GetCustomAttribute<KSPAddon>();
+                if (addon != null && addon.startup == KSPAddon.Startup.Flight) UnityEngine.Object.Destroy(b.gameObject);
+            }
+            if (FlightGlobals.fetch != null) UnityEngine.Object.Destroy(FlightGlobals.fetch.gameObject);
+            foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+            FlightGlobals.VesselsLoaded.Clear();
+            FlightGlobals.ActiveVessel = null;
+            HighLogic.LoadedScene = GameScenes.SPACECENTER;
+            Loop.Frame();
+        }
+
         // One frame, with what the game does in it: the pause, the crash, the cameras.
         public string Step()
         {
@@ -283,7 +301,7 @@ namespace Example
                     // The first part into the water: the game's crash event, then the craft floats on.
                     Crashed = true;
                     GameEvents.onCrashSplashdown.Fire(new EventReport(p));
-                    said = "the craft struck the sea at part " + p.name;
+                    said = "the craft struck the sea: " + p.name + " went in first";
                     break;
                 }
             // The craft's engine holds it at its speed east; the game's physics moves it up and down.

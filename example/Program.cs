@@ -3,9 +3,11 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using NaturalOcean;
 using UnityEngine;
+using UnityEngine.ParticleSystemJobs;
 using UnityEngine.Rendering;
 
 namespace Example
@@ -40,6 +42,7 @@ namespace Example
                 if (said != null) Console.WriteLine("frame " + flight.Frame + ": " + said + "; sounds playing: " + Playing());
                 if (flight.Frame % 50 == 0 || i == o.Frames - 1) Print(flight);
             }
+            flight.Leave();
             return 0;
         }
 
@@ -62,6 +65,11 @@ namespace Example
             s.AppendLine("  Sea.Blow(): " + Sea.Blow());
             s.AppendLine("  Dents.Expected: " + Dents.Expected);
             s.AppendLine("  Wakes.Said: " + Wakes.Said);
+            Sea sea = UnityEngine.Object.FindObjectsOfType<Sea>().FirstOrDefault();
+            var waves = sea != null ? (Waves)typeof(Sea).GetField("waves", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sea) : null;
+            if (waves != null)
+                s.AppendLine("  waves: HeightNow " + F(waves.HeightNow) + " m, White " + F(waves.White) + ", Breaking " + waves.Breaking.ToString("G3", CultureInfo.InvariantCulture)
+                    + "; Sea.Climbs " + Sea.Climbs.ToString("G3", CultureInfo.InvariantCulture) + " m; Sea.Drawn " + Sea.Drawn + ", Sea.LensOn " + Sea.LensOn);
             Vector3d eye = flight.Near.transform.position, craft = flight.Craft.CoMD;
             Keystone.IWater water = Keystone.Water.Provider;
             s.AppendLine("  water: " + (water == null ? "no provider" : "provider \"" + water.Name + "\", height under the camera " + F(water.HeightAt(eye))
@@ -71,7 +79,10 @@ namespace Example
                 + "; waterLevel " + string.Join(", ", flight.Craft.parts.Select(p => F(p.partBuoyancy.waterLevel)))
                 + "; submerged " + string.Join(", ", flight.Craft.parts.Select(p => F(p.submergedPortion))));
             var sprays = UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.gameObject.name.StartsWith("Natural Ocean: spray")).ToArray();
-            s.AppendLine("  spray: " + string.Join(", ", sprays.Select(p => p.gameObject.name.Substring(22).TrimEnd(')') + " " + p.particleCount)));
+            var thinned = new Thinned { Count = new int[1] };
+            foreach (ParticleSystem p in sprays) thinned.Schedule(p);
+            s.AppendLine("  spray: " + string.Join(", ", sprays.Select(p => p.gameObject.name.Substring(22).TrimEnd(')') + " " + p.particleCount))
+                + "; thinned near the camera: " + thinned.Count[0]);
             int plants = 0, plots = 0;
             foreach (MeshFilter f in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
                 if (f.gameObject.name == "Natural Ocean: seaweed") { plots++; plants += f.sharedMesh.vertexCount / (Weed.Ribbons * Weed.Rows * 2); }
@@ -93,6 +104,7 @@ namespace Example
                 .FirstOrDefault(x => x != null && x.name == "Natural Ocean: the sea");
             if (m != null)
             {
+                s.AppendLine("  sea rings drawn: " + UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Count(r => r.sharedMaterial == m && r.enabled) + " of " + Surface.Rings);
                 s.AppendLine("  material: _OceanWind " + V(m.GetVector("_OceanWind")) + ", _OceanSun " + V(m.GetVector("_OceanSun")) + ", _OceanShore " + V(m.GetVector("_OceanShore")));
                 Texture lace = m.GetTexture("_OceanLace"), wake = m.GetTexture("_OceanWake"), dent = m.GetTexture("_OceanDent");
                 s.AppendLine("  pictures: lace " + (lace != null ? lace.name + " " + lace.width + "x" + lace.height : "none")
@@ -100,6 +112,19 @@ namespace Example
                     + "; dent " + (dent != null ? dent.name + " at " + V(m.GetVector("_OceanDentAt")) : "none"));
             }
             Console.Write(s.ToString());
+        }
+
+        // Counts the particles whose alpha is below the one each keeps in its seed: those thinned
+        // near the camera.
+        struct Thinned : IJobParticleSystem
+        {
+            public int[] Count;
+
+            public void Execute(ParticleSystemJobData data)
+            {
+                for (int i = 0; i < data.count; i++)
+                    if (data.startColors[i].a < (data.randomSeeds[i] & 0xFF)) Count[0]++;
+            }
         }
     }
 }

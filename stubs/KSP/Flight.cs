@@ -240,7 +240,7 @@ public class Part : MonoBehaviour
         if (rb == null) return;
         rb.AddForce((Vector3)(-out0.normalized * gravity), ForceMode.Acceleration);
         if (partBuoyancy != null) rb.AddForce(partBuoyancy.effectiveForce, ForceMode.Force);
-        if (dragVectorSqrMag > 0f) rb.AddForce(-dragVector.normalized * dragScalar, ForceMode.Force);
+        if (dragVectorSqrMag > 0f) rb.AddForce(dragVector.normalized * -dragScalar, ForceMode.Force);
     }
 }
 

@@ -35,6 +35,12 @@ namespace Keystone
             There = true;
         }
 
+        // No weather from now on.
+        public static void Clear()
+        {
+            There = false;
+        }
+
         // The weather at a latitude and longitude (degrees) of the body at a universal time.
         public static WeatherHere At(CelestialBody body, double lat, double lon, double ut)
         {
