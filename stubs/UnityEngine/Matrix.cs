@@ -94,16 +94,6 @@ namespace UnityEngine
             }
         }
 
-        // point with w = 1 through the whole matrix, divided by the w that comes out.
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            return new Vector3(x / w, y / w, z / w);
-        }
-
         // point through the top three rows only (a move, turn and scale; no projection).
         public Vector3 MultiplyPoint3x4(Vector3 point)
         {
@@ -111,15 +101,6 @@ namespace UnityEngine
                 m00 * point.x + m01 * point.y + m02 * point.z + m03,
                 m10 * point.x + m11 * point.y + m12 * point.z + m13,
                 m20 * point.x + m21 * point.y + m22 * point.z + m23);
-        }
-
-        // A direction through the top left 3x3 (no move).
-        public Vector3 MultiplyVector(Vector3 vector)
-        {
-            return new Vector3(
-                m00 * vector.x + m01 * vector.y + m02 * vector.z,
-                m10 * vector.x + m11 * vector.y + m12 * vector.z,
-                m20 * vector.x + m21 * vector.y + m22 * vector.z);
         }
 
         // a * b applies b first, then a.
