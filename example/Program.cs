@@ -98,6 +98,13 @@ namespace Example
                     + (cam.GetComponent<UnderwaterFog>() != null ? " | stock fog " + (cam.GetComponent<UnderwaterFog>().fxOn ? "on" : "off") : ""));
             }
             s.AppendLine("  far depth handed to Keystone.FarMotion: " + (Keystone.FarMotion.Kept != null ? Keystone.FarMotion.Kept.name : "none"));
+            foreach (Component node in UnityEngine.Object.FindObjectsOfType<Component>().Where(c => c.GetType().BaseType.FullName == "Scatterer.OceanNode"))
+            {
+                const BindingFlags inside = BindingFlags.NonPublic | BindingFlags.Instance;
+                var drawn = (Material)node.GetType().BaseType.GetField("m_oceanMaterial", inside).GetValue(node);
+                s.AppendLine("  Scatterer's sea: " + node.GetType().Name + ", _PlanetOpacity " + F(drawn.GetFloat("_PlanetOpacity"))
+                    + ", underwater mode " + ((bool)node.GetType().BaseType.GetField("underwaterMode", inside).GetValue(node) ? "on" : "off"));
+            }
             int hidden = flight.StockSea.quads.Concat(flight.StockSea.quads[0].subNodes).Count(q => q.meshRenderer.forceRenderingOff);
             s.AppendLine("  stock sea: " + hidden + " of " + (flight.StockSea.quads.Length + flight.StockSea.quads[0].subNodes.Length) + " quads kept from drawing");
             Material m = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Select(r => r.sharedMaterial)

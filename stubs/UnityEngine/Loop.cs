@@ -72,8 +72,8 @@ namespace UnityEngine
                 doomed.Clear();
                 foreach (Object obj in now)
                 {
-                    GameObject go = obj as GameObject;
-                    if (go != null) go.Unmake();
+                    // Cast, not compared: one destroyed already (with its parent) compares as null.
+                    if (obj is GameObject go) go.Unmake();
                     else ((Component)obj).Unmake();
                 }
             }

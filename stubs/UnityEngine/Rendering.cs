@@ -145,6 +145,12 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { floats[Shader.PropertyToID(name)] = value; }
 
+        public float GetFloat(string name)
+        {
+            float value;
+            return floats.TryGetValue(Shader.PropertyToID(name), out value) ? value : 0f;
+        }
+
         // An integer is kept as a float, as shaders read it.
         public void SetInt(string name, int value) { floats[Shader.PropertyToID(name)] = value; }
 
