@@ -27,13 +27,10 @@ public class CelestialBody : MonoBehaviour
     public Color oceanFogColorStart;
     public PQS pqsController;
 
-    double gravParameterSet;
-
-    // G times the body's mass, m^3/s^2: as set, or else from the surface gravity and the radius.
+    // G times the body's mass, m^3/s^2, from the surface gravity and the radius.
     public double gravParameter
     {
-        get { return gravParameterSet > 0.0 ? gravParameterSet : GeeASL * StandardGee * Radius * Radius; }
-        set { gravParameterSet = value; }
+        get { return GeeASL * StandardGee * Radius * Radius; }
     }
 
     // The unit vector from the centre toward latitude, longitude (degrees); Y is the pole.

@@ -13,12 +13,7 @@ public class EventVoid
         handlers.Add(handler);
     }
 
-    public void Remove(Action handler)
-    {
-        handlers.Remove(handler);
-    }
-
-    // Handlers added or removed while it fires take effect from the next firing.
+    // Handlers added while it fires take effect from the next firing.
     public void Fire()
     {
         foreach (Action handler in handlers.ToArray()) handler();

@@ -254,14 +254,12 @@ public class PartBuoyancy : MonoBehaviour
     public Vector3 effectiveForce;
 }
 
-// The velocity of the moving frame the scene is kept in; zero while it stands still.
+// The velocity of the moving frame the scene is kept in: here the frame stands still.
 public static class Krakensbane
 {
-    public static Vector3d FrameVelocity;
-
     public static Vector3d GetFrameVelocity()
     {
-        return FrameVelocity;
+        return Vector3d.zero;
     }
 }
 

@@ -6,19 +6,15 @@ namespace Keystone
 {
     public abstract class Control
     {
-        protected Control(string key, string label, string group, string description)
+        protected Control(string key, string group)
         {
             Key = key;
-            Label = label;
             Group = group;
-            Description = description;
         }
 
-        public string Key { get; private set; }
-        public string Label { get; private set; }
+        public string Key { get; }
         // "simple" or "advanced".
-        public string Group { get; private set; }
-        public string Description { get; private set; }
+        public string Group { get; }
         // What the faster preset sets this control to, as text; null when the preset leaves it.
         public string Faster { get; internal set; }
 
@@ -35,8 +31,8 @@ namespace Keystone
         private readonly bool byDefault;
         private bool on;
 
-        internal Toggle(string key, string label, string group, string description, bool byDefault)
-            : base(key, label, group, description)
+        internal Toggle(string key, string group, bool byDefault)
+            : base(key, group)
         {
             this.byDefault = byDefault;
             on = byDefault;
@@ -69,22 +65,19 @@ namespace Keystone
         private readonly float byDefault;
         private float number;
 
-        internal Slider(string key, string label, string group, string description,
-                        float byDefault, float min, float max, string unit, int decimals)
-            : base(key, label, group, description)
+        internal Slider(string key, string group, float byDefault, float min, float max, int decimals)
+            : base(key, group)
         {
             Min = min;
             Max = max;
-            Unit = unit;
             Decimals = decimals;
             this.byDefault = byDefault;
             number = byDefault;
         }
 
-        public float Min { get; private set; }
-        public float Max { get; private set; }
-        public string Unit { get; private set; }
-        public int Decimals { get; private set; }
+        public float Min { get; }
+        public float Max { get; }
+        public int Decimals { get; }
 
         public override string Default
         {

@@ -11,7 +11,7 @@ namespace Keystone
         // Registers a mod's page under its name; a second registration of the name replaces the first.
         public static Mod Register(string name, string version, string description)
         {
-            Mod mod = new Mod(name, version, description);
+            Mod mod = new Mod(name, version);
             mods[name] = mod;
             return mod;
         }

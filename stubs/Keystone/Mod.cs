@@ -11,16 +11,14 @@ namespace Keystone
         // The group given to the controls made from now on.
         private string group = "simple";
 
-        internal Mod(string name, string version, string description)
+        internal Mod(string name, string version)
         {
             Name = name;
             Version = version;
-            Description = description;
         }
 
-        public string Name { get; private set; }
-        public string Version { get; private set; }
-        public string Description { get; private set; }
+        public string Name { get; }
+        public string Version { get; }
 
         // The page's controls, in the order they were made.
         public IReadOnlyList<Control> Controls
@@ -30,14 +28,14 @@ namespace Keystone
 
         public Toggle Toggle(string key, string label, bool byDefault, string description)
         {
-            Toggle toggle = new Toggle(key, label, group, description, byDefault);
+            Toggle toggle = new Toggle(key, group, byDefault);
             controls.Add(toggle);
             return toggle;
         }
 
         public Slider Slider(string key, string label, float byDefault, float min, float max, string unit, int decimals, string description)
         {
-            Slider slider = new Slider(key, label, group, description, byDefault, min, max, unit, decimals);
+            Slider slider = new Slider(key, group, byDefault, min, max, decimals);
             controls.Add(slider);
             return slider;
         }

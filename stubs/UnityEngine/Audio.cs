@@ -14,8 +14,6 @@ namespace UnityEngine
         // Samples per channel.
         public int samples { get; private set; }
 
-        public int channels { get; private set; }
-
         // Samples per second.
         public int frequency { get; private set; }
 
@@ -28,7 +26,7 @@ namespace UnityEngine
         // A clip of that size. Streamed or whole, it is the same here, as no samples are held.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 

@@ -22,8 +22,6 @@ namespace UnityEngine
         private static readonly List<Camera> made = new List<Camera>();
 
         private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
-        private float givenAspect;
-        private bool aspectGiven;
 
         // The vertical field of view, in degrees.
         public float fieldOfView { get; set; } = 60f;
@@ -39,19 +37,14 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
 
         // The size of the picture it draws.
-        public int pixelWidth { get; set; } = 1920;
+        public int pixelWidth { get; } = 1920;
 
-        public int pixelHeight { get; set; } = 1080;
+        public int pixelHeight { get; } = 1080;
 
-        // Width over height: the picture's own, until one is set.
+        // Width over height.
         public float aspect
         {
-            get { return aspectGiven ? givenAspect : (float)pixelWidth / pixelHeight; }
-            set
-            {
-                givenAspect = value;
-                aspectGiven = true;
-            }
+            get { return (float)pixelWidth / pixelHeight; }
         }
 
         // From the camera's space to clip space, by its field of view, aspect and clip planes.
@@ -161,16 +154,11 @@ namespace UnityEngine
             }
         }
 
-        // The cameras not destroyed, enabled and on active GameObjects, in the order made.
+        // The cameras not destroyed, in the order made: nothing here disables one.
         private static List<Camera> Enabled()
         {
             made.RemoveAll(c => c.destroyed);
-            List<Camera> enabled = new List<Camera>();
-            foreach (Camera cam in made)
-            {
-                if (cam.isActiveAndEnabled) enabled.Add(cam);
-            }
-            return enabled;
+            return new List<Camera>(made);
         }
     }
 

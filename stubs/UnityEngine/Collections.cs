@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: its native array, here a view over a managed array or over raw
 // bytes read as elements; writes go to the store it views.
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Unity.Collections
@@ -23,10 +22,6 @@ namespace Unity.Collections
             items = null;
             this.bytes = bytes;
         }
-
-        public bool IsCreated => items != null || bytes != null;
-
-        public int Length => items != null ? items.Length : bytes != null ? bytes.Length / Unsafe.SizeOf<T>() : 0;
 
         public T this[int index]
         {

@@ -108,7 +108,7 @@ namespace UnityEngine
         // Whether the loop runs the behaviour's messages now.
         private static bool Runs(MonoBehaviour behaviour)
         {
-            return !behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy;
+            return !behaviour.destroyed;
         }
 
         // The behaviours not destroyed, as they stand now: those added while the list is walked
@@ -164,16 +164,11 @@ namespace UnityEngine
         private static double unscaledNow;
         private static double fixedNow;
         private static float frameDelta = 0.02f;
-        // True while the fixed steps run: time and deltaTime are then the fixed clock's.
+        // True while the fixed steps run: deltaTime is then the fixed clock's.
         private static bool inFixed;
 
         // Frames finished so far.
         public static int frameCount { get; private set; }
-
-        public static float time
-        {
-            get { return (float)(inFixed ? fixedNow : now); }
-        }
 
         public static float deltaTime
         {
@@ -190,7 +185,7 @@ namespace UnityEngine
             get { return frameDelta; }
         }
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
 
         internal static void Begin(float frameTime)
         {

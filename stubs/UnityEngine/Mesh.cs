@@ -30,20 +30,12 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
-            get { return (Vector3[])points.Clone(); }
             set { points = (Vector3[])value.Clone(); }
         }
 
-        // The indices of every submesh, in order. Set, they make the mesh one submesh of triangles.
+        // The indices make the mesh one submesh of triangles.
         public int[] triangles
         {
-            get
-            {
-                var all = new List<int>();
-                foreach (SubMeshDescriptor part in parts)
-                    for (int i = part.indexStart; i < part.indexStart + part.indexCount; i++) all.Add(indices[i]);
-                return all.ToArray();
-            }
             set
             {
                 parts.Clear();
@@ -98,7 +90,7 @@ namespace UnityEngine
         }
 
         // The submesh now draws the given range of the index buffer.
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
+        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags)
         {
             if (index < 0 || index >= parts.Count) throw new ArgumentException("SetSubMesh: no submesh " + index + " in '" + name + "'");
             if (desc.indexStart < 0 || desc.indexCount < 0 || desc.indexStart + desc.indexCount > indices.Length)
@@ -169,7 +161,6 @@ namespace UnityEngine.Rendering
     [Flags]
     public enum MeshUpdateFlags
     {
-        Default = 0,
         DontValidateIndices = 1,
         DontResetBoneBounds = 2,
         DontNotifyMeshUsers = 4,
@@ -197,20 +188,17 @@ namespace UnityEngine.Rendering
     // A range of the index buffer drawn as one submesh, and the vertices it reaches.
     public struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology)
         {
             this.indexStart = indexStart;
             this.indexCount = indexCount;
-            this.topology = topology;
             firstVertex = 0;
             vertexCount = 0;
         }
 
         public int indexStart { get; set; }
 
-        public int indexCount { get; set; }
-
-        public MeshTopology topology { get; set; }
+        public int indexCount { get; }
 
         public int firstVertex { get; set; }
 

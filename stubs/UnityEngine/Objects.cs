@@ -22,13 +22,13 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        // The GameObjects and components of that type in the scene, on active GameObjects only.
+        // The GameObjects and components of that type in the scene.
         public static Object[] FindObjectsOfType(Type type)
         {
             List<Object> found = new List<Object>();
             foreach (GameObject go in GameObject.all)
             {
-                if (go.destroyed || !go.activeInHierarchy) continue;
+                if (go.destroyed) continue;
                 if (type.IsInstanceOfType(go)) found.Add(go);
                 foreach (Component component in go.components)
                 {
@@ -60,12 +60,6 @@ namespace UnityEngine
         {
             return !(a == b);
         }
-
-        // True while the object exists and is not destroyed.
-        public static implicit operator bool(Object exists)
-        {
-            return exists != null;
-        }
     }
 
     public sealed class GameObject : Object
@@ -75,8 +69,6 @@ namespace UnityEngine
 
         // Its components in the order they were added; the Transform is the first.
         internal readonly List<Component> components = new List<Component>();
-
-        private bool active = true;
 
         public GameObject(string name)
         {
@@ -92,19 +84,6 @@ namespace UnityEngine
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        // Active when it is set active and so are all the GameObjects above it.
-        public bool activeInHierarchy
-        {
-            get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
-        }
-
-        // An inactive GameObject's behaviours are not run, its cameras do not draw and its
-        // particles do not move.
-        public void SetActive(bool value)
-        {
-            active = value;
-        }
 
         public T AddComponent<T>() where T : Component
         {
@@ -132,15 +111,6 @@ namespace UnityEngine
                 if (component is T) return (T)(object)component;
             }
             return default(T);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component component in components)
-            {
-                if (type.IsInstanceOfType(component)) return component;
-            }
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -226,11 +196,10 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
-
+        // Nothing here disables a behaviour or makes a GameObject inactive.
         public bool isActiveAndEnabled
         {
-            get { return enabled && gameObject.activeInHierarchy; }
+            get { return true; }
         }
     }
 
@@ -261,7 +230,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return parentTransform; }
-            set { SetParent(value, true); }
         }
 
         public Vector3 position

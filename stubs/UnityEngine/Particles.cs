@@ -49,9 +49,9 @@ namespace UnityEngine
             this.value = value;
         }
 
-        public float time { get; set; }
+        public float time { get; }
 
-        public float value { get; set; }
+        public float value { get; }
     }
 
     public class AnimationCurve
@@ -124,7 +124,7 @@ namespace UnityEngine
         private struct Particle
         {
             public Vector3 Position, Velocity;
-            public float SizeX, SizeY, SizeZ, Rotation, Lifetime, Age;
+            public float SizeX, SizeY, SizeZ, Lifetime, Age;
             public Color32 Colour;
             public uint Seed;
 
@@ -215,7 +215,6 @@ namespace UnityEngine
                     SizeX = s,
                     SizeY = s,
                     SizeZ = s,
-                    Rotation = emitParams.rotation,
                     Lifetime = emitParams.startLifetime,
                     Colour = emitParams.startColor,
                     Seed = emitParams.seedSet ? emitParams.randomSeed : (uint)seeds.Next() ^ (uint)seeds.Next() << 16,
@@ -231,7 +230,7 @@ namespace UnityEngine
             all.RemoveAll(s => s == null);
             foreach (ParticleSystem system in all.ToArray())
             {
-                if (system == null || !system.isPlaying || !system.gameObject.activeInHierarchy) continue;
+                if (system == null || !system.isPlaying) continue;
                 system.Step(dt);
                 system.Scheduled();
             }
@@ -265,7 +264,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour behaviour in gameObject.GetComponents<MonoBehaviour>())
             {
-                if (behaviour != null && behaviour.enabled) Loop.Tell(behaviour, "OnParticleUpdateJobScheduled");
+                if (behaviour != null) Loop.Tell(behaviour, "OnParticleUpdateJobScheduled");
             }
         }
 
@@ -388,19 +387,19 @@ namespace UnityEngine
             }
         }
 
-        // The modules read and write their system's own settings.
+        // The modules write their system's own settings.
         public struct MainModule
         {
             private readonly ParticleSystem system;
 
             internal MainModule(ParticleSystem system) { this.system = system; }
 
-            public ParticleSystemSimulationSpace simulationSpace { get { return system.simulationSpace; } set { system.simulationSpace = value; } }
-            public int maxParticles { get { return system.maxParticles; } set { system.maxParticles = value; } }
-            public bool playOnAwake { get { return system.playOnAwake; } set { system.playOnAwake = value; } }
-            public bool loop { get { return system.loop; } set { system.loop = value; } }
-            public MinMaxCurve gravityModifier { get { return system.gravityModifier; } set { system.gravityModifier = value; } }
-            public MinMaxCurve startSpeed { get { return system.startSpeed; } set { system.startSpeed = value; } }
+            public ParticleSystemSimulationSpace simulationSpace { set { system.simulationSpace = value; } }
+            public int maxParticles { set { system.maxParticles = value; } }
+            public bool playOnAwake { set { system.playOnAwake = value; } }
+            public bool loop { set { system.loop = value; } }
+            public MinMaxCurve gravityModifier { set { system.gravityModifier = value; } }
+            public MinMaxCurve startSpeed { set { system.startSpeed = value; } }
         }
 
         public struct EmissionModule
@@ -409,7 +408,7 @@ namespace UnityEngine
 
             internal EmissionModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.emissionEnabled; } set { system.emissionEnabled = value; } }
+            public bool enabled { set { system.emissionEnabled = value; } }
         }
 
         public struct ShapeModule
@@ -418,7 +417,7 @@ namespace UnityEngine
 
             internal ShapeModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.shapeEnabled; } set { system.shapeEnabled = value; } }
+            public bool enabled { set { system.shapeEnabled = value; } }
         }
 
         public struct SizeOverLifetimeModule
@@ -427,8 +426,8 @@ namespace UnityEngine
 
             internal SizeOverLifetimeModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.sizeEnabled; } set { system.sizeEnabled = value; } }
-            public MinMaxCurve size { get { return system.size; } set { system.size = value; } }
+            public bool enabled { set { system.sizeEnabled = value; } }
+            public MinMaxCurve size { set { system.size = value; } }
         }
 
         public struct ColorOverLifetimeModule
@@ -437,8 +436,8 @@ namespace UnityEngine
 
             internal ColorOverLifetimeModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.colourEnabled; } set { system.colourEnabled = value; } }
-            public MinMaxGradient color { get { return system.colour; } set { system.colour = value; } }
+            public bool enabled { set { system.colourEnabled = value; } }
+            public MinMaxGradient color { set { system.colour = value; } }
         }
 
         public struct RotationOverLifetimeModule
@@ -447,8 +446,8 @@ namespace UnityEngine
 
             internal RotationOverLifetimeModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.rotationEnabled; } set { system.rotationEnabled = value; } }
-            public MinMaxCurve z { get { return system.rotationZ; } set { system.rotationZ = value; } }
+            public bool enabled { set { system.rotationEnabled = value; } }
+            public MinMaxCurve z { set { system.rotationZ = value; } }
         }
 
         public struct TextureSheetAnimationModule
@@ -457,13 +456,13 @@ namespace UnityEngine
 
             internal TextureSheetAnimationModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.sheetEnabled; } set { system.sheetEnabled = value; } }
-            public ParticleSystemAnimationMode mode { get { return system.sheetMode; } set { system.sheetMode = value; } }
-            public int numTilesX { get { return system.tilesX; } set { system.tilesX = value; } }
-            public int numTilesY { get { return system.tilesY; } set { system.tilesY = value; } }
-            public ParticleSystemAnimationType animation { get { return system.sheetAnimation; } set { system.sheetAnimation = value; } }
-            public MinMaxCurve frameOverTime { get { return system.frameOverTime; } set { system.frameOverTime = value; } }
-            public int cycleCount { get { return system.cycleCount; } set { system.cycleCount = value; } }
+            public bool enabled { set { system.sheetEnabled = value; } }
+            public ParticleSystemAnimationMode mode { set { system.sheetMode = value; } }
+            public int numTilesX { set { system.tilesX = value; } }
+            public int numTilesY { set { system.tilesY = value; } }
+            public ParticleSystemAnimationType animation { set { system.sheetAnimation = value; } }
+            public MinMaxCurve frameOverTime { set { system.frameOverTime = value; } }
+            public int cycleCount { set { system.cycleCount = value; } }
         }
 
         public struct LimitVelocityOverLifetimeModule
@@ -472,10 +471,10 @@ namespace UnityEngine
 
             internal LimitVelocityOverLifetimeModule(ParticleSystem system) { this.system = system; }
 
-            public bool enabled { get { return system.limitEnabled; } set { system.limitEnabled = value; } }
-            public MinMaxCurve drag { get { return system.drag; } set { system.drag = value; } }
-            public MinMaxCurve limit { get { return system.limit; } set { system.limit = value; } }
-            public float dampen { get { return system.dampen; } set { system.dampen = value; } }
+            public bool enabled { set { system.limitEnabled = value; } }
+            public MinMaxCurve drag { set { system.drag = value; } }
+            public MinMaxCurve limit { set { system.limit = value; } }
+            public float dampen { set { system.dampen = value; } }
         }
     }
 

@@ -60,7 +60,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        // The graphics system in use; the start may set another.
+        // The graphics system in use.
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.OpenGLCore;
 
         // Depth runs from 1 near to 0 far on every graphics system but OpenGL.
@@ -105,8 +105,8 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        // Whether colours are worked in linear light or in gamma; the start may set it.
-        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+        // Whether colours are worked in linear light or in gamma.
+        public static ColorSpace activeColorSpace { get; } = ColorSpace.Linear;
     }
 }
 
@@ -116,7 +116,5 @@ namespace UnityEngine.Rendering
     {
         OpenGLCore,
         Direct3D11,
-        Metal,
-        Vulkan,
     }
 }

@@ -79,9 +79,7 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) { globalFloats[nameID] = value; }
-        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
         public static void SetGlobalVector(int nameID, Vector4 value) { globalVectors[nameID] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
         public static void SetGlobalTexture(int nameID, Texture value) { globalTextures[nameID] = value; }
         public static void SetGlobalTexture(string name, Texture value) { SetGlobalTexture(PropertyToID(name), value); }
 
@@ -92,15 +90,11 @@ namespace UnityEngine
             return globalFloats.TryGetValue(nameID, out value) ? value : 0f;
         }
 
-        public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
-
         public static Vector4 GetGlobalVector(int nameID)
         {
             Vector4 value;
             return globalVectors.TryGetValue(nameID, out value) ? value : Vector4.zero;
         }
-
-        public static Vector4 GetGlobalVector(string name) { return GetGlobalVector(PropertyToID(name)); }
 
         // A colour is kept as a vector, so a vector set under the name reads back as the colour.
         public static Color GetGlobalColor(int nameID)
@@ -132,7 +126,6 @@ namespace UnityEngine
 
         public Texture mainTexture
         {
-            get { return GetTexture(mainTex); }
             set { SetTexture(mainTex, value); }
         }
 

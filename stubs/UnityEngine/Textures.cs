@@ -60,8 +60,6 @@ namespace UnityEngine
 
         public float mipMapBias { get; set; }
 
-        public virtual int mipmapCount => 1;
-
         // A full chain halves the larger side down to 1: 512 gives 10 levels.
         internal static int Levels(int width, int height)
         {
@@ -155,8 +153,6 @@ namespace UnityEngine
             mips = Chain(width, height, mipChain ? Levels(width, height) : 1, textureFormat);
         }
 
-        public override int mipmapCount => mips.Length;
-
         private void Readable()
         {
             if (!readable) throw new InvalidOperationException("the texture '" + name + "' is no longer readable");
@@ -224,7 +220,7 @@ namespace UnityEngine
         }
 
         // Nothing is sent anywhere: the kept bytes are what a renderer would read.
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
         {
             Readable();
             if (updateMipmaps) MakeMips(mips, width, height, format);
@@ -246,14 +242,12 @@ namespace UnityEngine
                 elements[e] = Chain(width, height, mipChain ? Levels(width, height) : 1, textureFormat);
         }
 
-        public override int mipmapCount => elements[0].Length;
-
         public void SetPixelData<T>(T[] data, int mipLevel, int element) where T : struct
         {
             Fill(elements[element][mipLevel], data, "SetPixelData on '" + name + "' element " + element + " mip " + mipLevel);
         }
 
-        public void Apply(bool updateMipmaps = true)
+        public void Apply(bool updateMipmaps)
         {
             if (updateMipmaps)
                 foreach (byte[][] mips in elements) MakeMips(mips, width, height, format);
@@ -280,7 +274,7 @@ namespace UnityEngine
 
         public bool autoGenerateMips { get; set; } = true;
 
-        public override int mipmapCount => useMipMap ? Levels(width, height) : 1;
+        public int mipmapCount => useMipMap ? Levels(width, height) : 1;
 
         // The bytes of mip 0, row by row from the bottom; all zeros, as no pass draws any pixel.
         // Made on first use when Create was not called, as the engine does.

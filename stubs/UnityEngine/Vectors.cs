@@ -108,17 +108,6 @@ namespace UnityEngine
         // Components by number: 0 is x, 1 y, 2 z, 3 w.
         public float this[int index]
         {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    case 3: return w;
-                    default: throw new IndexOutOfRangeException("Vector4 has components 0 to 3, not " + index);
-                }
-            }
             set
             {
                 switch (index)
