@@ -87,7 +87,7 @@ namespace Example
             foreach (MeshFilter f in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
                 if (f.gameObject.name == "Natural Ocean: seaweed") { plots++; plants += f.sharedMesh.vertexCount / (Weed.Ribbons * Weed.Rows * 2); }
             s.AppendLine("  weed: " + plants + " plants on " + plots + " plots");
-            s.AppendLine("  sounds: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<AudioSource>().Select(a => a.gameObject.name.Replace("Natural Ocean ", "")
+            s.AppendLine("  sounds: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<AudioSource>().Select(a => (a.clip != null ? a.clip.name : a.gameObject.name)
                 + (a.isPlaying ? " " + F(a.volume) : " (silent)"))));
             s.AppendLine("  foam: passes run " + string.Join(", ", Graphics.Executed) + "; marks laid " + Foam.MarksLaid);
             foreach (Camera cam in new[] { flight.Near, flight.Far })
