@@ -66,10 +66,10 @@ namespace Example
         public const double HomeRadius = 600000.0;
         public const float Speed = 5f;
 
-        public CelestialBody Home, Rock, Sun, Body;
+        public CelestialBody Home, Rock, Body;
         public PQS StockSea;
         public Vessel Craft;
-        public Camera Near, Far, Scaled;
+        public Camera Near, Far;
         public int Frame;
         public bool Crashed;
         readonly Options options;
@@ -119,9 +119,9 @@ namespace Example
             if (o.Body != "Home" && o.Body != "Rock") throw new ArgumentException("no world named " + o.Body);
             Body.position = new Vector3d(-Body.Radius, 0.0, 0.0);
             (Body == Home ? Rock : Home).position = new Vector3d(5e9, 0.0, 0.0);
-            Sun = World("Sun", 2.6e8, 28.0, false, null);
-            Sun.position = new Vector3d(0.6, 0.3, 0.742) * 1.36e10;
-            Planetarium.fetch = new Planetarium { Sun = Sun };
+            CelestialBody sun = World("Sun", 2.6e8, 28.0, false, null);
+            sun.position = new Vector3d(0.6, 0.3, 0.742) * 1.36e10;
+            Planetarium.fetch = new Planetarium { Sun = sun };
             Light light = Make("sunlight").AddComponent<Light>();
             light.color = new Color(1f, 0.96f, 0.9f);
             light.intensity = 1f;
@@ -173,12 +173,12 @@ namespace Example
             Near.gameObject.tag = "MainCamera";
             Near.gameObject.AddComponent<UnderwaterFog>();
             Far = Eye("Camera 01", 4000f, 750000f, -1f);
-            Scaled = Eye("Camera ScaledSpace", 1f, 3e7f, -2f);
-            Scaled.cullingMask = 1 << 10;
+            Camera scaled = Eye("Camera ScaledSpace", 1f, 3e7f, -2f);
+            scaled.cullingMask = 1 << 10;
             FlightCamera cameras = Make("the flight camera").AddComponent<FlightCamera>();
             cameras.mainCamera = Near;
             cameras.cameras = new[] { Near, Far };
-            Make("scaled space").AddComponent<ScaledCamera>().cam = Scaled;
+            Make("scaled space").AddComponent<ScaledCamera>().cam = scaled;
             Follow();
 
             MapView.MapIsEnabled = o.Map;
