@@ -40,7 +40,10 @@ namespace Example
                     case "--height": o.Height = double.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--wind": o.Wind = float.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--rain": o.Rain = float.Parse(v, CultureInfo.InvariantCulture); break;
-                    case "--body": o.Body = v; break;
+                    case "--body":
+                        if (v != "Home" && v != "Rock") throw new ArgumentException("no world named " + v);
+                        o.Body = v;
+                        break;
                     case "--crash": o.Crash = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--test": o.Test = v; break;
                     case "--root": o.Root = v; break;
@@ -116,7 +119,6 @@ namespace Example
             Home.oceanFogColorStart = new Color(0.05f, 0.2f, 0.25f);
             Rock = World("Rock", 200000.0, 0.1, false, null);
             Body = o.Body == "Rock" ? Rock : Home;
-            if (o.Body != "Home" && o.Body != "Rock") throw new ArgumentException("no world named " + o.Body);
             Body.position = new Vector3d(-Body.Radius, 0.0, 0.0);
             (Body == Home ? Rock : Home).position = new Vector3d(5e9, 0.0, 0.0);
             CelestialBody sun = World("Sun", 2.6e8, 28.0, false, null);

@@ -17,13 +17,13 @@ namespace Example
         public static int Main(string[] args)
         {
             Options o;
-            try { o = Options.Parse(args); }
+            Keystone.Mod page;
+            try { o = Options.Parse(args); page = Flight.Load(o); }
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
                 Console.Error.WriteLine("example: " + e.Message + " (see README.md for the options)");
                 return 2;
             }
-            Keystone.Mod page = Flight.Load(o);
             Console.WriteLine("The settings page \"" + page.Name + "\" " + page.Version + ", " + page.Controls.Count + " controls:");
             foreach (Keystone.Control c in page.Controls)
                 Console.WriteLine("  " + c.Key.PadRight(11) + " = " + c.Value.PadRight(6) + " default " + c.Default.PadRight(6) + " " + c.Group
