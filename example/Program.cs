@@ -123,7 +123,7 @@ namespace Example
 
         // Counts the particles whose alpha is below the one each keeps in its seed: those thinned
         // near the camera.
-        struct Thinned : IJobParticleSystem
+        public struct Thinned : IJobParticleSystem
         {
             public int[] Count;
 

@@ -1,4 +1,4 @@
-// One test a job of shared/JOBS.md, each a flight of the start's scene read as the start reads it.
+// One test for each job the add-on does, each a flight of the start's scene read as the start reads it.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -159,21 +159,9 @@ namespace NaturalOcean.Tests
                 Assert.Contains(Flown.Sounds("splash"), s => s.isPlaying && s.clip.name.StartsWith("splash-"));
                 f.Run(10);
                 Assert.True(Spray() > atBlow + 100, atBlow + " particles at the blow, " + Spray() + " after");
-                var thinned = new Thinned { Count = new int[1] };
+                var thinned = new Example.Program.Thinned { Count = new int[1] };
                 foreach (ParticleSystem p in UnityEngine.Object.FindObjectsOfType<ParticleSystem>()) thinned.Schedule(p);
                 Assert.True(thinned.Count[0] > 0);
-            }
-        }
-
-        // Counts the particles whose alpha is below the one each keeps in its seed.
-        struct Thinned : IJobParticleSystem
-        {
-            public int[] Count;
-
-            public void Execute(ParticleSystemJobData data)
-            {
-                for (int i = 0; i < data.count; i++)
-                    if (data.startColors[i].a < (data.randomSeeds[i] & 0xFF)) Count[0]++;
             }
         }
 

@@ -73,6 +73,9 @@ namespace NaturalOcean.Tests
                 playing.clip = silent.clip = AudioClip.Create("loop", 44100, 1, 44100, false);
                 playing.loop = true;
                 playing.Play();
+                // Silent since its owner paused it: the game's pause must not hold it.
+                silent.Play();
+                silent.Pause();
                 Hush.Add(playing);
                 Hush.Add(silent);
                 GameEvents.onGamePause.Fire();
