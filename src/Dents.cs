@@ -365,7 +365,7 @@ namespace NaturalOcean
 				if (ready) { Show(workSince); ready = false; }
 				// Only one job runs at a time, so the material shows the previous result, a frame
 				// or more behind the game.
-				if (!busy) { busy = true; workSince = since; ThreadPool.QueueUserWorkItem(job); }
+				if (!busy && !ready) { busy = true; workSince = since; ThreadPool.QueueUserWorkItem(job); }
 			}
 			if (!shown) { sea.SetVector("_OceanDentAt", Vector4.zero); if (foam != null) foam.SetVector("_OceanDentAt", Vector4.zero); return; }
 			// the clock the material is given is the shown picture's, not the game's

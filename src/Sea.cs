@@ -531,6 +531,7 @@ namespace NaturalOcean
             GameEvents.onCrashSplashdown.Remove(Crashed);
             if (mirror != null) { mirror.Release(); Destroy(mirror); }
             if (mirrorGrab != null) mirrorGrab.Release();
+            if (lensMaterial != null) Destroy(lensMaterial);
             if (waves != null) waves.Dispose();
             if (surface != null) surface.Dispose();
             if (foam != null) foam.Dispose();
@@ -931,7 +932,7 @@ namespace NaturalOcean
             Color fog = Shader.GetGlobalColor("_UnderwaterFogColor");
             Color sunLit = sunColour * ((shade.SunDimmed ? shade.Sun : 1f) * Mathf.Clamp01(sunUp * 12f + 0.2f));
             float depth = seabed != null ? Mathf.Max(-seabed.At(at.x, at.y), 0f) : 1000f;
-            float shallow = 1f - Mathf.SmoothStep(3f, 22f, depth);
+            float shallow = 1f - Mathf.SmoothStep(0f, 1f, (depth - 3f) / 19f);
             Color tint = new Color(Mathf.Lerp(Mathf.Pow(fog.r, 2.2f), 0.022f, shallow),
                 Mathf.Lerp(Mathf.Pow(fog.g, 2.2f), 0.21f, shallow),
                 Mathf.Lerp(Mathf.Pow(fog.b, 2.2f), 0.19f, shallow));

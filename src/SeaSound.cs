@@ -232,7 +232,9 @@ namespace NaturalOcean
 			// An idle source is reused before a new one is made.
 			foreach (AudioSource s in shots) if (s != null && !s.isPlaying) { quiet = s; break; }
 			if (quiet == null) {
-				// At most four sources; a sound with none free is dropped.
+				// Sources destroyed with their holder outside Drop compare equal to null and are
+				// let go. At most four sources; a sound with none free is dropped.
+				shots.RemoveAll(s => s == null);
 				if (shots.Count >= 4) return; // busier than needed
 				quiet = Source("Natural Ocean splash", true);
 				shots.Add(quiet);

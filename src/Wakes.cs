@@ -250,9 +250,9 @@ namespace NaturalOcean
                 // while the worker holds the arrays.
                 if (live && !restart && !busy && (patch > side * 1.5f || patch < side / 1.5f))
                     Resize(patch);
-                // While a step runs this waits; restart stays true on later frames until the
-                // worker is free.
-                if (restart && !busy)
+                // While a step runs, or its frame waits to be uploaded, this waits; restart stays
+                // true on later frames until the worker is free.
+                if (restart && !busy && !done)
                 {
                     g = (float)(body.GeeASL * 9.80665);
                     onBody = body.bodyName;
@@ -265,7 +265,7 @@ namespace NaturalOcean
                     quiet = 0f;
                     settled = false;
                 }
-                if (live && !busy && !restart)
+                if (live && !busy && !done && !restart)
                 {
                     // Steps come at least 0.05 s of game time apart; dt is held to 0.2 s so a long
                     // gap is not one huge step, and the rest of the gap is dropped.
@@ -297,7 +297,7 @@ namespace NaturalOcean
             else if (live)                               // the ripples go on, they just stop growing
             {
                 float dtReal = (float)(now - lastUT);
-                if (!busy && dtReal >= 0.05f)
+                if (!busy && !done && dtReal >= 0.05f)
                 {
                     quiet += dtReal;
                     asked = new Ask { dt = Mathf.Min(dtReal, 0.2f), depth = 1000f, pushed = false, middle = middle };

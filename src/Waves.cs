@@ -133,6 +133,8 @@ namespace NaturalOcean
                 }
                 helpDone.Set();
             }
+            // Once more on leaving, so a worker stopped mid-round does not wait on it forever.
+            helpDone.Set();
         }
 
         void Work()
@@ -370,7 +372,7 @@ namespace NaturalOcean
                 ShownTime = askedTime;
             }
 
-            if (!busy)
+            if (!busy && !ready)
             {
                 busy = true;
                 (askedTime, askedSea) = (now + ahead, Sea);

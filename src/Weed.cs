@@ -137,7 +137,7 @@ namespace NaturalOcean
                         if (plots.ContainsKey(key)) continue;
                         var middle = body.GetWorldSurfacePosition((row + .5) * step, (column + .5) * s, 0);
                         var distance = (middle - eye).magnitude;
-                        if (distance >= 70 || distance >= went) continue; // the nearest one in reach, or none
+                        if (distance >= Reach || distance >= went) continue; // the nearest one in reach, or none
                         went = distance;
                         winner = key;
                         wrow = row;

@@ -177,6 +177,10 @@ namespace NaturalOcean.Tests
                 Assert.InRange(Sea.DepthAt(eye()), 7.9f, 8.1f);
                 Assert.InRange(Sea.DepthAt(craft()), 7.9f, 8.1f);
                 Assert.InRange(Sea.DepthAt(north), 3.8f, 4.2f);
+                // 8 m down the light under the water takes the shallows' green.
+                f.Run(1);
+                Vector4 light = Flown.Sea.GetVector("_UnderLight");
+                Assert.True(light.y > 2f * light.x, light.ToString());
             }
         }
 
@@ -239,6 +243,14 @@ namespace NaturalOcean.Tests
                 float rough = Flown.Sounds("sea-rough")[0].volume;
                 f.Run(5);
                 Assert.True(Flown.Sounds("sea-rough")[0].volume < rough);
+                // Four splashes held at once, then their holder destroyed outside SeaSound.Drop:
+                // the next splash is still heard.
+                Vector3 eye = f.Flight.Near.transform.position;
+                for (int i = 0; i < 5; i++) SeaSound.Splash(eye, 1e7f);
+                UnityEngine.Object.Destroy(Flown.Sounds("splash")[0].transform.parent.gameObject);
+                f.Run(1);
+                SeaSound.Splash(eye, 1e7f);
+                Assert.Contains(Flown.Sounds("splash"), s => s.isPlaying && s.clip.name.StartsWith("splash-"));
             }
         }
 
