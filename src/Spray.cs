@@ -58,7 +58,7 @@ namespace NaturalOcean
 
 		public Spray()
 		{
-			UnityEngine.Shader value = UnityEngine.Shader.Find("KSP/Particles/Alpha Blended") ?? UnityEngine.Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? UnityEngine.Shader.Find("Particles/Alpha Blended");
+			UnityEngine.Shader shader = UnityEngine.Shader.Find("KSP/Particles/Alpha Blended") ?? UnityEngine.Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? UnityEngine.Shader.Find("Particles/Alpha Blended");
 			mistHolder = new UnityEngine.GameObject("Natural Ocean: spray (mist)")
 			{
 				layer = 0
@@ -82,12 +82,12 @@ namespace NaturalOcean
 			shape.enabled = false;
 			UnityEngine.ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = mist.sizeOverLifetime;
 			sizeOverLifetime.enabled = true;
-			UnityEngine.AnimationCurve curve = new UnityEngine.AnimationCurve(new UnityEngine.Keyframe(0f, 0.3f), new UnityEngine.Keyframe(0.3f, 1f), new UnityEngine.Keyframe(1f, 2.2f));
-			sizeOverLifetime.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, curve);
+			UnityEngine.AnimationCurve mistCurve = new UnityEngine.AnimationCurve(new UnityEngine.Keyframe(0f, 0.3f), new UnityEngine.Keyframe(0.3f, 1f), new UnityEngine.Keyframe(1f, 2.2f));
+			sizeOverLifetime.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, mistCurve);
 			UnityEngine.ParticleSystem.ColorOverLifetimeModule colorOverLifetime = mist.colorOverLifetime;
 			colorOverLifetime.enabled = true;
-			UnityEngine.Gradient gradient = new UnityEngine.Gradient();
-			gradient.SetKeys(new UnityEngine.GradientColorKey[2]
+			UnityEngine.Gradient mistGradient = new UnityEngine.Gradient();
+			mistGradient.SetKeys(new UnityEngine.GradientColorKey[2]
 			{
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 0f),
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 1f)
@@ -98,7 +98,7 @@ namespace NaturalOcean
 				new UnityEngine.GradientAlphaKey(0.4f, 0.35f),
 				new UnityEngine.GradientAlphaKey(0f, 1f)
 			});
-			colorOverLifetime.color = gradient;
+			colorOverLifetime.color = mistGradient;
 			UnityEngine.ParticleSystem.RotationOverLifetimeModule rotationOverLifetime = mist.rotationOverLifetime;
 			rotationOverLifetime.enabled = true;
 			rotationOverLifetime.z = new UnityEngine.ParticleSystem.MinMaxCurve(-0.3f, 0.3f);
@@ -112,18 +112,17 @@ namespace NaturalOcean
 			// stays below 1 so the index never reaches 4.
 			textureSheetAnimation.frameOverTime = new UnityEngine.ParticleSystem.MinMaxCurve(0f, 0.999f);
 			textureSheetAnimation.cycleCount = 1;
-			UnityEngine.ParticleSystemRenderer component = mistHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
-			component.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
-			component.velocityScale = 0.03f;
-			component.lengthScale = 1f;
-			component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-			component.receiveShadows = false;
-			component.sortMode = UnityEngine.ParticleSystemSortMode.Distance;
+			UnityEngine.ParticleSystemRenderer renderer = mistHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
+			renderer.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
+			renderer.velocityScale = 0.03f;
+			renderer.lengthScale = 1f;
+			renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+			renderer.receiveShadows = false;
+			renderer.sortMode = UnityEngine.ParticleSystemSortMode.Distance;
 			wisps = Wisps();
-			UnityEngine.Material material = new UnityEngine.Material(value);
-			material.name = "Natural Ocean: spray (mist)";
-			material.mainTexture = wisps;
-			mistMaterial = material;
+			mistMaterial = new UnityEngine.Material(shader);
+			mistMaterial.name = "Natural Ocean: spray (mist)";
+			mistMaterial.mainTexture = wisps;
 			// The fallback shaders may lack these properties, so each one is set only when
 			// present.
 			if (mistMaterial.HasProperty("_TintColor"))
@@ -138,7 +137,7 @@ namespace NaturalOcean
 				// softest.
 				mistMaterial.SetFloat("_InvFade", 0.35f);
 			}
-			component.sharedMaterial = mistMaterial;
+			renderer.sharedMaterial = mistMaterial;
 			mist.Play(false);
 			// Registration failures are ignored, so the constructor always finishes building all
 			// three systems.
@@ -169,8 +168,8 @@ namespace NaturalOcean
 			shape.enabled = false;
 			colorOverLifetime = drops.colorOverLifetime;
 			colorOverLifetime.enabled = true;
-			UnityEngine.Gradient gradient2 = new UnityEngine.Gradient();
-			gradient2.SetKeys(new UnityEngine.GradientColorKey[2]
+			UnityEngine.Gradient dropGradient = new UnityEngine.Gradient();
+			dropGradient.SetKeys(new UnityEngine.GradientColorKey[2]
 			{
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 0f),
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 1f)
@@ -181,27 +180,26 @@ namespace NaturalOcean
 				new UnityEngine.GradientAlphaKey(0.85f, 0.6f),
 				new UnityEngine.GradientAlphaKey(0f, 1f)
 			});
-			colorOverLifetime.color = gradient2;
+			colorOverLifetime.color = dropGradient;
 			UnityEngine.ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime = drops.limitVelocityOverLifetime;
 			limitVelocityOverLifetime.enabled = true;
 			// With dampen 0 the speed limit removes nothing; only the drag slows drops.
 			limitVelocityOverLifetime.drag = 0.35f;
 			limitVelocityOverLifetime.limit = 80f;
 			limitVelocityOverLifetime.dampen = 0f;
-			component = dropHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
-			component.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
-			component.velocityScale = 0.045f;
-			component.lengthScale = 3f;
-			component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-			component.receiveShadows = false;
+			renderer = dropHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
+			renderer.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
+			renderer.velocityScale = 0.045f;
+			renderer.lengthScale = 3f;
+			renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+			renderer.receiveShadows = false;
 			// Drops are left unsorted. Mist and sheets are sorted by distance because they are
 			// large and overlap more.
-			component.sortMode = UnityEngine.ParticleSystemSortMode.None;
+			renderer.sortMode = UnityEngine.ParticleSystemSortMode.None;
 			dot = Dot();
-			UnityEngine.Material material2 = new UnityEngine.Material(value);
-			material2.name = "Natural Ocean: spray (drops)";
-			material2.mainTexture = dot;
-			dropMaterial = material2;
+			dropMaterial = new UnityEngine.Material(shader);
+			dropMaterial.name = "Natural Ocean: spray (drops)";
+			dropMaterial.mainTexture = dot;
 			if (dropMaterial.HasProperty("_TintColor"))
 			{
 				dropMaterial.SetColor("_TintColor", new UnityEngine.Color(0.7f, 0.7f, 0.7f, 0.5f));
@@ -210,7 +208,7 @@ namespace NaturalOcean
 			{
 				dropMaterial.SetFloat("_InvFade", 2f);
 			}
-			component.sharedMaterial = dropMaterial;
+			renderer.sharedMaterial = dropMaterial;
 			drops.Play(false);
 			try
 			{
@@ -238,8 +236,8 @@ namespace NaturalOcean
 			shape.enabled = false;
 			colorOverLifetime = sheets.colorOverLifetime;
 			colorOverLifetime.enabled = true;
-			UnityEngine.Gradient gradient3 = new UnityEngine.Gradient();
-			gradient3.SetKeys(new UnityEngine.GradientColorKey[2]
+			UnityEngine.Gradient sheetGradient = new UnityEngine.Gradient();
+			sheetGradient.SetKeys(new UnityEngine.GradientColorKey[2]
 			{
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 0f),
 				new UnityEngine.GradientColorKey(UnityEngine.Color.white, 1f)
@@ -250,36 +248,35 @@ namespace NaturalOcean
 				new UnityEngine.GradientAlphaKey(0.7f, 0.5f),
 				new UnityEngine.GradientAlphaKey(0f, 1f)
 			});
-			colorOverLifetime.color = gradient3;
-			UnityEngine.ParticleSystem.SizeOverLifetimeModule sizeOverLifetime2 = sheets.sizeOverLifetime;
-			sizeOverLifetime2.enabled = true;
-			UnityEngine.AnimationCurve curve2 = new UnityEngine.AnimationCurve(new UnityEngine.Keyframe(0f, 0.6f), new UnityEngine.Keyframe(0.4f, 1f), new UnityEngine.Keyframe(1f, 1.5f));
-			sizeOverLifetime2.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, curve2);
-			UnityEngine.ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime2 = sheets.limitVelocityOverLifetime;
-			limitVelocityOverLifetime2.enabled = true;
-			limitVelocityOverLifetime2.drag = 0.25f;
-			limitVelocityOverLifetime2.limit = 80f;
-			limitVelocityOverLifetime2.dampen = 0f;
-			UnityEngine.ParticleSystem.TextureSheetAnimationModule textureSheetAnimation2 = sheets.textureSheetAnimation;
-			textureSheetAnimation2.enabled = true;
-			textureSheetAnimation2.mode = UnityEngine.ParticleSystemAnimationMode.Grid;
-			textureSheetAnimation2.numTilesX = 2;
-			textureSheetAnimation2.numTilesY = 2;
-			textureSheetAnimation2.animation = UnityEngine.ParticleSystemAnimationType.WholeSheet;
-			textureSheetAnimation2.frameOverTime = new UnityEngine.ParticleSystem.MinMaxCurve(0f, 0.999f);
-			textureSheetAnimation2.cycleCount = 1;
-			component = sheetHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
-			component.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
-			component.velocityScale = 0.02f;
-			component.lengthScale = 1.4f;
-			component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-			component.receiveShadows = false;
-			component.sortMode = UnityEngine.ParticleSystemSortMode.Distance;
-			UnityEngine.Material material3 = new UnityEngine.Material(value);
-			material3.name = "Natural Ocean: spray (sheets)";
+			colorOverLifetime.color = sheetGradient;
+			sizeOverLifetime = sheets.sizeOverLifetime;
+			sizeOverLifetime.enabled = true;
+			UnityEngine.AnimationCurve sheetCurve = new UnityEngine.AnimationCurve(new UnityEngine.Keyframe(0f, 0.6f), new UnityEngine.Keyframe(0.4f, 1f), new UnityEngine.Keyframe(1f, 1.5f));
+			sizeOverLifetime.size = new UnityEngine.ParticleSystem.MinMaxCurve(1f, sheetCurve);
+			limitVelocityOverLifetime = sheets.limitVelocityOverLifetime;
+			limitVelocityOverLifetime.enabled = true;
+			limitVelocityOverLifetime.drag = 0.25f;
+			limitVelocityOverLifetime.limit = 80f;
+			limitVelocityOverLifetime.dampen = 0f;
+			textureSheetAnimation = sheets.textureSheetAnimation;
+			textureSheetAnimation.enabled = true;
+			textureSheetAnimation.mode = UnityEngine.ParticleSystemAnimationMode.Grid;
+			textureSheetAnimation.numTilesX = 2;
+			textureSheetAnimation.numTilesY = 2;
+			textureSheetAnimation.animation = UnityEngine.ParticleSystemAnimationType.WholeSheet;
+			textureSheetAnimation.frameOverTime = new UnityEngine.ParticleSystem.MinMaxCurve(0f, 0.999f);
+			textureSheetAnimation.cycleCount = 1;
+			renderer = sheetHolder.GetComponent<UnityEngine.ParticleSystemRenderer>();
+			renderer.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
+			renderer.velocityScale = 0.02f;
+			renderer.lengthScale = 1.4f;
+			renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+			renderer.receiveShadows = false;
+			renderer.sortMode = UnityEngine.ParticleSystemSortMode.Distance;
+			sheetMaterial = new UnityEngine.Material(shader);
+			sheetMaterial.name = "Natural Ocean: spray (sheets)";
 			// Shares the mist atlas. Dispose destroys it only once.
-			material3.mainTexture = wisps;
-			sheetMaterial = material3;
+			sheetMaterial.mainTexture = wisps;
 			if (sheetMaterial.HasProperty("_TintColor"))
 			{
 				sheetMaterial.SetColor("_TintColor", new UnityEngine.Color(0.62f, 0.62f, 0.62f, 0.5f));
@@ -288,7 +285,7 @@ namespace NaturalOcean
 			{
 				sheetMaterial.SetFloat("_InvFade", 0.8f);
 			}
-			component.sharedMaterial = sheetMaterial;
+			renderer.sharedMaterial = sheetMaterial;
 			sheets.Play(false);
 			try
 			{
@@ -307,30 +304,30 @@ namespace NaturalOcean
 		/// </summary>
 		private static UnityEngine.Texture2D Wisps()
 		{
-			UnityEngine.Color32[] array = null;
+			UnityEngine.Color32[] pixels = null;
 			try
 			{
 				if (wispsJob != null)
 				{
 					// Blocks until the background job is done; a faulted job throws here and falls
 					// through to the direct path.
-					array = wispsJob.Result;
+					pixels = wispsJob.Result;
 				}
 			}
 			catch (Exception)
 			{
-				array = null;
+				pixels = null;
 			}
-			if (array == null)
+			if (pixels == null)
 			{
-				array = WispsPixels();
+				pixels = WispsPixels();
 			}
-			UnityEngine.Texture2D texture2D = new UnityEngine.Texture2D(256, 256, UnityEngine.TextureFormat.RGBA32, true);
-			texture2D.name = "Natural Ocean: wisps of mist";
-			texture2D.wrapMode = UnityEngine.TextureWrapMode.Clamp;
-			texture2D.SetPixels32(array);
-			texture2D.Apply(true);
-			return texture2D;
+			UnityEngine.Texture2D texture = new UnityEngine.Texture2D(256, 256, UnityEngine.TextureFormat.RGBA32, true);
+			texture.name = "Natural Ocean: wisps of mist";
+			texture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
+			texture.SetPixels32(pixels);
+			texture.Apply(true);
+			return texture;
 		}
 
 		/// <summary>
@@ -351,7 +348,7 @@ namespace NaturalOcean
 		/// </summary>
 		private static UnityEngine.Color32[] WispsPixels()
 		{
-			UnityEngine.Color32[] array = new UnityEngine.Color32[256 * 256];
+			UnityEngine.Color32[] pixels = new UnityEngine.Color32[256 * 256];
 			for (int i = 0; i < 4; i++)
 			{
 				System.Random random = new System.Random(7 + 31 * i);
@@ -362,15 +359,15 @@ namespace NaturalOcean
 				// reading past the row. Example: side 4, u = 1 gives u = 3, cell 2, fraction 1.
 				float At(int k, float u, float v)
 				{
-					int num = sides[k];
-					u = UnityEngine.Mathf.Clamp01(u) * (float)(num - 1);
-					v = UnityEngine.Mathf.Clamp01(v) * (float)(num - 1);
-					int num2 = UnityEngine.Mathf.Min((int)u, num - 2);
-					int num3 = UnityEngine.Mathf.Min((int)v, num - 2);
-					float num4 = UnityEngine.Mathf.SmoothStep(0f, 1f, u - (float)num2);
-					float num5 = UnityEngine.Mathf.SmoothStep(0f, 1f, v - (float)num3);
-					float[] array2 = grids[k];
-					return UnityEngine.Mathf.Lerp(UnityEngine.Mathf.Lerp(array2[num3 * num + num2], array2[num3 * num + num2 + 1], num4), UnityEngine.Mathf.Lerp(array2[(num3 + 1) * num + num2], array2[(num3 + 1) * num + num2 + 1], num4), num5);
+					int side = sides[k];
+					u = UnityEngine.Mathf.Clamp01(u) * (side - 1);
+					v = UnityEngine.Mathf.Clamp01(v) * (side - 1);
+					int cellU = UnityEngine.Mathf.Min((int)u, side - 2);
+					int cellV = UnityEngine.Mathf.Min((int)v, side - 2);
+					float blendU = UnityEngine.Mathf.SmoothStep(0f, 1f, u - cellU);
+					float blendV = UnityEngine.Mathf.SmoothStep(0f, 1f, v - cellV);
+					float[] grid = grids[k];
+					return UnityEngine.Mathf.Lerp(UnityEngine.Mathf.Lerp(grid[cellV * side + cellU], grid[cellV * side + cellU + 1], blendU), UnityEngine.Mathf.Lerp(grid[(cellV + 1) * side + cellU], grid[(cellV + 1) * side + cellU + 1], blendU), blendV);
 				}
 				for (int j = 0; j < 4; j++)
 				{
@@ -381,53 +378,53 @@ namespace NaturalOcean
 					}
 				}
 				// Tile origin: i = 0,1,2,3 go to (0,0), (128,0), (0,128), (128,128).
-				int num6 = (i & 1) * 128;
-				int num7 = (i >> 1) * 128;
+				int tileX = (i & 1) * 128;
+				int tileY = (i >> 1) * 128;
 				for (int l = 0; l < 128; l++)
 				{
 					for (int m = 0; m < 128; m++)
 					{
-						float num8 = ((float)m + 0.5f) / 128f;
-						float num9 = ((float)l + 0.5f) / 128f;
+						float x = (m + 0.5f) / 128f;
+						float y = (l + 0.5f) / 128f;
 						// The coarse grid warps the distance from the centre by up to ±0.11,
 						// giving each puff a ragged outline.
-						float num10 = num8 - 0.5f + (At(0, num8, num9) - 0.5f) * 0.22f;
-						float num11 = num9 - 0.5f + (At(0, num9, num8) - 0.5f) * 0.22f;
-						float num12 = UnityEngine.Mathf.Sqrt(num10 * num10 + num11 * num11) * 2f;
-						float num13 = 0.42f * At(1, num8, num9) + 0.30f * At(2, num8, num9) + 0.28f * At(3, num8, num9);
-						float num14 = UnityEngine.Mathf.Clamp01(UnityEngine.Mathf.Clamp01(1.15f - num12 * 1.25f) * 1.7f - 1.05f * (1f - num13)) * UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((1f - num12) * 2.2f));
-						float num15 = UnityEngine.Mathf.Min(UnityEngine.Mathf.Min(num8, 1f - num8), UnityEngine.Mathf.Min(num9, 1f - num9));
+						float dx = x - 0.5f + (At(0, x, y) - 0.5f) * 0.22f;
+						float dy = y - 0.5f + (At(0, y, x) - 0.5f) * 0.22f;
+						float r = UnityEngine.Mathf.Sqrt(dx * dx + dy * dy) * 2f;
+						float detail = 0.42f * At(1, x, y) + 0.30f * At(2, x, y) + 0.28f * At(3, x, y);
+						float alpha = UnityEngine.Mathf.Clamp01(UnityEngine.Mathf.Clamp01(1.15f - r * 1.25f) * 1.7f - 1.05f * (1f - detail)) * UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.Clamp01((1f - r) * 2.2f));
+						float edge = UnityEngine.Mathf.Min(UnityEngine.Mathf.Min(x, 1f - x), UnityEngine.Mathf.Min(y, 1f - y));
 						// Fades alpha to zero within 1/12 of a tile (about 11 px) of its edge, so
 						// mipmaps and filtering do not bleed one tile into the next.
-						num14 *= UnityEngine.Mathf.SmoothStep(0f, 1f, num15 * 12f);
-						array[(num7 + l) * 2 * 128 + num6 + m] = new UnityEngine.Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)UnityEngine.Mathf.RoundToInt(255f * UnityEngine.Mathf.Clamp01(num14)));
+						alpha *= UnityEngine.Mathf.SmoothStep(0f, 1f, edge * 12f);
+						pixels[(tileY + l) * 2 * 128 + tileX + m] = new UnityEngine.Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)UnityEngine.Mathf.RoundToInt(255f * UnityEngine.Mathf.Clamp01(alpha)));
 					}
 				}
 			}
-			return array;
+			return pixels;
 		}
 
 		private static UnityEngine.Texture2D Dot()
 		{
-			UnityEngine.Texture2D texture2D = new UnityEngine.Texture2D(16, 16, UnityEngine.TextureFormat.RGBA32, true)
+			UnityEngine.Texture2D texture = new UnityEngine.Texture2D(16, 16, UnityEngine.TextureFormat.RGBA32, true)
 			{
 				name = "Natural Ocean: a drop of spray",
 				wrapMode = UnityEngine.TextureWrapMode.Clamp
 			};
-			UnityEngine.Color32[] array = new UnityEngine.Color32[256];
+			UnityEngine.Color32[] pixels = new UnityEngine.Color32[256];
 			for (int i = 0; i < 16; i++)
 			{
 				for (int j = 0; j < 16; j++)
 				{
 					// Radial falloff 1.25·(1 − r²): fully opaque up to r ≈ 0.45 and zero at r ≥ 1,
 					// so the corners are empty.
-					float num = new UnityEngine.Vector2(((float)j + 0.5f) / 16f - 0.5f, ((float)i + 0.5f) / 16f - 0.5f).magnitude * 2f;
-					array[i * 16 + j] = new UnityEngine.Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)UnityEngine.Mathf.RoundToInt(255f * UnityEngine.Mathf.Clamp01(1.25f * (1f - num * num))));
+					float r = new UnityEngine.Vector2((j + 0.5f) / 16f - 0.5f, (i + 0.5f) / 16f - 0.5f).magnitude * 2f;
+					pixels[i * 16 + j] = new UnityEngine.Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)UnityEngine.Mathf.RoundToInt(255f * UnityEngine.Mathf.Clamp01(1.25f * (1f - r * r))));
 				}
 			}
-			texture2D.SetPixels32(array);
-			texture2D.Apply(true);
-			return texture2D;
+			texture.SetPixels32(pixels);
+			texture.Apply(true);
+			return texture;
 		}
 
 		private float Chance()
@@ -457,44 +454,44 @@ namespace NaturalOcean
 		{
 			for (int i = 0; i < thrown.Count; i++)
 			{
-				Thrown thrown2 = NaturalOcean.Spray.thrown[i];
+				Thrown splash = thrown[i];
 				// Drop count is 120..700. Example: speed 10, wide 2 gives 120 + 520 = 640.
-				int num = UnityEngine.Mathf.Clamp((int)(120f + 26f * thrown2.Speed * UnityEngine.Mathf.Max(thrown2.Wide, 0.5f)), 120, 700);
-				UnityEngine.Vector3 vector = UnityEngine.Vector3.Cross(thrown2.Up, UnityEngine.Vector3.right);
+				int count = UnityEngine.Mathf.Clamp((int)(120f + 26f * splash.Speed * UnityEngine.Mathf.Max(splash.Wide, 0.5f)), 120, 700);
+				UnityEngine.Vector3 sideA = UnityEngine.Vector3.Cross(splash.Up, UnityEngine.Vector3.right);
 				// When up is close to the world right axis, forward gives a usable side direction
 				// instead.
-				if (vector.sqrMagnitude < 0.01f)
+				if (sideA.sqrMagnitude < 0.01f)
 				{
-					vector = UnityEngine.Vector3.Cross(thrown2.Up, UnityEngine.Vector3.forward);
+					sideA = UnityEngine.Vector3.Cross(splash.Up, UnityEngine.Vector3.forward);
 				}
-				vector.Normalize();
-				UnityEngine.Vector3 vector2 = UnityEngine.Vector3.Cross(thrown2.Up, vector);
-				float num2 = UnityEngine.Mathf.Clamp(0.45f * thrown2.Speed, 2f, 16f);
-				for (int j = 0; j < num; j++)
+				sideA.Normalize();
+				UnityEngine.Vector3 sideB = UnityEngine.Vector3.Cross(splash.Up, sideA);
+				float rise = UnityEngine.Mathf.Clamp(0.45f * splash.Speed, 2f, 16f);
+				for (int j = 0; j < count; j++)
 				{
-					float num3 = Chance() * 6.2832f;
+					float angle = Chance() * 6.2832f;
 					// The square root spreads points evenly over the disc rather than crowding the
 					// centre.
-					float num4 = UnityEngine.Mathf.Sqrt(Chance());
-					UnityEngine.Vector3 vector3 = vector * UnityEngine.Mathf.Cos(num3) + vector2 * UnityEngine.Mathf.Sin(num3);
-					one.position = thrown2.Where + vector3 * (num4 * thrown2.Wide) + thrown2.Up * (0.1f + 0.2f * Chance());
-					one.velocity = thrown2.Up * (num2 * (0.25f + 1f * Chance()) * (1.15f - 0.5f * num4)) + vector3 * ((0.8f + 3.2f * Chance()) * (0.4f + num4) * UnityEngine.Mathf.Clamp(0.25f * thrown2.Speed, 0.6f, 3f));
-					one.startSize = (0.05f + 0.1f * Chance()) * UnityEngine.Mathf.Clamp(0.7f + 0.2f * thrown2.Wide, 0.8f, 1.6f);
+					float reach = UnityEngine.Mathf.Sqrt(Chance());
+					UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
+					one.position = splash.Where + outward * (reach * splash.Wide) + splash.Up * (0.1f + 0.2f * Chance());
+					one.velocity = splash.Up * (rise * (0.25f + 1f * Chance()) * (1.15f - 0.5f * reach)) + outward * ((0.8f + 3.2f * Chance()) * (0.4f + reach) * UnityEngine.Mathf.Clamp(0.25f * splash.Speed, 0.6f, 3f));
+					one.startSize = (0.05f + 0.1f * Chance()) * UnityEngine.Mathf.Clamp(0.7f + 0.2f * splash.Wide, 0.8f, 1.6f);
 					one.startLifetime = 0.7f + 1.3f * Chance();
 					one.rotation = 0f;
 					one.startColor = new UnityEngine.Color(light.r, light.g, light.b, 0.5f + 0.4f * Chance());
 					drops.Emit(one, 1);
 				}
 				// Mist puffs: one per 12 drops, 10..50 in all.
-				int num5 = UnityEngine.Mathf.Clamp(num / 12, 10, 50);
-				for (int k = 0; k < num5; k++)
+				int puffs = UnityEngine.Mathf.Clamp(count / 12, 10, 50);
+				for (int k = 0; k < puffs; k++)
 				{
-					float num6 = Chance() * 6.2832f;
-					float num7 = UnityEngine.Mathf.Sqrt(Chance());
-					UnityEngine.Vector3 vector4 = vector * UnityEngine.Mathf.Cos(num6) + vector2 * UnityEngine.Mathf.Sin(num6);
-					one.position = thrown2.Where + vector4 * (num7 * thrown2.Wide) + thrown2.Up * (0.3f + 0.6f * Chance());
-					one.velocity = thrown2.Up * (num2 * (0.1f + 0.25f * Chance())) + vector4 * (0.5f + 1.5f * Chance());
-					one.startSize = (0.9f + 1.2f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + 0.3f * thrown2.Wide, 0.7f, 1.8f);
+					float angle = Chance() * 6.2832f;
+					float reach = UnityEngine.Mathf.Sqrt(Chance());
+					UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
+					one.position = splash.Where + outward * (reach * splash.Wide) + splash.Up * (0.3f + 0.6f * Chance());
+					one.velocity = splash.Up * (rise * (0.1f + 0.25f * Chance())) + outward * (0.5f + 1.5f * Chance());
+					one.startSize = (0.9f + 1.2f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + 0.3f * splash.Wide, 0.7f, 1.8f);
 					one.startLifetime = 1.6f + 2.4f * Chance();
 					one.rotation = Chance() * 360f;
 					Let(mist, new UnityEngine.Color(light.r, light.g, light.b, 0.09f + 0.08f * Chance()));
@@ -522,97 +519,97 @@ namespace NaturalOcean
 		{
 			CelestialBody currentMainBody = FlightGlobals.currentMainBody;
 			// Surface gravity of the current body, or 9.81 when there is none.
-			float num = ((currentMainBody != null) ? ((float)(currentMainBody.GeeASL * 9.80665)) : 9.81f);
+			float g = ((currentMainBody != null) ? ((float)(currentMainBody.GeeASL * 9.80665)) : 9.81f);
 			for (int i = 0; i < spouted.Count; i++)
 			{
-				Spouted spouted = NaturalOcean.Spray.spouted[i];
-				UnityEngine.Vector3 up = spouted.Up;
-				UnityEngine.Vector3 vector = UnityEngine.Vector3.ProjectOnPlane(spouted.Going, up);
-				UnityEngine.Vector3 vector7 = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.right);
-				if (vector7.sqrMagnitude < 0.01f)
+				Spouted spout = spouted[i];
+				UnityEngine.Vector3 up = spout.Up;
+				UnityEngine.Vector3 ahead = UnityEngine.Vector3.ProjectOnPlane(spout.Going, up);
+				UnityEngine.Vector3 sideA = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.right);
+				if (sideA.sqrMagnitude < 0.01f)
 				{
-					vector7 = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.forward);
+					sideA = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.forward);
 				}
-				vector7.Normalize();
-				UnityEngine.Vector3 vector2 = ((vector.sqrMagnitude > 0.0001f) ? vector.normalized : vector7);
-				UnityEngine.Vector3 vector3 = UnityEngine.Vector3.Cross(up, vector2).normalized;
+				sideA.Normalize();
+				UnityEngine.Vector3 forward = ((ahead.sqrMagnitude > 0.0001f) ? ahead.normalized : sideA);
+				UnityEngine.Vector3 sideways = UnityEngine.Vector3.Cross(up, forward).normalized;
 				// Dive angle below the horizontal. Slower than 1 m/s counts as straight down.
-				float num2 = ((spouted.Going.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(spouted.Going, up), vector.magnitude) : 1.5708f);
-				float f = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp(num2, 0f, 1.5708f));
+				float dive = ((spout.Going.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(spout.Going, up), ahead.magnitude) : 1.5708f);
+				float f = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp(dive, 0f, 1.5708f));
 				// The spout leans back against the direction of travel by up to 0.35 rad for flat
 				// motion.
-				float num3 = 0.35f * f;
-				UnityEngine.Vector3 vector4 = (up * UnityEngine.Mathf.Cos(num3) - vector2 * UnityEngine.Mathf.Sin(num3)).normalized;
-				float num4 = UnityEngine.Mathf.Clamp(spouted.High, 0.3f, 12f);
-				float num5 = UnityEngine.Mathf.Clamp(spouted.Wide, 0.1f, 1.5f);
+				float lean = 0.35f * f;
+				UnityEngine.Vector3 axis = (up * UnityEngine.Mathf.Cos(lean) - forward * UnityEngine.Mathf.Sin(lean)).normalized;
+				float high = UnityEngine.Mathf.Clamp(spout.High, 0.3f, 12f);
+				float wide = UnityEngine.Mathf.Clamp(spout.Wide, 0.1f, 1.5f);
 				// √(2·g·h) is the upward speed that reaches height h; dividing by the lean's
 				// cosine (at least 0.5) keeps that height when leaned. Example: h = 5 at g = 9.81
 				// gives about 9.9 m/s.
-				float num6 = UnityEngine.Mathf.Sqrt(2f * num * num4) / UnityEngine.Mathf.Max(UnityEngine.Mathf.Cos(num3), 0.5f);
+				float speed = UnityEngine.Mathf.Sqrt(2f * g * high) / UnityEngine.Mathf.Max(UnityEngine.Mathf.Cos(lean), 0.5f);
 				// 70..450 drops. Example: high 5, wide 1 gives 70 + 300 = 370.
-				int num7 = UnityEngine.Mathf.Clamp((int)(70f + 60f * num4 * UnityEngine.Mathf.Sqrt(num5)), 70, 450);
-				for (int j = 0; j < num7; j++)
+				int count = UnityEngine.Mathf.Clamp((int)(70f + 60f * high * UnityEngine.Mathf.Sqrt(wide)), 70, 450);
+				for (int j = 0; j < count; j++)
 				{
-					float num8 = Chance();
-					float num9 = num6 * (0.3f + 0.7f * num8 * num8 * (0.8f + 0.2f * Chance()));
+					float draw = Chance();
+					float dropSpeed = speed * (0.3f + 0.7f * draw * draw * (0.8f + 0.2f * Chance()));
 					// 0 for the fastest drop and 0.7 for the slowest. Slower drops start wider,
 					// are darker and are fainter.
-					float num10 = 1f - num9 / num6;
-					float num11 = Chance() * 6.2832f;
-					float num12 = UnityEngine.Mathf.Sqrt(Chance());
-					UnityEngine.Vector3 vector5 = vector2 * UnityEngine.Mathf.Cos(num11) + vector3 * UnityEngine.Mathf.Sin(num11);
-					one.position = spouted.Where + vector5 * (num5 * (0.2f + 0.5f * num10) * num12) + up * (0.15f * Chance());
-					one.velocity = vector4 * num9 + vector5 * (num9 * (0.03f + 0.16f * num12 * (0.4f + num10))) + windWay * 0.1f;
-					one.startSize = (0.04f + 0.08f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + num5, 0.7f, 1.5f);
-					one.startLifetime = 2f * num9 * UnityEngine.Mathf.Cos(num3) / num + 0.2f;
+					float slow = 1f - dropSpeed / speed;
+					float angle = Chance() * 6.2832f;
+					float reach = UnityEngine.Mathf.Sqrt(Chance());
+					UnityEngine.Vector3 outward = forward * UnityEngine.Mathf.Cos(angle) + sideways * UnityEngine.Mathf.Sin(angle);
+					one.position = spout.Where + outward * (wide * (0.2f + 0.5f * slow) * reach) + up * (0.15f * Chance());
+					one.velocity = axis * dropSpeed + outward * (dropSpeed * (0.03f + 0.16f * reach * (0.4f + slow))) + windWay * 0.1f;
+					one.startSize = (0.04f + 0.08f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + wide, 0.7f, 1.5f);
+					one.startLifetime = 2f * dropSpeed * UnityEngine.Mathf.Cos(lean) / g + 0.2f;
 					one.rotation = 0f;
-					float num13 = (0.75f + 0.25f * Chance()) * (1f - 0.2f * num10);
-					one.startColor = new UnityEngine.Color(light.r * num13, light.g * num13, light.b * num13, (0.25f + 0.35f * Chance()) * (1f - 0.35f * num12) * (1f - 0.35f * num10));
+					float shade = (0.75f + 0.25f * Chance()) * (1f - 0.2f * slow);
+					one.startColor = new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, (0.25f + 0.35f * Chance()) * (1f - 0.35f * reach) * (1f - 0.35f * slow));
 					drops.Emit(one, 1);
 					// Every fourth drop also leaves a sheet with the same position and velocity.
 					if (j % 4 == 0)
 					{
-						one.startSize = (0.25f + 0.3f * Chance()) * UnityEngine.Mathf.Clamp(0.5f * num4, 0.4f, 1.6f);
+						one.startSize = (0.25f + 0.3f * Chance()) * UnityEngine.Mathf.Clamp(0.5f * high, 0.4f, 1.6f);
 						one.rotation = Chance() * 360f;
-						Let(sheets, new UnityEngine.Color(light.r * num13, light.g * num13, light.b * num13, (0.14f + 0.16f * Chance()) * (1f - 0.4f * num10)));
+						Let(sheets, new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, (0.14f + 0.16f * Chance()) * (1f - 0.4f * slow)));
 					}
 				}
 				// Forward spray appears only for horizontal motion; it is none for a vertical
 				// spout.
-				int num14 = UnityEngine.Mathf.RoundToInt((float)num7 * 0.35f * f);
-				for (int k = 0; k < num14; k++)
+				int forwardCount = UnityEngine.Mathf.RoundToInt(count * 0.35f * f);
+				for (int k = 0; k < forwardCount; k++)
 				{
-					float num15 = (Chance() - 0.5f) * 1.6f;
-					UnityEngine.Vector3 vector6 = vector2 * UnityEngine.Mathf.Cos(num15) + vector3 * UnityEngine.Mathf.Sin(num15);
-					float num16 = num6 * (0.2f + 0.35f * Chance());
-					one.position = spouted.Where + vector6 * (num5 * 0.4f * Chance()) + up * (0.1f * Chance());
-					one.velocity = up * num16 + vector6 * (num16 * (0.6f + 0.9f * Chance())) + windWay * 0.1f;
-					one.startSize = (0.04f + 0.07f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + num5, 0.7f, 1.5f);
-					one.startLifetime = 2f * num16 / num + 0.2f;
+					float angle = (Chance() - 0.5f) * 1.6f;
+					UnityEngine.Vector3 outward = forward * UnityEngine.Mathf.Cos(angle) + sideways * UnityEngine.Mathf.Sin(angle);
+					float dropSpeed = speed * (0.2f + 0.35f * Chance());
+					one.position = spout.Where + outward * (wide * 0.4f * Chance()) + up * (0.1f * Chance());
+					one.velocity = up * dropSpeed + outward * (dropSpeed * (0.6f + 0.9f * Chance())) + windWay * 0.1f;
+					one.startSize = (0.04f + 0.07f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + wide, 0.7f, 1.5f);
+					one.startLifetime = 2f * dropSpeed / g + 0.2f;
 					one.rotation = 0f;
-					float num17 = 0.72f + 0.28f * Chance();
-					one.startColor = new UnityEngine.Color(light.r * num17, light.g * num17, light.b * num17, 0.2f + 0.3f * Chance());
+					float shade = 0.72f + 0.28f * Chance();
+					one.startColor = new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, 0.2f + 0.3f * Chance());
 					drops.Emit(one, 1);
 				}
-				UnityEngine.Vector3 vector8 = UnityEngine.Vector3.Cross(up, vector7);
-				int num18 = UnityEngine.Mathf.Clamp((int)(4f + 3f * num4), 4, 30);
-				for (int l = 0; l < num18; l++)
+				UnityEngine.Vector3 sideB = UnityEngine.Vector3.Cross(up, sideA);
+				int puffs = UnityEngine.Mathf.Clamp((int)(4f + 3f * high), 4, 30);
+				for (int l = 0; l < puffs; l++)
 				{
-					float num19 = Chance() * 6.2832f;
-					float num20 = UnityEngine.Mathf.Sqrt(Chance());
-					UnityEngine.Vector3 vector9 = vector7 * UnityEngine.Mathf.Cos(num19) + vector8 * UnityEngine.Mathf.Sin(num19);
-					one.position = spouted.Where + vector9 * (num20 * num5) + up * (num4 * (0.15f + 0.7f * Chance()));
-					one.velocity = up * (0.2f + 0.8f * Chance()) + vector9 * (0.3f + 0.8f * Chance()) + windWay * 0.6f;
-					one.startSize = (0.6f + 0.8f * Chance()) * UnityEngine.Mathf.Clamp(0.35f * num4, 0.6f, 2.5f);
+					float angle = Chance() * 6.2832f;
+					float reach = UnityEngine.Mathf.Sqrt(Chance());
+					UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
+					one.position = spout.Where + outward * (reach * wide) + up * (high * (0.15f + 0.7f * Chance()));
+					one.velocity = up * (0.2f + 0.8f * Chance()) + outward * (0.3f + 0.8f * Chance()) + windWay * 0.6f;
+					one.startSize = (0.6f + 0.8f * Chance()) * UnityEngine.Mathf.Clamp(0.35f * high, 0.6f, 2.5f);
 					one.startLifetime = 1.5f + 2.5f * Chance();
 					one.rotation = Chance() * 360f;
 					Let(mist, new UnityEngine.Color(light.r, light.g, light.b, 0.06f + 0.07f * Chance()));
 				}
 				UnityEngine.Vector2d where;
 				// Foam is marked only where Sea.SpotOf maps the point onto the sea.
-				if (Sea.SpotOf((Vector3d)spouted.Where, out where))
+				if (Sea.SpotOf((Vector3d)spout.Where, out where))
 				{
-					Foam.Mark(where, UnityEngine.Mathf.Max(3f * num5, 0.8f), UnityEngine.Mathf.Clamp(0.35f + 0.1f * num4, 0.4f, 0.9f));
+					Foam.Mark(where, UnityEngine.Mathf.Max(3f * wide, 0.8f), UnityEngine.Mathf.Clamp(0.35f + 0.1f * high, 0.4f, 0.9f));
 				}
 			}
 			spouted.Clear();
@@ -640,55 +637,55 @@ namespace NaturalOcean
 		{
 			for (int i = 0; i < sheeted.Count; i++)
 			{
-				Sheeted sheeted = NaturalOcean.Spray.sheeted[i];
-				UnityEngine.Vector3 vector = sheeted.Through - sheeted.Up * UnityEngine.Vector3.Dot(sheeted.Through, sheeted.Up);
-				float num = vector.magnitude;
+				Sheeted hull = sheeted[i];
+				UnityEngine.Vector3 flow = hull.Through - hull.Up * UnityEngine.Vector3.Dot(hull.Through, hull.Up);
+				float flowSpeed = flow.magnitude;
 				// No spray below 3.5 m/s of flow across the hull.
-				if (num < 3.5f)
+				if (flowSpeed < 3.5f)
 				{
 					continue;
 				}
-				UnityEngine.Vector3 vector2 = vector / num;
-				UnityEngine.Vector3 vector3 = UnityEngine.Vector3.Cross(sheeted.Up, vector2);
+				UnityEngine.Vector3 flowWay = flow / flowSpeed;
+				UnityEngine.Vector3 side = UnityEngine.Vector3.Cross(hull.Up, flowWay);
 				// Particles per second rise with the square of the excess up to 12 m/s, then
 				// linearly, capped at 300, then scaled by the frame time and Much. Example: 8.5
 				// m/s, wide 1, deep 0.4 gives 5·5·0.6 = 15/s, so a 0.02 s frame gets 0.3.
-				float num2 = UnityEngine.Mathf.Min((num - 3.5f) * UnityEngine.Mathf.Min(num - 3.5f, 8.5f) * 0.6f * UnityEngine.Mathf.Max(sheeted.Wide, 0.3f) * UnityEngine.Mathf.Clamp01(sheeted.Deep / 0.4f), 300f) * sheeted.Seconds * Much;
+				float due = UnityEngine.Mathf.Min((flowSpeed - 3.5f) * UnityEngine.Mathf.Min(flowSpeed - 3.5f, 8.5f) * 0.6f * UnityEngine.Mathf.Max(hull.Wide, 0.3f) * UnityEngine.Mathf.Clamp01(hull.Deep / 0.4f), 300f) * hull.Seconds * Much;
 				// The fraction becomes one extra particle with matching chance, so low rates still
 				// emit on average; at most 40 per entry.
-				int num3 = UnityEngine.Mathf.Min((int)num2 + ((Chance() < num2 - (float)(int)num2) ? 1 : 0), 40);
+				int count = UnityEngine.Mathf.Min((int)due + ((Chance() < due - (int)due) ? 1 : 0), 40);
 				// Share of sheets among the particles: 0.6 at up to 10 m/s, rising to 0.88 at 40
 				// m/s.
-				float num4 = UnityEngine.Mathf.Lerp(0.6f, 0.88f, UnityEngine.Mathf.InverseLerp(10f, 40f, num));
-				for (int j = 0; j < num3; j++)
+				float sheetShare = UnityEngine.Mathf.Lerp(0.6f, 0.88f, UnityEngine.Mathf.InverseLerp(10f, 40f, flowSpeed));
+				for (int j = 0; j < count; j++)
 				{
 					// Spray leaves from either side of the hull.
-					float num5 = ((Chance() < 0.5f) ? (-1f) : 1f);
-					one.position = sheeted.Where + vector3 * (num5 * sheeted.Wide * (0.85f + 0.3f * Chance())) + vector2 * (sheeted.Wide * (0.2f + 0.6f * Chance())) + sheeted.Up * (0.05f + 0.1f * Chance());
-					one.velocity = sheeted.Moving - sheeted.Through * (0.75f + 0.15f * Chance()) + vector3 * (num5 * UnityEngine.Mathf.Min(num * (0.2f + 0.25f * Chance()), 14f)) + sheeted.Up * UnityEngine.Mathf.Min(num * (0.08f + 0.15f * Chance()), 3f + 5f * Chance());
-					bool flag = Chance() < num4;
-					one.startSize = (flag ? (0.25f + 0.35f * Chance()) : (0.04f + 0.08f * Chance())) * UnityEngine.Mathf.Clamp(0.6f + 0.25f * sheeted.Wide, 0.7f, 1.5f);
+					float sideSign = ((Chance() < 0.5f) ? (-1f) : 1f);
+					one.position = hull.Where + side * (sideSign * hull.Wide * (0.85f + 0.3f * Chance())) + flowWay * (hull.Wide * (0.2f + 0.6f * Chance())) + hull.Up * (0.05f + 0.1f * Chance());
+					one.velocity = hull.Moving - hull.Through * (0.75f + 0.15f * Chance()) + side * (sideSign * UnityEngine.Mathf.Min(flowSpeed * (0.2f + 0.25f * Chance()), 14f)) + hull.Up * UnityEngine.Mathf.Min(flowSpeed * (0.08f + 0.15f * Chance()), 3f + 5f * Chance());
+					bool sheet = Chance() < sheetShare;
+					one.startSize = (sheet ? (0.25f + 0.35f * Chance()) : (0.04f + 0.08f * Chance())) * UnityEngine.Mathf.Clamp(0.6f + 0.25f * hull.Wide, 0.7f, 1.5f);
 					one.startLifetime = 0.5f + 0.9f * Chance();
-					one.rotation = (flag ? (Chance() * 360f) : 0f);
-					UnityEngine.Color color = new UnityEngine.Color(light.r, light.g, light.b, flag ? (0.25f + 0.3f * Chance()) : (0.45f + 0.4f * Chance()));
-					if (flag)
+					one.rotation = (sheet ? (Chance() * 360f) : 0f);
+					UnityEngine.Color colour = new UnityEngine.Color(light.r, light.g, light.b, sheet ? (0.25f + 0.3f * Chance()) : (0.45f + 0.4f * Chance()));
+					if (sheet)
 					{
-						Let(sheets, color);
+						Let(sheets, colour);
 					}
 					else
 					{
-						one.startColor = color;
+						one.startColor = colour;
 						drops.Emit(one, 1);
 					}
 				}
 				// Mist at one puff per 14 particles' worth, with the same rounding, at most 10.
-				int num6 = UnityEngine.Mathf.Min((int)(num2 / 14f) + ((Chance() < num2 / 14f % 1f) ? 1 : 0), 10);
-				for (int k = 0; k < num6; k++)
+				int puffs = UnityEngine.Mathf.Min((int)(due / 14f) + ((Chance() < due / 14f % 1f) ? 1 : 0), 10);
+				for (int k = 0; k < puffs; k++)
 				{
-					float num7 = ((Chance() < 0.5f) ? (-1f) : 1f);
-					one.position = sheeted.Where + vector3 * (num7 * sheeted.Wide * (1.2f + 0.8f * Chance())) - vector2 * (sheeted.Wide * Chance()) + sheeted.Up * (0.2f + 0.4f * Chance());
-					one.velocity = sheeted.Moving * 0.15f + vector3 * (num7 * (0.5f + 1.5f * Chance())) + sheeted.Up * (0.3f + 0.7f * Chance());
-					one.startSize = (0.6f + 0.9f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + 0.3f * sheeted.Wide, 0.7f, 1.8f);
+					float sideSign = ((Chance() < 0.5f) ? (-1f) : 1f);
+					one.position = hull.Where + side * (sideSign * hull.Wide * (1.2f + 0.8f * Chance())) - flowWay * (hull.Wide * Chance()) + hull.Up * (0.2f + 0.4f * Chance());
+					one.velocity = hull.Moving * 0.15f + side * (sideSign * (0.5f + 1.5f * Chance())) + hull.Up * (0.3f + 0.7f * Chance());
+					one.startSize = (0.6f + 0.9f * Chance()) * UnityEngine.Mathf.Clamp(0.6f + 0.3f * hull.Wide, 0.7f, 1.8f);
 					one.startLifetime = 1.2f + 1.8f * Chance();
 					one.rotation = Chance() * 360f;
 					Let(mist, new UnityEngine.Color(light.r, light.g, light.b, 0.07f + 0.07f * Chance()));
@@ -704,24 +701,24 @@ namespace NaturalOcean
 			{
 				// Kinetic energy in joules, with tonnes turned into kilograms. Example: 10 t at 50
 				// m/s gives 0.5 · 10000 · 2500 = 12.5 MJ.
-				float num = 0.5f * tonnes * 1000f * speed * speed;
+				float energy = 0.5f * tonnes * 1000f * speed * speed;
 				double universalTime = Planetarium.GetUniversalTime();
 				// Stored relative to the body's centre, so Impacts can rebuild the point from the
 				// body's position at that later time.
-				Vector3d val = where - body.position;
+				Vector3d fromBody = where - body.position;
 				for (int i = 0; i < impacts.Count; i++)
 				{
-					Blow blow = NaturalOcean.Spray.impacts[i];
+					Blow blow = impacts[i];
 					// Hits on the same body within 0.5 s and 30 m (900 = 30²) of a blow that has
 					// not yet crowned are merged into it rather than making a new one.
-					if (!(blow.Body != body) && !blow.Crowned && universalTime - blow.At < 0.5 && (blow.FromBody - val).sqrMagnitude < 900.0)
+					if (!(blow.Body != body) && !blow.Crowned && universalTime - blow.At < 0.5 && (blow.FromBody - fromBody).sqrMagnitude < 900.0)
 					{
 						// Position and velocity become energy-weighted means, so the larger hit
 						// dominates; the energies then add.
-						blow.FromBody = (blow.FromBody * (double)blow.Energy + val * (double)num) / (double)(blow.Energy + num);
-						blow.Velocity = (blow.Velocity * (double)blow.Energy + (Vector3d)velocity * (double)num) / (double)(blow.Energy + num);
+						blow.FromBody = (blow.FromBody * (double)blow.Energy + fromBody * (double)energy) / (double)(blow.Energy + energy);
+						blow.Velocity = (blow.Velocity * (double)blow.Energy + (Vector3d)velocity * (double)energy) / (double)(blow.Energy + energy);
 						blow.Length = UnityEngine.Mathf.Max(blow.Length, length);
-						blow.Energy += num;
+						blow.Energy += energy;
 						return;
 					}
 				}
@@ -730,10 +727,10 @@ namespace NaturalOcean
 				{
 					impacts.Add(new Blow
 					{
-						FromBody = val,
+						FromBody = fromBody,
 						Body = body,
 						At = universalTime,
-						Energy = num,
+						Energy = energy,
 						Velocity = (Vector3d)velocity,
 						Length = length
 					});
@@ -745,267 +742,263 @@ namespace NaturalOcean
 		{
 			double universalTime = Planetarium.GetUniversalTime();
 			// Walks backwards because entries are removed during the loop.
-			for (int num = impacts.Count - 1; num >= 0; num--)
+			for (int index = impacts.Count - 1; index >= 0; index--)
 			{
-				Blow blow = NaturalOcean.Spray.impacts[num];
+				Blow blow = impacts[index];
 				// Drops blows whose body is gone or is no longer the main body, that are older
 				// than 60 s, or whose start lies after the current universal time.
 				if (blow.Body == null || blow.Body != FlightGlobals.currentMainBody || universalTime - blow.At > 60.0 || universalTime < blow.At)
 				{
-					impacts.RemoveAt(num);
+					impacts.RemoveAt(index);
 					continue;
 				}
-				float num2 = (float)(blow.Body.GeeASL * 9.80665);
+				float g = (float)(blow.Body.GeeASL * 9.80665);
 				// Cavity radius R grows with the fourth root of energy over gravity, clamped to
 				// 0.8..60 m. Example: 12.5 MJ at g = 9.81 gives 12.5e6 / 39240 = 318.6, and its
 				// fourth root is R ≈ 4.2 m.
-				float num3 = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Pow(blow.Energy / (4000f * num2), 0.25f), 0.8f, 60f);
+				float R = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Pow(blow.Energy / (4000f * g), 0.25f), 0.8f, 60f);
 				// Crown height is 1.5R, capped at 150 m; with R = 4.2 that is 6.3 m.
-				float num4 = UnityEngine.Mathf.Min(1.5f * num3, 150f);
+				float crown = UnityEngine.Mathf.Min(1.5f * R, 150f);
 				// Jet height is 2.6R, capped at 260 m; with R = 4.2 that is 11 m.
-				float num5 = UnityEngine.Mathf.Min(2.6f * num3, 260f);
+				float jet = UnityEngine.Mathf.Min(2.6f * R, 260f);
 				// Seconds until the cavity closes and the jet starts: 2.2·√(R/g). With R = 4.2 and
 				// g = 9.81 that is about 1.44 s.
-				float num6 = 2.2f * UnityEngine.Mathf.Sqrt(num3 / num2);
-				Vector3d val = blow.Body.position + blow.FromBody;
-				UnityEngine.Vector3 vector = (UnityEngine.Vector3)FlightGlobals.getUpAxis(blow.Body, val);
-				UnityEngine.Vector2d height;
-				float num7 = Sea.WaterAt(val, out UnityEngine.Vector3 _, out height);
+				float closes = 2.2f * UnityEngine.Mathf.Sqrt(R / g);
+				Vector3d point = blow.Body.position + blow.FromBody;
+				UnityEngine.Vector3 up = (UnityEngine.Vector3)FlightGlobals.getUpAxis(blow.Body, point);
+				UnityEngine.Vector2d place;
+				float water = Sea.WaterAt(point, out UnityEngine.Vector3 _, out place);
 				// Moves the impact point along up by the difference between the sea surface height
 				// and the point's altitude, so the splash starts on the water.
-				UnityEngine.Vector3 vector2 = (UnityEngine.Vector3)val + vector * (num7 - (float)blow.Body.GetAltitude(val));
-				UnityEngine.Vector3 vector3 = UnityEngine.Vector3.Cross(vector, UnityEngine.Vector3.right);
-				if (vector3.sqrMagnitude < 0.01f)
+				UnityEngine.Vector3 hit = (UnityEngine.Vector3)point + up * (water - (float)blow.Body.GetAltitude(point));
+				UnityEngine.Vector3 sideA = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.right);
+				if (sideA.sqrMagnitude < 0.01f)
 				{
-					vector3 = UnityEngine.Vector3.Cross(vector, UnityEngine.Vector3.forward);
+					sideA = UnityEngine.Vector3.Cross(up, UnityEngine.Vector3.forward);
 				}
-				vector3.Normalize();
-				UnityEngine.Vector3 vector4 = UnityEngine.Vector3.Cross(vector, vector3);
-				UnityEngine.Vector3 vector5 = (UnityEngine.Vector3)(first * Math.Cos((double)windTo) + second * Math.Sin((double)windTo)) * wind;
-				float num8 = UnityEngine.Mathf.Clamp(num3 / 4f, 0.6f, 6f);
+				sideA.Normalize();
+				UnityEngine.Vector3 sideB = UnityEngine.Vector3.Cross(up, sideA);
+				UnityEngine.Vector3 windWay = (UnityEngine.Vector3)(first * Math.Cos(windTo) + second * Math.Sin(windTo)) * wind;
+				float sizeScale = UnityEngine.Mathf.Clamp(R / 4f, 0.6f, 6f);
 				// The crown fires once, 0.04 s after the hit, which leaves Struck time to merge
 				// near-simultaneous hits first.
 				if (!blow.Crowned && universalTime - blow.At >= 0.04)
 				{
 					blow.Crowned = true;
-					LastBlow = "cavity " + num3.ToString("F1") + " m, crown " + num4.ToString("F0") + " m, jet " + num5.ToString("F0") + " m, from " + (blow.Energy / 1000000f).ToString("F1") + " MJ";
+					LastBlow = "cavity " + R.ToString("F1") + " m, crown " + crown.ToString("F0") + " m, jet " + jet.ToString("F0") + " m, from " + (blow.Energy / 1000000f).ToString("F1") + " MJ";
 					UnityEngine.Debug.Log("[Natural Ocean] a craft struck the sea: " + LastBlow);
-					SeaSound.Splash(vector2, blow.Energy);
+					SeaSound.Splash(hit, blow.Energy);
 					Vector3d velocity = blow.Velocity;
-					double num9 = 0.0 - Vector3d.Dot(velocity, (Vector3d)vector);
-					UnityEngine.Vector2 vector6 = new UnityEngine.Vector2((float)Vector3d.Dot(velocity, first), (float)Vector3d.Dot(velocity, second));
-					float attack = ((velocity.sqrMagnitude > 1.0) ? UnityEngine.Mathf.Atan2((float)num9, vector6.magnitude) : 1.5708f);
-					Dents.Struck(blow.Body, height, num3, vector6, attack, blow.Length);
-					UnityEngine.Vector3 vector7 = (UnityEngine.Vector3)blow.Velocity;
-					UnityEngine.Vector3 vector8 = UnityEngine.Vector3.ProjectOnPlane(vector7, vector);
-					float f = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp((vector7.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(vector7, vector), vector8.magnitude) : 1.5708f, 0f, 1.5708f));
-					UnityEngine.Vector3 vector9 = ((vector8.sqrMagnitude > 0.0001f) ? vector8.normalized : vector3);
+					double down = 0.0 - Vector3d.Dot(velocity, (Vector3d)up);
+					UnityEngine.Vector2 along = new UnityEngine.Vector2((float)Vector3d.Dot(velocity, first), (float)Vector3d.Dot(velocity, second));
+					float attack = ((velocity.sqrMagnitude > 1.0) ? UnityEngine.Mathf.Atan2((float)down, along.magnitude) : 1.5708f);
+					Dents.Struck(blow.Body, place, R, along, attack, blow.Length);
+					UnityEngine.Vector3 moving = (UnityEngine.Vector3)blow.Velocity;
+					UnityEngine.Vector3 ahead = UnityEngine.Vector3.ProjectOnPlane(moving, up);
+					float f = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp((moving.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(moving, up), ahead.magnitude) : 1.5708f, 0f, 1.5708f));
+					UnityEngine.Vector3 forward = ((ahead.sqrMagnitude > 0.0001f) ? ahead.normalized : sideA);
 					// Stretch of the splash along the direction of travel, 1..3.2. f is 1 for a
 					// flat skim and 0 for a straight dive. Example: f = 1 with Length ≥ 4R gives 1
 					// + 0.9 + 2 = 3.9, clamped to 3.2.
-					float num10 = UnityEngine.Mathf.Clamp(1f + 0.9f * f + 0.5f * f * UnityEngine.Mathf.Min(blow.Length, 4f * num3) / num3, 1f, 3.2f);
-					int num11 = UnityEngine.Mathf.Clamp((int)(400f + 45f * num3 * num3 * UnityEngine.Mathf.Sqrt(num10)), 400, 7000);
-					for (int i = 0; i < num11; i++)
+					float stretch = UnityEngine.Mathf.Clamp(1f + 0.9f * f + 0.5f * f * UnityEngine.Mathf.Min(blow.Length, 4f * R) / R, 1f, 3.2f);
+					int dropCount = UnityEngine.Mathf.Clamp((int)(400f + 45f * R * R * UnityEngine.Mathf.Sqrt(stretch)), 400, 7000);
+					for (int i = 0; i < dropCount; i++)
 					{
-						float num12 = Chance() * 6.2832f;
-						UnityEngine.Vector3 vector10 = vector3 * UnityEngine.Mathf.Cos(num12) + vector4 * UnityEngine.Mathf.Sin(num12);
-						float num13 = UnityEngine.Vector3.Dot(vector10, vector9);
+						float angle = Chance() * 6.2832f;
+						UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
+						float toward = UnityEngine.Vector3.Dot(outward, forward);
 						// Rejection sampling that favours the direction of travel. The keep chance
 						// is 1 straight ahead and (1 − 0.8f)/(1 + 0.8f) behind, which is about
 						// 0.11 when f = 1.
-						if (!(Chance() > (1f + 0.8f * f * num13) / (1f + 0.8f * f)))
+						if (!(Chance() > (1f + 0.8f * f * toward) / (1f + 0.8f * f)))
 						{
 							// Launch angle of 50–75°, tilted up to 25° lower on the forward side.
-							float num14 = (50f + 25f * Chance() - 25f * f * UnityEngine.Mathf.Max(num13, 0f)) * 0.017453292f;
+							float launch = (50f + 25f * Chance() - 25f * f * UnityEngine.Mathf.Max(toward, 0f)) * UnityEngine.Mathf.Deg2Rad;
 							// √(2·g·crown) is the upward speed that reaches crown height; the
 							// random factor spreads it from 0.45 to 1.05 of that.
-							float num15 = UnityEngine.Mathf.Sqrt(2f * num2 * num4) * (0.45f + 0.6f * Chance());
+							float rise = UnityEngine.Mathf.Sqrt(2f * g * crown) * (0.45f + 0.6f * Chance());
 							// Total speed for that upward part at this angle, so the outward part
 							// is the upward speed divided by tan(angle).
-							float num16 = num15 / UnityEngine.Mathf.Sin(num14);
-							UnityEngine.Vector3 vector11 = vector10 * (num3 * (0.75f + 0.45f * Chance())) + vector9 * (num13 * (num10 - 1f) * num3 + 0.35f * num3 * f);
-							one.position = vector2 + vector11 + vector * (0.2f * Chance() * num8);
-							one.velocity = vector * num15 + vector10 * (num16 * UnityEngine.Mathf.Cos(num14) * (0.7f + 0.6f * Chance())) + vector9 * (num16 * 0.35f * f) + vector5 * 0.2f;
-							one.startSize = (0.06f + 0.14f * Chance()) * num8;
+							float speed = rise / UnityEngine.Mathf.Sin(launch);
+							UnityEngine.Vector3 offset = outward * (R * (0.75f + 0.45f * Chance())) + forward * (toward * (stretch - 1f) * R + 0.35f * R * f);
+							one.position = hit + offset + up * (0.2f * Chance() * sizeScale);
+							one.velocity = up * rise + outward * (speed * UnityEngine.Mathf.Cos(launch) * (0.7f + 0.6f * Chance())) + forward * (speed * 0.35f * f) + windWay * 0.2f;
+							one.startSize = (0.06f + 0.14f * Chance()) * sizeScale;
 							// Time to rise and fall back, 2v/g, plus a margin.
-							one.startLifetime = 2f * num15 / num2 + 0.4f;
+							one.startLifetime = 2f * rise / g + 0.4f;
 							one.rotation = 0f;
-							float num17 = 0.72f + 0.28f * Chance();
-							one.startColor = new UnityEngine.Color(light.r * num17, light.g * num17, light.b * num17, 0.2f + 0.35f * Chance());
+							float shade = 0.72f + 0.28f * Chance();
+							one.startColor = new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, 0.2f + 0.35f * Chance());
 							drops.Emit(one, 1);
 						}
 					}
-					int num18 = UnityEngine.Mathf.Clamp((int)(60f + 6.5f * num3 * num3 * UnityEngine.Mathf.Sqrt(num10)), 60, 1600);
-					for (int j = 0; j < num18; j++)
+					int sheetCount = UnityEngine.Mathf.Clamp((int)(60f + 6.5f * R * R * UnityEngine.Mathf.Sqrt(stretch)), 60, 1600);
+					for (int j = 0; j < sheetCount; j++)
 					{
-						float num19 = Chance() * 6.2832f;
-						UnityEngine.Vector3 vector12 = vector3 * UnityEngine.Mathf.Cos(num19) + vector4 * UnityEngine.Mathf.Sin(num19);
-						float num20 = UnityEngine.Vector3.Dot(vector12, vector9);
-						if (!(Chance() > (1f + 0.8f * f * num20) / (1f + 0.8f * f)))
+						float angle = Chance() * 6.2832f;
+						UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
+						float toward = UnityEngine.Vector3.Dot(outward, forward);
+						if (!(Chance() > (1f + 0.8f * f * toward) / (1f + 0.8f * f)))
 						{
-							float num21 = (55f + 20f * Chance() - 25f * f * UnityEngine.Mathf.Max(num20, 0f)) * 0.017453292f;
-							float num22 = UnityEngine.Mathf.Sqrt(2f * num2 * num4) * (0.5f + 0.5f * Chance());
-							float num23 = num22 / UnityEngine.Mathf.Sin(num21);
-							UnityEngine.Vector3 vector13 = vector12 * (num3 * (0.8f + 0.25f * Chance())) + vector9 * (num20 * (num10 - 1f) * num3 + 0.35f * num3 * f);
-							one.position = vector2 + vector13 + vector * (0.3f * Chance() * num8);
-							one.velocity = vector * num22 + vector12 * (num23 * UnityEngine.Mathf.Cos(num21) * (0.8f + 0.4f * Chance())) + vector9 * (num23 * 0.35f * f) + vector5 * 0.15f;
-							one.startSize = (0.5f + 0.6f * Chance()) * UnityEngine.Mathf.Max(0.18f * num3, 0.4f);
-							one.startLifetime = 2f * num22 / num2 + 0.3f;
+							float launch = (55f + 20f * Chance() - 25f * f * UnityEngine.Mathf.Max(toward, 0f)) * UnityEngine.Mathf.Deg2Rad;
+							float rise = UnityEngine.Mathf.Sqrt(2f * g * crown) * (0.5f + 0.5f * Chance());
+							float speed = rise / UnityEngine.Mathf.Sin(launch);
+							UnityEngine.Vector3 offset = outward * (R * (0.8f + 0.25f * Chance())) + forward * (toward * (stretch - 1f) * R + 0.35f * R * f);
+							one.position = hit + offset + up * (0.3f * Chance() * sizeScale);
+							one.velocity = up * rise + outward * (speed * UnityEngine.Mathf.Cos(launch) * (0.8f + 0.4f * Chance())) + forward * (speed * 0.35f * f) + windWay * 0.15f;
+							one.startSize = (0.5f + 0.6f * Chance()) * UnityEngine.Mathf.Max(0.18f * R, 0.4f);
+							one.startLifetime = 2f * rise / g + 0.3f;
 							one.rotation = Chance() * 360f;
-							float num24 = 0.75f + 0.25f * Chance();
+							float shade = 0.75f + 0.25f * Chance();
 							// 0 for the fastest sheet and larger for slower ones; slower sheets
 							// get a higher alpha.
-							float num25 = 1f - num22 / UnityEngine.Mathf.Sqrt(2f * num2 * num4);
-							Let(sheets, new UnityEngine.Color(light.r * num24, light.g * num24, light.b * num24, (0.16f + 0.22f * Chance()) * (0.7f + 0.6f * num25)));
+							float slow = 1f - rise / UnityEngine.Mathf.Sqrt(2f * g * crown);
+							Let(sheets, new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, (0.16f + 0.22f * Chance()) * (0.7f + 0.6f * slow)));
 						}
 					}
-					Puffs(vector2, vector, vector3, vector4, num3, num3 * 1.1f, num4 * 0.6f, UnityEngine.Mathf.Clamp((int)(50f + 5f * num3), 50, 260), light, vector5);
-					UnityEngine.Vector3 velocity2 = (UnityEngine.Vector3)blow.Velocity;
-					float num26 = velocity2.magnitude;
-					float num27 = UnityEngine.Mathf.Min(0.22f * num26, 110f);
+					Puffs(hit, up, sideA, sideB, R, R * 1.1f, crown * 0.6f, UnityEngine.Mathf.Clamp((int)(50f + 5f * R), 50, 260), light, windWay);
+					float impactSpeed = moving.magnitude;
+					float backSpeed = UnityEngine.Mathf.Min(0.22f * impactSpeed, 110f);
 					// The back splash appears only when 0.22 × impact speed (capped at 110 m/s)
 					// beats the crown launch speed. Example: a crown of 6.3 m at g = 9.81 needs
 					// about 11.1 m/s, so the impact speed must exceed about 50 m/s.
-					if (num27 > UnityEngine.Mathf.Sqrt(2f * num2 * num4))
+					if (backSpeed > UnityEngine.Mathf.Sqrt(2f * g * crown))
 					{
 						// The cone axis lies halfway between straight up and back along the
 						// incoming path; a slow blow uses up alone.
-						UnityEngine.Vector3 normalized = ((vector7.sqrMagnitude > 1f) ? (-vector7.normalized) : vector);
-						velocity2 = normalized + vector;
-						UnityEngine.Vector3 normalized2 = velocity2.normalized;
-						int num28 = UnityEngine.Mathf.Clamp((int)(40f + 2.5f * num3 * num3), 40, 900);
-						for (int k = 0; k < num28; k++)
+						UnityEngine.Vector3 back = ((moving.sqrMagnitude > 1f) ? (-moving.normalized) : up);
+						UnityEngine.Vector3 axis = (back + up).normalized;
+						int backCount = UnityEngine.Mathf.Clamp((int)(40f + 2.5f * R * R), 40, 900);
+						for (int k = 0; k < backCount; k++)
 						{
-							float num29 = Chance() * 6.2832f;
+							float angle = Chance() * 6.2832f;
 							// Cone of up to 15° (0.2618 rad); the square root spreads the
 							// directions evenly over the cone's area.
-							float num30 = 0.2617994f * UnityEngine.Mathf.Sqrt(Chance());
-							velocity2 = UnityEngine.Vector3.Cross(normalized2, vector3);
-							UnityEngine.Vector3 vector14 = velocity2.normalized;
-							velocity2 = normalized2 * UnityEngine.Mathf.Cos(num30) + (vector14 * UnityEngine.Mathf.Cos(num29) + UnityEngine.Vector3.Cross(normalized2, vector14) * UnityEngine.Mathf.Sin(num29)) * UnityEngine.Mathf.Sin(num30);
-							UnityEngine.Vector3 normalized3 = velocity2.normalized;
-							float num31 = num27 * (0.35f + 0.65f * Chance() * Chance());
-							one.position = vector2 + vector * (0.5f * Chance() * num8) + normalized3 * (0.3f * num3 * Chance());
-							one.velocity = normalized3 * num31 + vector5 * 0.3f;
-							one.startSize = (0.5f + 0.7f * Chance()) * UnityEngine.Mathf.Max(0.16f * num3, 0.4f);
-							one.startLifetime = 2f * num31 * UnityEngine.Mathf.Max(UnityEngine.Vector3.Dot(normalized3, vector), 0.2f) / num2 + 0.6f;
+							float cone = 0.2617994f * UnityEngine.Mathf.Sqrt(Chance());
+							UnityEngine.Vector3 ring = UnityEngine.Vector3.Cross(axis, sideA).normalized;
+							UnityEngine.Vector3 way = (axis * UnityEngine.Mathf.Cos(cone) + (ring * UnityEngine.Mathf.Cos(angle) + UnityEngine.Vector3.Cross(axis, ring) * UnityEngine.Mathf.Sin(angle)) * UnityEngine.Mathf.Sin(cone)).normalized;
+							float speed = backSpeed * (0.35f + 0.65f * Chance() * Chance());
+							one.position = hit + up * (0.5f * Chance() * sizeScale) + way * (0.3f * R * Chance());
+							one.velocity = way * speed + windWay * 0.3f;
+							one.startSize = (0.5f + 0.7f * Chance()) * UnityEngine.Mathf.Max(0.16f * R, 0.4f);
+							one.startLifetime = 2f * speed * UnityEngine.Mathf.Max(UnityEngine.Vector3.Dot(way, up), 0.2f) / g + 0.6f;
 							one.rotation = Chance() * 360f;
-							float num32 = 0.8f + 0.2f * Chance();
-							Let(sheets, new UnityEngine.Color(light.r * num32, light.g * num32, light.b * num32, 0.12f + 0.16f * Chance()));
+							float shade = 0.8f + 0.2f * Chance();
+							Let(sheets, new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, 0.12f + 0.16f * Chance()));
 						}
-						Puffs(vector2, vector, vector3, vector4, num3, num3 * 0.6f, UnityEngine.Mathf.Min(num27 * num27 / (2f * num2), 400f) * 0.7f, UnityEngine.Mathf.Clamp((int)(30f + 3f * num3), 30, 200), light, vector5);
+						Puffs(hit, up, sideA, sideB, R, R * 0.6f, UnityEngine.Mathf.Min(backSpeed * backSpeed / (2f * g), 400f) * 0.7f, UnityEngine.Mathf.Clamp((int)(30f + 3f * R), 30, 200), light, windWay);
 					}
 				}
 				// The jet starts once, when the cavity-closing time has passed after the crown.
-				if (blow.Crowned && !blow.Jetted && universalTime - blow.At >= (double)num6)
+				if (blow.Crowned && !blow.Jetted && universalTime - blow.At >= closes)
 				{
 					blow.Jetted = true;
-					UnityEngine.Vector3 vector15 = (UnityEngine.Vector3)blow.Velocity;
-					UnityEngine.Vector3 vector16 = UnityEngine.Vector3.ProjectOnPlane(vector15, vector);
-					float f2 = ((vector15.sqrMagnitude > 1f) ? UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(vector15, vector), vector16.magnitude), 0f, 1.5708f)) : 0f);
-					// Jet particle count is 120 + 12R², capped at 2000. A flat skim halves it; f2
+					UnityEngine.Vector3 moving = (UnityEngine.Vector3)blow.Velocity;
+					UnityEngine.Vector3 ahead = UnityEngine.Vector3.ProjectOnPlane(moving, up);
+					float f = ((moving.sqrMagnitude > 1f) ? UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(moving, up), ahead.magnitude), 0f, 1.5708f)) : 0f);
+					// Jet particle count is 120 + 12R², capped at 2000. A flat skim halves it; f
 					// is 0 for a slow or vertical blow, so that case keeps the full count.
-					blow.JetCount = UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Clamp(120f + 12f * num3 * num3, 120f, 2000f) * (1f - 0.5f * f2 * f2));
-					Puffs(vector2, vector, vector3, vector4, num3, num3 * 0.4f, num5 * 0.8f, UnityEngine.Mathf.Clamp((int)(40f + 4f * num3), 40, 220), light, vector5);
+					blow.JetCount = UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Clamp(120f + 12f * R * R, 120f, 2000f) * (1f - 0.5f * f * f));
+					Puffs(hit, up, sideA, sideB, R, R * 0.4f, jet * 0.8f, UnityEngine.Mathf.Clamp((int)(40f + 4f * R), 40, 220), light, windWay);
 				}
 				if (blow.Jetted && blow.JetSent < blow.JetCount)
 				{
 					// The jet is spread over 30% of the closing time, but never less than 0.15 s.
-					float num33 = UnityEngine.Mathf.Max(0.3f * num6, 0.15f);
+					float spread = UnityEngine.Mathf.Max(0.3f * closes, 0.15f);
 					// Running total due by now. JetSent keeps what earlier frames already emitted,
 					// so each frame emits only the difference and the total never passes JetCount.
-					int num34 = UnityEngine.Mathf.Min(blow.JetCount, UnityEngine.Mathf.CeilToInt((float)blow.JetCount * UnityEngine.Mathf.Clamp01((float)(universalTime - blow.At - (double)num6) / num33)));
-					UnityEngine.Vector3 vector17 = (UnityEngine.Vector3)blow.Velocity;
-					UnityEngine.Vector3 vector18 = UnityEngine.Vector3.ProjectOnPlane(vector17, vector);
-					float f3 = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp((vector17.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(vector17, vector), vector18.magnitude) : 1.5708f, 0f, 1.5708f));
-					UnityEngine.Vector3 vector19 = ((vector18.sqrMagnitude > 0.0001f) ? vector18.normalized : vector3);
-					float f4 = 0.5f * f3 * f3;
-					// The jet leans back against the direction of travel by 0.5·f3² rad, up to
+					int due = UnityEngine.Mathf.Min(blow.JetCount, UnityEngine.Mathf.CeilToInt(blow.JetCount * UnityEngine.Mathf.Clamp01((float)(universalTime - blow.At - closes) / spread)));
+					UnityEngine.Vector3 moving = (UnityEngine.Vector3)blow.Velocity;
+					UnityEngine.Vector3 ahead = UnityEngine.Vector3.ProjectOnPlane(moving, up);
+					float f = UnityEngine.Mathf.Cos(UnityEngine.Mathf.Clamp((moving.sqrMagnitude > 1f) ? UnityEngine.Mathf.Atan2(0f - UnityEngine.Vector3.Dot(moving, up), ahead.magnitude) : 1.5708f, 0f, 1.5708f));
+					UnityEngine.Vector3 forward = ((ahead.sqrMagnitude > 0.0001f) ? ahead.normalized : sideA);
+					float tilt = 0.5f * f * f;
+					// The jet leans back against the direction of travel by 0.5·f² rad, up to
 					// about 29°.
-					UnityEngine.Vector3 lean = vector * UnityEngine.Mathf.Cos(f4) - vector19 * UnityEngine.Mathf.Sin(f4);
-					UnityEngine.Vector3 normalized4 = lean.normalized;
+					UnityEngine.Vector3 lean = up * UnityEngine.Mathf.Cos(tilt) - forward * UnityEngine.Mathf.Sin(tilt);
+					UnityEngine.Vector3 axis = lean.normalized;
 					// Same forward offset of 0.35·R·f as the boil layout in Churned, so the jet
 					// rises over its foam.
-					UnityEngine.Vector3 vector20 = vector2 + vector19 * (0.35f * num3 * f3);
-					for (int l = blow.JetSent; l < num34; l++)
+					UnityEngine.Vector3 foot = hit + forward * (0.35f * R * f);
+					for (int l = blow.JetSent; l < due; l++)
 					{
-						float num35 = (float)l / (float)blow.JetCount;
-						float num36 = Chance() * 6.2832f;
-						float num37 = UnityEngine.Mathf.Sqrt(Chance());
-						UnityEngine.Vector3 vector21 = vector3 * UnityEngine.Mathf.Cos(num36) + vector4 * UnityEngine.Mathf.Sin(num36);
+						float order = (float)l / blow.JetCount;
+						float angle = Chance() * 6.2832f;
+						float reach = UnityEngine.Mathf.Sqrt(Chance());
+						UnityEngine.Vector3 outward = sideA * UnityEngine.Mathf.Cos(angle) + sideB * UnityEngine.Mathf.Sin(angle);
 						// Early particles (small l) are fastest, so the tip of the jet leaves
 						// first; later ones fall to 0.3 of the top speed.
-						float num38 = UnityEngine.Mathf.Sqrt(2f * num2 * num5) * (0.3f + 0.7f * (1f - num35) * (1f - num35) * (0.6f + 0.4f * Chance()));
-						float num39 = 1f - num38 / UnityEngine.Mathf.Sqrt(2f * num2 * num5);
-						one.position = vector20 + vector21 * (num3 * (0.18f + 0.22f * num39) * num37) + vector * (0.3f * Chance() * num8);
-						one.velocity = normalized4 * num38 + vector21 * (num38 * (0.04f + 0.18f * num37 * (0.5f + num39))) + vector5 * 0.15f;
-						one.startSize = (0.08f + 0.2f * Chance()) * num8;
+						float speed = UnityEngine.Mathf.Sqrt(2f * g * jet) * (0.3f + 0.7f * (1f - order) * (1f - order) * (0.6f + 0.4f * Chance()));
+						float slow = 1f - speed / UnityEngine.Mathf.Sqrt(2f * g * jet);
+						one.position = foot + outward * (R * (0.18f + 0.22f * slow) * reach) + up * (0.3f * Chance() * sizeScale);
+						one.velocity = axis * speed + outward * (speed * (0.04f + 0.18f * reach * (0.5f + slow))) + windWay * 0.15f;
+						one.startSize = (0.08f + 0.2f * Chance()) * sizeScale;
 						// Rise-and-fall time for the upward part of the leaned velocity.
-						one.startLifetime = 2f * num38 * UnityEngine.Mathf.Cos(f4) / num2 + 0.3f;
+						one.startLifetime = 2f * speed * UnityEngine.Mathf.Cos(tilt) / g + 0.3f;
 						one.rotation = 0f;
-						float num40 = (0.72f + 0.28f * Chance()) * (1f - 0.25f * num39);
-						one.startColor = new UnityEngine.Color(light.r * num40, light.g * num40, light.b * num40, (0.16f + 0.3f * Chance()) * (1f - 0.4f * num37) * (1f - 0.45f * num39));
+						float shade = (0.72f + 0.28f * Chance()) * (1f - 0.25f * slow);
+						one.startColor = new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, (0.16f + 0.3f * Chance()) * (1f - 0.4f * reach) * (1f - 0.45f * slow));
 						drops.Emit(one, 1);
 						if (l % 5 == 0)
 						{
-							one.startSize = (0.5f + 0.5f * Chance()) * UnityEngine.Mathf.Max(0.14f * num3, 0.35f);
+							one.startSize = (0.5f + 0.5f * Chance()) * UnityEngine.Mathf.Max(0.14f * R, 0.35f);
 							one.rotation = Chance() * 360f;
-							Let(sheets, new UnityEngine.Color(light.r * num40, light.g * num40, light.b * num40, (0.08f + 0.12f * Chance()) * (1f - 0.4f * num37)));
+							Let(sheets, new UnityEngine.Color(light.r * shade, light.g * shade, light.b * shade, (0.08f + 0.12f * Chance()) * (1f - 0.4f * reach)));
 						}
 					}
-					blow.JetSent = num34;
+					blow.JetSent = due;
 				}
-				float num41 = (float)(universalTime - blow.At);
+				float age = (float)(universalTime - blow.At);
 				if (blow.Crowned && blow.Boils == null)
 				{
-					blow.Boils = NaturalOcean.Spray.Churned(blow, num3, num4, num5, num6, num2, first, second, vector);
+					blow.Boils = Churned(blow, R, crown, jet, closes, g, first, second, up);
 				}
-				float num42 = 0f;
+				float ends = 0f;
 				if (blow.Boils != null)
 				{
 					UnityEngine.Vector2d way = blow.Way;
-					UnityEngine.Vector2d vector22 = new UnityEngine.Vector2d(0.0 - way.y, way.x);
-					int num43 = 0;
+					UnityEngine.Vector2d across = new UnityEngine.Vector2d(0.0 - way.y, way.x);
+					int active = 0;
 					for (int m = 0; m < blow.Boils.Count; m++)
 					{
 						Boil boil = blow.Boils[m];
-						// num42 ends as the latest end time of any boil, which decides when the
+						// ends becomes the latest end time of any boil, which decides when the
 						// blow can be removed.
-						num42 = UnityEngine.Mathf.Max(num42, boil.Born + boil.Life);
-						if (num41 >= boil.Born && num41 < boil.Born + boil.Life)
+						ends = UnityEngine.Mathf.Max(ends, boil.Born + boil.Life);
+						if (age >= boil.Born && age < boil.Born + boil.Life)
 						{
-							num43++;
+							active++;
 						}
 					}
 					// Limits foam marks to about 9 per frame. Turn rotates which boils are chosen.
 					// Example: 40 active boils give a stride of 5, so each boil is marked every
 					// fifth frame.
-					int num44 = UnityEngine.Mathf.Max(1, UnityEngine.Mathf.CeilToInt((float)num43 / 9f));
-					int num45 = 0;
+					int stride = UnityEngine.Mathf.Max(1, UnityEngine.Mathf.CeilToInt(active / 9f));
+					int seen = 0;
 					blow.Turn++;
 					for (int n = 0; n < blow.Boils.Count; n++)
 					{
-						Boil boil2 = blow.Boils[n];
-						float num46 = num41 - boil2.Born;
-						if (!(num46 < 0f) && !(num46 >= boil2.Life) && (num45++ + blow.Turn) % num44 == 0)
+						Boil boil = blow.Boils[n];
+						float since = age - boil.Born;
+						if (!(since < 0f) && !(since >= boil.Life) && (seen++ + blow.Turn) % stride == 0)
 						{
-							float num47 = num46 / boil2.Life;
+							float aged = since / boil.Life;
 							// Eases drift toward its full length; 95% of it is covered by the end
 							// of the boil's life.
-							float num48 = 1f - UnityEngine.Mathf.Exp(-3f * num47);
-							double num49 = boil2.Along + boil2.DriftAlong * (double)num48;
-							double num50 = boil2.Across + boil2.DriftAcross * (double)num48;
+							float drift = 1f - UnityEngine.Mathf.Exp(-3f * aged);
+							double alongAt = boil.Along + boil.DriftAlong * drift;
+							double acrossAt = boil.Across + boil.DriftAcross * drift;
 							// Width grows from Opens × Wide to Wide with √t; whiteness falls by up
 							// to 45% toward the end.
-							Foam.Mark(height + way * num49 + vector22 * num50, boil2.Wide * UnityEngine.Mathf.Lerp(boil2.Opens, 1f, UnityEngine.Mathf.Sqrt(num47)), boil2.White * (1f - 0.45f * UnityEngine.Mathf.Pow(num47, 0.7f)));
+							Foam.Mark(place + way * alongAt + across * acrossAt, boil.Wide * UnityEngine.Mathf.Lerp(boil.Opens, 1f, UnityEngine.Mathf.Sqrt(aged)), boil.White * (1f - 0.45f * UnityEngine.Mathf.Pow(aged, 0.7f)));
 						}
 					}
 				}
 				// A blow is removed only after both crown and jet have fired and its last boil has
 				// ended.
-				if (blow.Crowned && blow.Jetted && (blow.Boils == null || (double)num41 >= (double)num42))
+				if (blow.Crowned && blow.Jetted && (blow.Boils == null || age >= ends))
 				{
-					impacts.RemoveAt(num);
+					impacts.RemoveAt(index);
 				}
 			}
 		}
@@ -1018,11 +1011,11 @@ namespace NaturalOcean
 		/// </summary>
 		private static System.Collections.Generic.List<Boil> Churned(Blow b, float R, float crown, float jet, float closes, float g, Vector3d first, Vector3d second, UnityEngine.Vector3 up)
 		{
-			UnityEngine.Vector2d vector = new UnityEngine.Vector2d(Vector3d.Dot(b.Velocity, first), Vector3d.Dot(b.Velocity, second));
+			UnityEngine.Vector2d along = new UnityEngine.Vector2d(Vector3d.Dot(b.Velocity, first), Vector3d.Dot(b.Velocity, second));
 			double d = 0.0 - Vector3d.Dot(b.Velocity, (Vector3d)up);
-			float f = ((b.Velocity.sqrMagnitude > 1.0) ? ((float)Math.Cos(Math.Min(Math.Atan2(d, vector.magnitude), Math.PI / 2.0))) : 0f);
-			float num = UnityEngine.Mathf.Clamp(1f + 0.9f * f + 0.5f * f * UnityEngine.Mathf.Min(b.Length, 4f * R) / R, 1f, 3.2f);
-			b.Way = ((vector.magnitude > 0.001) ? (vector / vector.magnitude) : new UnityEngine.Vector2d(1.0, 0.0));
+			float f = ((b.Velocity.sqrMagnitude > 1.0) ? ((float)Math.Cos(Math.Min(Math.Atan2(d, along.magnitude), Math.PI / 2.0))) : 0f);
+			float stretch = UnityEngine.Mathf.Clamp(1f + 0.9f * f + 0.5f * f * UnityEngine.Mathf.Min(b.Length, 4f * R) / R, 1f, 3.2f);
+			b.Way = ((along.magnitude > 0.001) ? (along / along.magnitude) : new UnityEngine.Vector2d(1.0, 0.0));
 			// Seeded from the blow's time and energy, so a given blow always yields the same
 			// layout.
 			System.Random rnd = new System.Random((int)(b.At * 1009.0) ^ (int)b.Energy);
@@ -1030,22 +1023,22 @@ namespace NaturalOcean
 			{
 				return (float)rnd.NextDouble();
 			}
-			System.Collections.Generic.List<Boil> list = new System.Collections.Generic.List<Boil>();
+			System.Collections.Generic.List<Boil> boils = new System.Collections.Generic.List<Boil>();
 			// Shift of the pattern forward along Way for skimming hits, matching the crown offset.
-			float num2 = 0.35f * f * R;
+			float shift = 0.35f * f * R;
 			// Rim patches, 6..13 in number. Their drift is negative, so they close inward while
 			// the cavity shuts. Example: no stretch gives round(7) = 7.
-			int num3 = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(7f * UnityEngine.Mathf.Sqrt(num)), 6, 13);
-			for (int i = 0; i < num3; i++)
+			int rimCount = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(7f * UnityEngine.Mathf.Sqrt(stretch)), 6, 13);
+			for (int i = 0; i < rimCount; i++)
 			{
-				double num4 = ((double)i + 0.7 * (double)F()) / (double)num3 * 2.0 * Math.PI;
-				double num5 = (0.75 + 0.35 * (double)F()) * (double)R;
-				list.Add(new Boil
+				double angle = (i + 0.7 * F()) / rimCount * 2.0 * Math.PI;
+				double radius = (0.75 + 0.35 * F()) * R;
+				boils.Add(new Boil
 				{
-					Along = Math.Cos(num4) * num5 * (double)num + (double)num2,
-					Across = Math.Sin(num4) * num5,
-					DriftAlong = (0.0 - Math.Cos(num4)) * 0.3 * (double)R * (double)num,
-					DriftAcross = (0.0 - Math.Sin(num4)) * 0.3 * (double)R,
+					Along = Math.Cos(angle) * radius * stretch + shift,
+					Across = Math.Sin(angle) * radius,
+					DriftAlong = (0.0 - Math.Cos(angle)) * 0.3 * R * stretch,
+					DriftAcross = (0.0 - Math.Sin(angle)) * 0.3 * R,
 					Born = (0.4f + 0.35f * F()) * closes,
 					Life = (0.45f + 0.4f * F()) * closes + 0.3f,
 					Wide = (0.35f + 0.25f * F()) * R,
@@ -1055,19 +1048,19 @@ namespace NaturalOcean
 			}
 			// Time for water to fall from jet height; the jet-foot patches are born after closing
 			// plus 0.5–1.6 of this. Example: an 11 m jet at g = 9.81 gives about 1.5 s.
-			float num6 = UnityEngine.Mathf.Sqrt(2f * jet / g);
-			int num7 = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(5f * UnityEngine.Mathf.Sqrt(num)), 4, 9);
-			for (int j = 0; j < num7; j++)
+			float jetFall = UnityEngine.Mathf.Sqrt(2f * jet / g);
+			int footCount = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(5f * UnityEngine.Mathf.Sqrt(stretch)), 4, 9);
+			for (int j = 0; j < footCount; j++)
 			{
-				double num8 = (double)F() * 2.0 * Math.PI;
-				double num9 = Math.Sqrt(F()) * 0.55 * (double)R;
-				list.Add(new Boil
+				double angle = F() * 2.0 * Math.PI;
+				double radius = Math.Sqrt(F()) * 0.55 * R;
+				boils.Add(new Boil
 				{
-					Along = Math.Cos(num8) * num9 * (double)num + (double)num2,
-					Across = Math.Sin(num8) * num9,
-					DriftAlong = Math.Cos(num8) * 0.5 * (double)R,
-					DriftAcross = Math.Sin(num8) * 0.5 * (double)R,
-					Born = closes + (0.5f + 1.1f * F()) * num6,
+					Along = Math.Cos(angle) * radius * stretch + shift,
+					Across = Math.Sin(angle) * radius,
+					DriftAlong = Math.Cos(angle) * 0.5 * R,
+					DriftAcross = Math.Sin(angle) * 0.5 * R,
+					Born = closes + (0.5f + 1.1f * F()) * jetFall,
 					Life = 0.6f + 0.8f * F() + 0.08f * R,
 					Wide = (0.5f + 0.35f * F()) * R,
 					Opens = 0.5f,
@@ -1075,23 +1068,23 @@ namespace NaturalOcean
 				});
 			}
 			// Fall time from crown height; crown-ring patches start after 1–1.7 of this.
-			float num10 = UnityEngine.Mathf.Sqrt(2f * crown / g);
-			int num11 = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(16f * UnityEngine.Mathf.Sqrt(num)), 14, 30);
-			for (int k = 0; k < num11; k++)
+			float crownFall = UnityEngine.Mathf.Sqrt(2f * crown / g);
+			int ringCount = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(16f * UnityEngine.Mathf.Sqrt(stretch)), 14, 30);
+			for (int k = 0; k < ringCount; k++)
 			{
-				double num12 = ((double)k + (double)F()) / (double)num11 * 2.0 * Math.PI;
-				float num13 = (float)Math.Cos(num12);
+				double angle = ((double)k + (double)F()) / (double)ringCount * 2.0 * Math.PI;
+				float toward = (float)Math.Cos(angle);
 				// Same forward bias as the crown droplets, so the foam ring matches the spray.
-				if (!(F() > (1f + 0.8f * f * num13) / (1f + 0.8f * f)))
+				if (!(F() > (1f + 0.8f * f * toward) / (1f + 0.8f * f)))
 				{
-					double num14 = (1.4 + 1.4 * (double)F() * (double)F()) * (double)R + (double)(Math.Max(num13, 0f) * f * R);
-					list.Add(new Boil
+					double radius = (1.4 + 1.4 * F() * F()) * R + Math.Max(toward, 0f) * f * R;
+					boils.Add(new Boil
 					{
-						Along = Math.Cos(num12) * (num14 + (double)(num - 1f) * (double)R) + (double)num2,
-						Across = Math.Sin(num12) * num14,
-						DriftAlong = Math.Cos(num12) * 0.25 * (double)R,
-						DriftAcross = Math.Sin(num12) * 0.25 * (double)R,
-						Born = (1f + 0.7f * F()) * num10,
+						Along = Math.Cos(angle) * (radius + (stretch - 1f) * (double)R) + shift,
+						Across = Math.Sin(angle) * radius,
+						DriftAlong = Math.Cos(angle) * 0.25 * R,
+						DriftAcross = Math.Sin(angle) * 0.25 * R,
+						Born = (1f + 0.7f * F()) * crownFall,
 						Life = 0.35f + 0.5f * F(),
 						Wide = (0.18f + 0.3f * F()) * R,
 						Opens = 0.7f,
@@ -1099,43 +1092,43 @@ namespace NaturalOcean
 					});
 				}
 			}
-			// Lingering patches, 20..90 in number, are born between 0.9 × closing time and b2. b2
+			// Lingering patches, 20..90 in number, are born between 0.9 × closing time and lastBorn, which
 			// keeps that window at least 4 s long. The power of 1.8 pushes births toward the early
 			// end, and later-born ones are dimmer.
-			float num15 = UnityEngine.Mathf.Clamp(14f + 2.5f * R, 14f, 48f);
-			int num16 = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt((22f + 1.2f * R) * UnityEngine.Mathf.Sqrt(num)), 20, 90);
-			float num17 = 0.9f * closes;
-			float b2 = UnityEngine.Mathf.Max(num15 - 5f, num17 + 4f);
-			for (int l = 0; l < num16; l++)
+			float linger = UnityEngine.Mathf.Clamp(14f + 2.5f * R, 14f, 48f);
+			int lingerCount = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt((22f + 1.2f * R) * UnityEngine.Mathf.Sqrt(stretch)), 20, 90);
+			float firstBorn = 0.9f * closes;
+			float lastBorn = UnityEngine.Mathf.Max(linger - 5f, firstBorn + 4f);
+			for (int l = 0; l < lingerCount; l++)
 			{
-				float num18 = UnityEngine.Mathf.Pow(F(), 1.8f);
-				double num19 = (double)F() * 2.0 * Math.PI;
-				double num20 = Math.Sqrt(F()) * (double)R * (0.5 + 1.0 * Math.Sqrt((double)num18));
-				double num21 = (0.3 + 0.7 * (double)F()) * (double)R;
-				list.Add(new Boil
+				float late = UnityEngine.Mathf.Pow(F(), 1.8f);
+				double angle = F() * 2.0 * Math.PI;
+				double radius = Math.Sqrt(F()) * R * (0.5 + 1.0 * Math.Sqrt(late));
+				double drift = (0.3 + 0.7 * F()) * R;
+				boils.Add(new Boil
 				{
-					Along = Math.Cos(num19) * num20 * (double)num + (double)num2,
-					Across = Math.Sin(num19) * num20,
-					DriftAlong = Math.Cos(num19) * num21 * (double)num,
-					DriftAcross = Math.Sin(num19) * num21,
-					Born = num17 + num18 * (b2 - num17),
+					Along = Math.Cos(angle) * radius * stretch + shift,
+					Across = Math.Sin(angle) * radius,
+					DriftAlong = Math.Cos(angle) * drift * stretch,
+					DriftAcross = Math.Sin(angle) * drift,
+					Born = firstBorn + late * (lastBorn - firstBorn),
 					Life = (2.5f + 3.5f * F()) * UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Sqrt(R / 4f), 0.7f, 2f),
 					Wide = (0.3f + 0.4f * F()) * R,
 					Opens = 0.35f,
-					White = (0.62f + 0.25f * F()) * (1f - 0.45f * num18)
+					White = (0.62f + 0.25f * F()) * (1f - 0.45f * late)
 				});
 			}
-			return list;
+			return boils;
 		}
 
 		private void Let(UnityEngine.ParticleSystem into, UnityEngine.Color colour)
 		{
-			UnityEngine.Color32 val = colour;
-			one.startColor = val;
+			UnityEngine.Color32 packed = colour;
+			one.startColor = packed;
 			// The low byte of the seed repeats the colour's alpha byte. The upper bits come from
 			// the separate seeds stream, so Let never shifts the Chance() sequence; bits pushed
 			// past 32 by the shift are simply dropped.
-			one.randomSeed = (uint)((seeds.Next() << 8) | val.a);
+			one.randomSeed = (uint)((seeds.Next() << 8) | packed.a);
 			into.Emit(one, 1);
 			// Clears the fixed seed so later Emit calls that do not go through Let go back to
 			// Unity's own per-particle randomness instead of reusing this one.
@@ -1146,11 +1139,11 @@ namespace NaturalOcean
 		{
 			for (int i = 0; i < count; i++)
 			{
-				float num = Chance() * 6.2832f;
-				float num2 = UnityEngine.Mathf.Sqrt(Chance());
-				UnityEngine.Vector3 vector = a * UnityEngine.Mathf.Cos(num) + c * UnityEngine.Mathf.Sin(num);
-				one.position = at + vector * (num2 * spread) + up * (high * Chance());
-				one.velocity = up * (0.5f + 2.5f * Chance()) + vector * (0.5f + 2f * Chance()) + windWay * 0.6f;
+				float angle = Chance() * 6.2832f;
+				float reach = UnityEngine.Mathf.Sqrt(Chance());
+				UnityEngine.Vector3 outward = a * UnityEngine.Mathf.Cos(angle) + c * UnityEngine.Mathf.Sin(angle);
+				one.position = at + outward * (reach * spread) + up * (high * Chance());
+				one.velocity = up * (0.5f + 2.5f * Chance()) + outward * (0.5f + 2f * Chance()) + windWay * 0.6f;
 				one.startSize = (0.5f + 1f * Chance()) * UnityEngine.Mathf.Clamp(R * 0.6f, 1.2f, 30f);
 				one.startLifetime = 5f + 10f * Chance();
 				one.rotation = Chance() * 360f;
@@ -1186,7 +1179,7 @@ namespace NaturalOcean
 			}
 			if (spouted.Count > 0 && Much > 0f)
 			{
-				Spouts(light, (UnityEngine.Vector3)(first * Math.Cos((double)windTo) + second * Math.Sin((double)windTo)) * wind);
+				Spouts(light, (UnityEngine.Vector3)(first * Math.Cos(windTo) + second * Math.Sin(windTo)) * wind);
 			}
 			else
 			{
@@ -1206,11 +1199,11 @@ namespace NaturalOcean
 				counted = 0f;
 			}
 			// Spray strength rises from 0.3 to 1 as wind goes from 9 to 18, then is scaled by
-			// Much. num2 is a storm factor from 0 at wind 16 to 1 at wind 26.
-			float num = UnityEngine.Mathf.Lerp(0.3f, 1f, UnityEngine.Mathf.Clamp01((wind - 9f) / 9f)) * Much;
-			float num2 = UnityEngine.Mathf.Clamp01((wind - 16f) / 10f);
+			// Much. storm is a factor from 0 at wind 16 to 1 at wind 26.
+			float strength = UnityEngine.Mathf.Lerp(0.3f, 1f, UnityEngine.Mathf.Clamp01((wind - 9f) / 9f)) * Much;
+			float storm = UnityEngine.Mathf.Clamp01((wind - 16f) / 10f);
 			// No wind spray when high is above 600.
-			if (num <= 0f || foam == null || seconds <= 0f || high > 600f)
+			if (strength <= 0f || foam == null || seconds <= 0f || high > 600f)
 			{
 				return;
 			}
@@ -1219,84 +1212,84 @@ namespace NaturalOcean
 			{
 				return;
 			}
-			UnityEngine.Vector3 vector = (UnityEngine.Vector3)(first * Math.Cos((double)windTo) + second * Math.Sin((double)windTo));
-			UnityEngine.Vector3 windPush = vector * wind;
-			UnityEngine.Vector3 normalized = (UnityEngine.Vector3)up;
-			UnityEngine.Vector3 vector2 = (UnityEngine.Vector3)(first * (0.0 - Math.Sin((double)windTo)) + second * Math.Cos((double)windTo));
+			UnityEngine.Vector3 downwind = (UnityEngine.Vector3)(first * Math.Cos(windTo) + second * Math.Sin(windTo));
+			UnityEngine.Vector3 windPush = downwind * wind;
+			UnityEngine.Vector3 upward = (UnityEngine.Vector3)up;
+			UnityEngine.Vector3 crosswind = (UnityEngine.Vector3)(first * (0.0 - Math.Sin(windTo)) + second * Math.Cos(windTo));
 			int size = 64;
 			for (int i = 0; i < 3; i++)
 			{
 				// Level i covers a square ring around `at`, from the previous level's reach out to
 				// its own. Level 0 starts at −1 so it includes the centre.
-				double num3 = 194.56 * (double)foam.Texel[i];
-				double num4 = ((i > 0) ? (194.56 * (double)foam.Texel[i - 1]) : (-1.0));
-				float num5 = ((i == 0) ? 260f : ((i == 1) ? 650f : 0f));
+				double reach = 194.56 * foam.Texel[i];
+				double inner = ((i > 0) ? (194.56 * foam.Texel[i - 1]) : (-1.0));
+				float dropRate = ((i == 0) ? 260f : ((i == 1) ? 650f : 0f));
 				// Drop rate per second: 260 for level 0 and 650 for level 1, none for level 2.
 				// Example: strength 1 at 0.02 s gives 5.2, so 5 or 6 drops.
-				float num6 = num5 * num * seconds * (1f + 0.8f * num2);
-				float num7 = ((i == 0) ? 10f : ((i == 1) ? 26f : 50f));
-				float num8 = num7 * num * seconds * (1f + 1.5f * num2);
-				float num9 = ((i == 0) ? 0.9f : ((i == 1) ? 1.9f : 3.4f));
+				float dropsDue = dropRate * strength * seconds * (1f + 0.8f * storm);
+				float mistRate = ((i == 0) ? 10f : ((i == 1) ? 26f : 50f));
+				float mistDue = mistRate * strength * seconds * (1f + 1.5f * storm);
+				float puff = ((i == 0) ? 0.9f : ((i == 1) ? 1.9f : 3.4f));
 				for (int j = 0; j < size; j++)
 				{
 					for (int k = 0; k < size; k++)
 					{
-						UnityEngine.Color32 color = buffer[j * size + k];
-						byte b = ((i == 0) ? color.r : ((i == 1) ? color.g : color.b));
+						UnityEngine.Color32 texel = buffer[j * size + k];
+						byte white = ((i == 0) ? texel.r : ((i == 1) ? texel.g : texel.b));
 						// Only nearly saturated foam texels throw spray.
-						if (b < 236)
+						if (white < 236)
 						{
 							continue;
 						}
-						float num10 = foam.SeenWhere(i, k, j, out var x, out var z);
-						double num11 = Math.Max(Math.Abs(x - at.x), Math.Abs(z - at.y));
-						if (num11 > num3 || num11 < num4)
+						float width = foam.SeenWhere(i, k, j, out var x, out var z);
+						double distance = Math.Max(Math.Abs(x - at.x), Math.Abs(z - at.y));
+						if (distance > reach || distance < inner)
 						{
 							continue;
 						}
 						// Truncating value + Chance() rounds up with the fractional chance. Drops
 						// come only within 70 m and never from level 2.
-						int num12 = ((i == 2 || num11 > 70.0) ? 0 : ((int)(num6 + Chance())));
-						int num13 = (int)(num8 + Chance());
-						if (num12 <= 0 && num13 <= 0)
+						int dropCount = ((i == 2 || distance > 70.0) ? 0 : ((int)(dropsDue + Chance())));
+						int mistCount = (int)(mistDue + Chance());
+						if (dropCount <= 0 && mistCount <= 0)
 						{
 							continue;
 						}
 						burstsNow++;
 						waves.BreakingAt(x, z, out var _, out var scale);
-						float num14 = UnityEngine.Mathf.Sqrt(9.81f * Waves.Sides[scale] / 35.2f);
-						float num15 = UnityEngine.Mathf.Clamp(1.15f * UnityEngine.Mathf.Abs(Sea.Lip) * waves.Patch[scale].Height, 0.12f, 3f);
-						for (int l = 0; l < num12; l++)
+						float waveSpeed = UnityEngine.Mathf.Sqrt(9.81f * Waves.Sides[scale] / 35.2f);
+						float lip = UnityEngine.Mathf.Clamp(1.15f * UnityEngine.Mathf.Abs(Sea.Lip) * waves.Patch[scale].Height, 0.12f, 3f);
+						for (int l = 0; l < dropCount; l++)
 						{
-							double rx = x + (Chance() - 0.5) * num10;
-							double rz = z + (Chance() - 0.5) * num10;
+							double rx = x + (Chance() - 0.5) * width;
+							double rz = z + (Chance() - 0.5) * width;
 							waves.BreakingAt(rx, rz, out var crest);
-							float num16 = num15 * (0.75f + 0.4f * (float)random.NextDouble());
-							one.position = (UnityEngine.Vector3)(mid + first * (rx - at.x + crest.x) + second * (rz - at.y + crest.z) + up * (crest.y - num15 * (0.05f + 0.25f * (float)random.NextDouble()))) + vector * num16;
+							float lead = lip * (0.75f + 0.4f * (float)random.NextDouble());
+							one.position = (UnityEngine.Vector3)(mid + first * (rx - at.x + crest.x) + second * (rz - at.y + crest.z) + up * (crest.y - lip * (0.05f + 0.25f * (float)random.NextDouble()))) + downwind * lead;
 							float lift = (float)random.NextDouble();
-							UnityEngine.Vector3 velocity = vector * (num14 * (1.1f + 0.5f * (float)random.NextDouble())) + normalized * ((-0.3f + 1.6f * lift * lift) * UnityEngine.Mathf.Sqrt(num15)) + vector2 * (((float)random.NextDouble() - 0.5f) * 0.8f) + windPush * 0.08f;
+							UnityEngine.Vector3 velocity = downwind * (waveSpeed * (1.1f + 0.5f * (float)random.NextDouble())) + upward * ((-0.3f + 1.6f * lift * lift) * UnityEngine.Mathf.Sqrt(lip)) + crosswind * (((float)random.NextDouble() - 0.5f) * 0.8f) + windPush * 0.08f;
 							one.velocity = velocity;
-							one.startSize = (0.04f + 0.07f * (float)random.NextDouble()) * UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Sqrt(num15), 0.6f, 1.6f);
-							one.startLifetime = (0.35f + 0.5f * (float)random.NextDouble()) * UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Sqrt(num15) * 1.2f, 0.6f, 1.7f);
+							one.startSize = (0.04f + 0.07f * (float)random.NextDouble()) * UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Sqrt(lip), 0.6f, 1.6f);
+							one.startLifetime = (0.35f + 0.5f * (float)random.NextDouble()) * UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Sqrt(lip) * 1.2f, 0.6f, 1.7f);
 							one.rotation = 0f;
 							// Drops are brightened by 25%, each channel capped at 1.
 							one.startColor = new UnityEngine.Color(UnityEngine.Mathf.Min(light.r * 1.25f, 1f), UnityEngine.Mathf.Min(light.g * 1.25f, 1f), UnityEngine.Mathf.Min(light.b * 1.25f, 1f), 0.4f + 0.45f * (float)random.NextDouble());
 							drops.Emit(one, 1);
 						}
-						for (int m = 0; m < num13; m++)
+						for (int m = 0; m < mistCount; m++)
 						{
-							double rx2 = x + (Chance() - 0.5) * num10;
-							double rz2 = z + (Chance() - 0.5) * num10;
-							waves.BreakingAt(rx2, rz2, out var crest2);
-							one.position = (UnityEngine.Vector3)(mid + first * (rx2 - at.x + crest2.x) + second * (rz2 - at.y + crest2.z) + up * (crest2.y + num9 * (0.15f + 0.35f * (float)random.NextDouble())));
+							double rx = x + (Chance() - 0.5) * width;
+							double rz = z + (Chance() - 0.5) * width;
+							waves.BreakingAt(rx, rz, out var crest);
+							one.position = (UnityEngine.Vector3)(mid + first * (rx - at.x + crest.x) + second * (rz - at.y + crest.z) + up * (crest.y + puff * (0.15f + 0.35f * (float)random.NextDouble())));
 							// Pushes the mist downwind and a little down, by amounts scaled with
 							// the lip height.
-							one.position += vector * (num15 * (0.8f + 1.2f * (float)random.NextDouble())) - normalized * (num15 * 0.3f);
-							one.velocity = windPush * (0.4f + 0.3f * (float)random.NextDouble() + 0.15f * num2) + vector * (num14 * 0.5f) + normalized * ((0.1f + 0.9f * (float)random.NextDouble() * (float)random.NextDouble()) * (1f + 0.5f * (float)i)) + vector2 * (((float)random.NextDouble() - 0.5f) * 1.2f);
-							one.startSize = (0.7f + 0.8f * (float)random.NextDouble()) * num9 * (1f + 0.5f * num2);
-							one.startLifetime = (2f + 2.5f * (float)random.NextDouble()) * (1f + 0.4f * num2);
+							one.position += downwind * (lip * (0.8f + 1.2f * (float)random.NextDouble())) - upward * (lip * 0.3f);
+							one.velocity = windPush * (0.4f + 0.3f * (float)random.NextDouble() + 0.15f * storm) + downwind * (waveSpeed * 0.5f) + upward * ((0.1f + 0.9f * (float)random.NextDouble() * (float)random.NextDouble()) * (1f + 0.5f * i)) + crosswind * (((float)random.NextDouble() - 0.5f) * 1.2f);
+							one.startSize = (0.7f + 0.8f * (float)random.NextDouble()) * puff * (1f + 0.5f * storm);
+							one.startLifetime = (2f + 2.5f * (float)random.NextDouble()) * (1f + 0.4f * storm);
 							one.rotation = (float)random.NextDouble() * 360f;
-							Let(mist, new UnityEngine.Color(light.r, light.g, light.b, UnityEngine.Mathf.Min((0.14f + 0.12f * (float)random.NextDouble()) * (0.6f + 0.4f * UnityEngine.Mathf.Min(num, 1f)), 0.9f)));
+							Let(mist, new UnityEngine.Color(light.r, light.g, light.b, UnityEngine.Mathf.Min((0.14f + 0.12f * (float)random.NextDouble()) * (0.6f + 0.4f * UnityEngine.Mathf.Min(strength, 1f)), 0.9f)));
 						}
 					}
 				}
