@@ -78,14 +78,14 @@ namespace NaturalOcean
             slopes = new float[size * 4]; mipA = new float[size]; mipB = new float[size];
             fourier = new Fourier(n);
             var indices = new List<int>();
-            var standard = new System.Random(seed);
+            var random = new System.Random(seed);
             float scale = 2f * Mathf.PI / side;
             for (int row = 0; row < n; row++)
                 for (int column = 0; column < n; column++)
                 {
                     int index = row * n + column;
                     // Clamping away from zero keeps the Log finite.
-                    double first = Math.Max(standard.NextDouble(), 1e-12), second = standard.NextDouble();
+                    double first = Math.Max(random.NextDouble(), 1e-12), second = random.NextDouble();
                     double radius = Math.Sqrt(-2 * Math.Log(first));
                     // Box-Muller: an independent complex Gaussian draw for every frequency.
                     bellA[index] = (float)(radius * System.Math.Cos(2 * System.Math.PI * second));
@@ -112,10 +112,10 @@ namespace NaturalOcean
                 double x = kx[index], z = kz[index], magnitude = Math.Sqrt(x * x + z * z);
                 // A zero omega marks a mode outside the band; Rough and Finish skip on it.
                 if (magnitude < Lo || magnitude >= Hi || magnitude < 1e-9) { windE[index] = 0f; swellE[index] = 0f; omega[index] = 0f; continue; }
-                Spectrum.At(x, z, in sea, scale, peak, out double u, out double q, out double g);
-                windE[index] = (float)(u * area);
-                swellE[index] = (float)(q * area);
-                omega[index] = (float)g;
+                Spectrum.At(x, z, in sea, scale, peak, out double wind, out double swell, out double w);
+                windE[index] = (float)(wind * area);
+                swellE[index] = (float)(swell * area);
+                omega[index] = (float)w;
             }
         }
         /// <summary>Mean-square slope of the cascade's spectrum for the given breaking gate.</summary>
@@ -125,12 +125,12 @@ namespace NaturalOcean
             int size = N * N;
             for (int i = 0; i < size; i++)
             {
-                float g = omega[i];
-                if (g == 0) continue;
+                float w = omega[i];
+                if (w == 0) continue;
                 double squared = (double)kx[i] * kx[i] + (double)kz[i] * kz[i];
                 // Only wind energy gets the breaking factor: 1 up to knee, then ω/knee capped at
                 // knee2/knee. With knee 2 and knee2 4, ω = 3 gives 1.5 and ω = 5 gives 2.
-                double breaking = g <= knee ? 1 : Math.Min(g, knee2) / knee;
+                double breaking = w <= knee ? 1 : Math.Min(w, knee2) / knee;
                 // Energy times k², summed, gives the mean-square slope.
                 total += (windE[i] * breaking * gain + swellE[i]) * squared;
             }
@@ -144,9 +144,9 @@ namespace NaturalOcean
             int size = N * N;
             for (int index = 0; index < size; index++)
             {
-                float g = omega[index];
-                if (g == 0) { startRe[index] = startIm[index] = 0; continue; }
-                double breaking = g <= knee ? 1 : Math.Min(g, knee2) / knee;
+                float w = omega[index];
+                if (w == 0) { startRe[index] = startIm[index] = 0; continue; }
+                double breaking = w <= knee ? 1 : Math.Min(w, knee2) / knee;
                 double full = windE[index] * breaking * gain + swellE[index];
                 // bellA and bellB are unit Gaussians, so |start|² averages full/2.
                 float mag = (float)Math.Sqrt(0.5 * full);
@@ -189,12 +189,12 @@ namespace NaturalOcean
                 // Each pair packs two real fields into one complex spectrum, so one inverse
                 // transform yields both, read out as real and imaginary parts below.
                 r1[index] = hRe * (1 - x * scale); i1[index] = hIm * (1 - x * scale);
-                float xTimes = z * scale;
-                r2[index] = -x * hRe - xTimes * hIm; i2[index] = xTimes * hRe - x * hIm;
+                float zOverK = z * scale;
+                r2[index] = -x * hRe - zOverK * hIm; i2[index] = zOverK * hRe - x * hIm;
                 float xTangent = z - x * x * scale;
                 r3[index] = -hIm * xTangent; i3[index] = hRe * xTangent;
-                float zxTangent = z * z * scale, zTimes = x * z * scale;
-                r4[index] = -(hRe * zxTangent - hIm * zTimes); i4[index] = -(hRe * zTimes + hIm * zxTangent);
+                float zzOverK = z * z * scale, xzOverK = x * z * scale;
+                r4[index] = -(hRe * zzOverK - hIm * xzOverK); i4[index] = -(hRe * xzOverK + hIm * zzOverK);
             }
             fourier.Inverse(r1, i1, Reach); fourier.Inverse(r2, i2, Reach); fourier.Inverse(r3, i3, Reach); fourier.Inverse(r4, i4, Reach);
             {

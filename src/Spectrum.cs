@@ -195,9 +195,9 @@ namespace NaturalOcean
             {
                 // Spreading power at the peak, with the inverse wave age peak * U / g floored at
                 // 0.5.
-                double ust = 11.5 * Math.Pow(Math.Max(peak * s.Wind / s.Gravity, 0.5), -2.5);
+                double peakRate = 11.5 * Math.Pow(Math.Max(peak * s.Wind / s.Gravity, 0.5), -2.5);
                 // The spreading is sharpest at the peak and widens away from it.
-                double rate = omega <= peak ? ust * Math.Pow(omega / peak, 5) : ust * Math.Pow(omega / peak, -2.5);
+                double rate = omega <= peak ? peakRate * Math.Pow(omega / peak, 5) : peakRate * Math.Pow(omega / peak, -2.5);
                 rate = Math.Min(Math.Max(rate, 2.2), 60);
                 // slope / k turns energy per frequency and heading into energy per unit area of
                 // wavenumber.

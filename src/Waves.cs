@@ -193,11 +193,11 @@ namespace NaturalOcean
             double peak = Spectrum.Peak(in sea);
             Parallel.For(0, Patches, n => Patch[n].Shape(in sea, scale, peak));
 
-            double wind = Math.Max((double)sea.Wind, 0d);
+            double wind = Math.Max(sea.Wind, 0d);
             double knee = 2.5 * peak;
             // An Air between 0.05 and 20 scales wind by its square root, so Air 4 doubles it. Air
             // of zero or less leaves wind as it is.
-            wind *= Math.Sqrt(sea.Air > 0f ? Math.Min(Math.Max((double)sea.Air, 0.05), 20d) : 1d);
+            wind *= Math.Sqrt(sea.Air > 0f ? Math.Min(Math.Max(sea.Air, 0.05), 20d) : 1d);
             // Wind 10 with no Air gives (0.008 + 0.0156) / 1.2195 ≈ 0.0194.
             double wantLarge = (0.008 * Math.Min(1d, wind / 2d) + 0.00156 * wind) / TwinSlopes;
             double wantAll = (0.003 * Math.Min(1d, wind / 2d) + 0.00512 * wind) / TwinSlopes;
