@@ -168,7 +168,7 @@ namespace NaturalOcean
 			opens = Mathf.Clamp(0.55f * Mathf.Sqrt(R / g), 0.15f, 2f); lasts = 50f;
 			// the crater is stretched along the way the craft came, the more the flatter it came in
 			// and the longer the craft.
-			float side_a = side / (float)N;
+			float side_per = side / N;
 			if (along.sqrMagnitude < 1e-6f) along = Vector2.right;
 			along.Normalize(); Vector2 across = new Vector2(-along.y, along.x);
 			float flat = Mathf.Cos(Mathf.Clamp(slant, 0f, 1.5708f));
@@ -184,12 +184,12 @@ namespace NaturalOcean
 			for (int n = 2; n <= 8; n++) {
 				// The rim's wobble comes from harmonics 2 to 8, each between 0.1125 and 0.3375
 				// over n^0.6. Entries 0 and 1 stay zero.
-				A[n] = (0.25f + 0.5f * (float)rnd.NextDouble()) * 0.45f / Mathf.Pow((float)n, 0.6f);
+				A[n] = (0.25f + 0.5f * (float)rnd.NextDouble()) * 0.45f / Mathf.Pow(n, 0.6f);
 				ph[n] = (float)(rnd.NextDouble() * 2.0 * Math.PI);
 			}
 			double sum_v = 0.0, sum_w = 0.0;
 			for (int ny = 0; ny < N; ny++) for (int nx = 0; nx < N; nx++) {
-				float wx = (nx - N / 2) * side_a, wy = (ny - N / 2) * side_a;
+				float wx = (nx - N / 2) * side_per, wy = (ny - N / 2) * side_per;
 				float along_w = wx * along.x + wy * along.y - shift;
 				float across_w = wx * across.x + wy * across.y;
 				// This is 1 on the crater's edge, with the ellipse stretched by longer along the
@@ -214,17 +214,17 @@ namespace NaturalOcean
 				startRe[ny * N + nx] = height;
 				startIm[ny * N + nx] = 0f;
 			}
-			float im_scale = sum_w > 1e-6 ? (float)(sum_v / sum_w) : 0f;	// the rim holds what the trough lost
+			float rim_scale = sum_w > 1e-6 ? (float)(sum_v / sum_w) : 0f;	// the rim holds what the trough lost
 			// Only the rim is positive. After this, all heights sum to zero and the patch's mean
 			// level does not move.
-			for (int i = 0; i < N * N; i++) if (startRe[i] > 0f) startRe[i] *= im_scale;
+			for (int i = 0; i < N * N; i++) if (startRe[i] > 0f) startRe[i] *= rim_scale;
 			// For real heights, the conjugate of the inverse transform is the forward one; 1/(N*N)
 			// scales it.
 			fourier.Inverse(startRe, startIm, 0);
 			float back = 1f / (N * N);
 			for (int i = 0; i < N * N; i++) { startRe[i] *= back; startIm[i] = -startIm[i] * back; }
 			// every wave's speed, its direction, and a cut-off of the shortest ones
-			float kx_lo = 2f * Mathf.PI / side, E_lo = 0.55f * Mathf.PI / side_a;
+			float kx_lo = 2f * Mathf.PI / side, k_cut = 0.55f * Mathf.PI / side_per;
 			for (int gy = 0; gy < N; gy++) for (int gx = 0; gx < N; gx++) {
 				// Indices past N/2 are the negative wave numbers. kx_lo is one wave across the
 				// patch: 220 m gives about 0.0286 rad/m.
@@ -233,9 +233,9 @@ namespace NaturalOcean
 				// Deep-water waves: ω = sqrt(g k).
 				omega[gy * N + gx] = Mathf.Sqrt(g * k);
 				wayX[gy * N + gx] = k > 0f ? kx / k : 0f; wayY[gy * N + gx] = k > 0f ? ky / k : 0f;
-				// E_lo is 0.55 of the grid's shortest wave (π/side_a). The cut is e^-1 there,
+				// k_cut is 0.55 of the grid's shortest wave (π/side_per). The cut is e^-1 there,
 				// about 0.37, and about 1.8e-5 at the grid's limit.
-				float kr = k / E_lo, cut = Mathf.Exp(-kr * kr * kr * kr);
+				float kr = k / k_cut, cut = Mathf.Exp(-kr * kr * kr * kr);
 				startRe[gy * N + gx] *= cut; startIm[gy * N + gx] *= cut;
 			}
 			live = true;
@@ -264,7 +264,7 @@ namespace NaturalOcean
 			fourier.Inverse(sideRe, sideIm, 0);
 			// the fade: out over the last ten seconds, at the patch's edges, and in the crater once the
 			// jet has fallen back
-			float side_per = side / (float)N;
+			float side_per = side / N;
 			float fade = Mathf.Clamp01((lasts - since) / 10f);
 			// This stays 0 until 1.2 jetAt, then rises toward 1. A 10 m crater at 9.81 m/s² has
 			// jetAt of about 2.2 s, so it starts near 2.7 s.
@@ -279,9 +279,9 @@ namespace NaturalOcean
 				// and gone by 0.48.
 				float falling = (1f - Mathf.SmoothStep(0f, 1f, (Mathf.Max(across_w, along_w) - 0.34f) / 0.14f)) * fade;
 				if (difference > 0f || (once && re[i] > 0f)) {
-					float rng = (nx - N / 2) * side_per, rny = (ny - N / 2) * side_per;
-					float along_w_ = rng * way.x + rny * way.y - shift;
-					float across_w_ = rng * across.x + rny * across.y;
+					float wx = (nx - N / 2) * side_per, wy = (ny - N / 2) * side_per;
+					float along_w_ = wx * way.x + wy * way.y - shift;
+					float across_w_ = wx * across.x + wy * across.y;
 					float rimRadius = Mathf.Sqrt(along_w_ / (longer * crater) * (along_w_ / (longer * crater)) + across_w_ / crater * (across_w_ / crater));
 					// As it rises, the middle is flattened: fully up to 1.3 crater radii, less out
 					// to 2.4.
@@ -305,24 +305,24 @@ namespace NaturalOcean
 			float step_from = 0.38f, step_to = 0.5f;
 			for (int ny = 0; ny < N; ny++) for (int nx = 0; nx < N; nx++) {
 				int i = ny * N + nx;
-				float rng = (nx - N / 2) * side_per, rny = (ny - N / 2) * side_per;
-				float along_w_ = rng * way.x + rny * way.y - shift;
-				float across_w_ = rng * across.x + rny * across.y;
+				float wx = (nx - N / 2) * side_per, wy = (ny - N / 2) * side_per;
+				float along_w_ = wx * way.x + wy * way.y - shift;
+				float across_w_ = wx * across.x + wy * across.y;
 				// The ellipse's outward normal: the along part is divided by longer twice.
 				Vector2 into = way * (along_w_ / (longer * longer)) + across * across_w_;
 				float intoLength = into.magnitude;
 				into = intoLength > 1e-4f ? into / intoLength : way;
-				float speed = re[i]; float steeper = Mathf.Sqrt(speed * speed + im[i] * im[i] + sideIm[i] * sideIm[i]);
+				float height = re[i]; float motion = Mathf.Sqrt(height * height + im[i] * im[i] + sideIm[i] * sideIm[i]);
 				float turn = Mathf.SmoothStep(0f, 1f, (steepness[i] - 0.2f) / (0.36f - 0.2f));
 				// Where the surface steepens past 0.2..0.36 and stands high, the crest is pushed
 				// outward, which curls it.
-				float push = 1.6f * turn * Mathf.Max(speed, 0f);
+				float push = 1.6f * turn * Mathf.Max(height, 0f);
 				im[i] += into.x * push; sideIm[i] += into.y * push;
 				float against = -(hx[i] * into.x + hy[i] * into.y);
 				// quick is nonzero only where steepness passes 0.38..0.5, the slope faces outward,
 				// and height makes up more than 0.35..0.65 of the motion.
 				float quick = Mathf.SmoothStep(0f, 1f, (steepness[i] - step_from) / (step_to - step_from))
-					* Mathf.SmoothStep(0f, 1f, against / 0.08f) * Mathf.SmoothStep(0f, 1f, (speed / Mathf.Max(steeper, 0.05f) - 0.35f) / 0.3f);
+					* Mathf.SmoothStep(0f, 1f, against / 0.08f) * Mathf.SmoothStep(0f, 1f, (height / Mathf.Max(motion, 0.05f) - 0.35f) / 0.3f);
 				moves[i] = new Color(im[i], sideIm[i], quick, steepness[i]);
 			}
 			// moves has to be complete before this loop starts, because it reads its neighbours.
@@ -370,14 +370,14 @@ namespace NaturalOcean
 			if (!shown) { sea.SetVector("_OceanDentAt", Vector4.zero); if (foam != null) foam.SetVector("_OceanDentAt", Vector4.zero); return; }
 			// the clock the material is given is the shown picture's, not the game's
 			since = shownSince;
-			float side_a = side / (float)N;
+			float side_per = side / N;
 			Vector2d off = middle - at;
 			// A w of 1 marks a dent. The zero vector set elsewhere tells the material there is
 			// none.
 			Vector4 atDent = new Vector4((float)off.x, (float)off.y, 1f / side, 1f);
 			Vector2d tip = off + new Vector2d(way.x, way.y) * (double)shift;
 			// z goes from 0 to 1 between 2 and 2.8 jetAt.
-			Vector4 hump = new Vector4(Lip, side_a, Mathf.SmoothStep(0f, 1f, (since - 2f * jetAt) / (0.8f * jetAt)), 1f / longer);
+			Vector4 hump = new Vector4(Lip, side_per, Mathf.SmoothStep(0f, 1f, (since - 2f * jetAt) / (0.8f * jetAt)), 1f / longer);
 			sea.SetTexture("_OceanDent", picture);
 			sea.SetTexture("_OceanDentMove", movesPicture);
 			sea.SetVector("_OceanDentAt", atDent);

@@ -80,13 +80,13 @@ namespace NaturalOcean
         private void Lay(float newSide)
         {
             side = newSide;
-            float domain = 2f * Mathf.PI / side;
+            float dk = 2f * Mathf.PI / side;
             for (int j = 0; j < N; j++)
                 for (int l = 0; l < N; l++)
                 {
                     int f = j * N + l;
-                    float px = (l < N / 2 ? l : l - N) * domain;
-                    float py = (j < N / 2 ? j : j - N) * domain;
+                    float px = (l < N / 2 ? l : l - N) * dk;
+                    float py = (j < N / 2 ? j : j - N) * dk;
                     kx[f] = px;
                     ky[f] = py;
                     kk[f] = Mathf.Sqrt(px * px + py * py);
@@ -405,8 +405,8 @@ namespace NaturalOcean
                     // The exact turn of a linear wave over dt, with w² = g·k·tanh(k·depth): height
                     // and potential trade places through w/g and g/w, so a long dt does not blow
                     // up.
-                    float canterR = ar * c + br * wg * s, canterI = ai * c + bi * wg * s;
-                    float guideR = br * c - ar * gw * s, guideI = bi * c - ai * gw * s;
+                    float heightR = ar * c + br * wg * s, heightI = ai * c + bi * wg * s;
+                    float potentialR = br * c - ar * gw * s, potentialI = bi * c - ai * gw * s;
                     float mu = k / freqScale, damp = mu * mu, fourth = damp * damp;
                     // mu is 1 at the shortest wave the grid holds, so the filter bites only there:
                     // at dt 0.2 the mask is about 0.30 at mu 1 and about 0.995 at mu 0.5.
@@ -415,16 +415,16 @@ namespace NaturalOcean
                     // stays at the patch centre.
                     float carried = kx[f] * movedX + ky[f] * movedY;                  // Galilean: the water sees the
                     float rollR = Mathf.Cos(carried) * mask, rollI = Mathf.Sin(carried) * mask;   // craft lagging it
-                    float semiR = canterR * rollR - canterI * rollI, semiI = canterR * rollI + canterI * rollR;
-                    float gusR = guideR * rollR - guideI * rollI, gusI = guideR * rollI + guideI * rollR;
+                    float rolledHeightR = heightR * rollR - heightI * rollI, rolledHeightI = heightR * rollI + heightI * rollR;
+                    float rolledPotentialR = potentialR * rollR - potentialI * rollI, rolledPotentialI = potentialR * rollI + potentialI * rollR;
 
                     // Only the lone Nyquist bins pair with themselves; they are zeroed rather than
                     // carried.
                     if (m == f) { zr[f] = 0f; zi[f] = 0f; continue; }
                     // Put back as A + iB at k and conj(A) + i·conj(B) at -k, so both fields come
                     // out real after the inverse.
-                    zr[f] = semiR - gusI;  zi[f] = semiI + gusR;
-                    zr[m] = semiR + gusI;  zi[m] = -semiI + gusR;
+                    zr[f] = rolledHeightR - rolledPotentialI;  zi[f] = rolledHeightI + rolledPotentialR;
+                    zr[m] = rolledHeightR + rolledPotentialI;  zi[m] = -rolledHeightI + rolledPotentialR;
                 }
 
             fourier.Inverse(zr, zi, 0);
@@ -437,7 +437,7 @@ namespace NaturalOcean
                 phi[f] = zi[f] * shore;
             }
 
-            float twoDx = 1f / (2f * dx);
+            float invTwoDx = 1f / (2f * dx);
             for (int j = 0; j < N; j++)
                 for (int l = 0; l < N; l++)
                 {
@@ -446,8 +446,8 @@ namespace NaturalOcean
                     int u = ((j + 1) & (N - 1)) * N + l, d = ((j - 1) & (N - 1)) * N + l;
                     // Central differences with wrap, in slope per metre: 0.1 right and -0.1 left
                     // at dx 2 m give 0.05.
-                    hx[f] = (eta[r] - eta[lf]) * twoDx;
-                    hy[f] = (eta[u] - eta[d]) * twoDx;
+                    hx[f] = (eta[r] - eta[lf]) * invTwoDx;
+                    hy[f] = (eta[u] - eta[d]) * invTwoDx;
                     steep[f] = Mathf.Sqrt(hx[f] * hx[f] + hy[f] * hy[f]);
                 }
 
