@@ -59,7 +59,7 @@ namespace NaturalOcean
 
         private static int[] MakeIds()
         {
-            int[] ids = new int[8];
+            int[] ids = new int[Waves.Patches];
             for (int i = 0; i < ids.Length; i++)
             {
                 ids[i] = Shader.PropertyToID("_OceanAt" + i);
@@ -183,8 +183,8 @@ namespace NaturalOcean
                 }
                 // The splash's length is the craft's span along its travel plus 2 m, and 2 m when
                 // all parts share one point.
-                float body = high > low ? high - low + 2.0f : 2.0f;
-                Spray.Struck(p.vessel.mainBody, p.transform.position, p.mass + p.GetResourceMass(), velocity.magnitude, velocity, body);
+                float length = high > low ? high - low + 2.0f : 2.0f;
+                Spray.Struck(p.vessel.mainBody, p.transform.position, p.mass + p.GetResourceMass(), velocity.magnitude, velocity, length);
             }
             catch (Exception error)
             {
@@ -449,9 +449,9 @@ namespace NaturalOcean
             lensMaterial.SetVector("_UnderLens", new Vector4(tanX, tanY, near, (float)(clock % 1024.0)));
             lensMaterial.SetVector("_UnderPlane", new Vector4(Vector3.Dot(camT.right, normal), Vector3.Dot(camT.up, normal),
                 Vector3.Dot(camT.forward, normal), over * Vector3.Dot(normal, up)));
-            Vector3 sway = mapSea ? Vector3.Cross(lensSecond, lensFirst).normalized : up;
-            lensMaterial.SetVector("_UnderUp", new Vector4(Vector3.Dot(camT.right, sway), Vector3.Dot(camT.up, sway),
-                Vector3.Dot(camT.forward, sway), mapSea ? 1f : 0f));
+            Vector3 seaUp = mapSea ? Vector3.Cross(lensSecond, lensFirst).normalized : up;
+            lensMaterial.SetVector("_UnderUp", new Vector4(Vector3.Dot(camT.right, seaUp), Vector3.Dot(camT.up, seaUp),
+                Vector3.Dot(camT.forward, seaUp), mapSea ? 1f : 0f));
             lensMaterial.SetVector("_UnderMapA", new Vector4(Vector3.Dot(camT.right, lensFirst) / reach, Vector3.Dot(camT.up, lensFirst) / reach,
                 Vector3.Dot(camT.forward, lensFirst) / reach, reach));
             lensMaterial.SetVector("_UnderMapB", new Vector4(Vector3.Dot(camT.right, lensSecond), Vector3.Dot(camT.up, lensSecond),
@@ -459,18 +459,18 @@ namespace NaturalOcean
             Vector3 eyeOver = camT.position - lensMid;
             lensMaterial.SetVector("_UnderEye", new Vector4(Vector3.Dot(eyeOver, lensFirst), Vector3.Dot(eyeOver, lensSecond), 0f, 0f));
             // The sun as seen through the surface, bent by the water.
-            Vector3 toSun = (Vector3)lensToSun;
+            Vector3 toSun = lensToSun;
             // On entering water the level part of the sun's way shrinks by 1/1.333, the water's
             // refractive index, and the vertical part makes up a unit vector. It is floored at
             // sqrt(0.01) = 0.1 so the division below stays finite.
-            Vector3 flatSun = (toSun - sway * Vector3.Dot(toSun, sway)) / 1.333f;
+            Vector3 flatSun = (toSun - seaUp * Vector3.Dot(toSun, seaUp)) / 1.333f;
             float vertical = Mathf.Sqrt(Mathf.Max(1f - flatSun.sqrMagnitude, 0.01f));
             lensMaterial.SetVector("_UnderSun", new Vector4(Vector3.Dot(flatSun, lensFirst) / vertical, Vector3.Dot(flatSun, lensSecond) / vertical,
-                Vector3.Dot(toSun, sway) > 0.02f ? lensSunny * Rays : 0f, 0f));
+                Vector3.Dot(toSun, seaUp) > 0.02f ? lensSunny * Rays : 0f, 0f));
             // The same as the surface material's _OceanLay in Frame; the two must agree.
             lensMaterial.SetVector("_OceanLay", new Vector4(0.00055555557f, 3.5f, 64f, 6f));
-            lensMaterial.SetVector("_OceanTwin", new Vector4(0.8f, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
-            Vector3 toSunWay = (flatSun + sway * vertical).normalized;
+            lensMaterial.SetVector("_OceanTwin", new Vector4(Waves.TwinSize, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
+            Vector3 toSunWay = (flatSun + seaUp * vertical).normalized;
             lensMaterial.SetVector("_UnderSunWay", new Vector4(Vector3.Dot(camT.right, toSunWay), Vector3.Dot(camT.up, toSunWay),
                 Vector3.Dot(camT.forward, toSunWay), 0f));
             lensMaterial.SetVector("_OceanAt3", lensAts[0]);
@@ -479,10 +479,10 @@ namespace NaturalOcean
             lensMaterial.SetVector("_OceanAt6", lensAts[3]);
 
             if (waves != null) lensMaterial.SetTexture("_OceanSlope", waves.Slope);
-            float above = Mathf.Max(-over, 0f);
+            float below = Mathf.Max(-over, 0f);
             // The light fades over 0.85 of the seeing distance, itself floored at 3 m. Example:
             // sees 30 m, 10 m deep: exp(-10/25.5), about 0.68.
-            Color lit = lensLight * Mathf.Exp(-above / (0.85f * Mathf.Max(lensSees, 3f)));
+            Color lit = lensLight * Mathf.Exp(-below / (0.85f * Mathf.Max(lensSees, 3f)));
             lensMaterial.SetVector("_UnderLight", new Vector4(lit.r, lit.g, lit.b,
                 QualitySettings.activeColorSpace == ColorSpace.Gamma ? 1f : 0f));
             lensMaterial.SetVector("_UnderSky", new Vector4(lensSky.r, lensSky.g, lensSky.b, LensShow));
@@ -577,8 +577,8 @@ namespace NaturalOcean
                 return;
             }
             double radius = body.Radius;
-            Vector3d out0 = (Vector3d)near.transform.position - body.position;
-            double height = out0.magnitude - radius;
+            Vector3d fromCentre = (Vector3d)near.transform.position - body.position;
+            double height = fromCentre.magnitude - radius;
             // Above 60 km over the radius the sea is not drawn.
             if (height > 60000.0) { Off("Too high for the sea to be drawn in waves."); return; }
             if (waves == null) waves = new Waves();
@@ -591,7 +591,7 @@ namespace NaturalOcean
             Vector3d axisX = body.GetSurfaceNVector(0d, 0d);
             Vector3d axisY = body.GetSurfaceNVector(0d, 90d);
             Vector3d axisZ = body.GetSurfaceNVector(90d, 0d);
-            Vector3d up = out0.normalized;
+            Vector3d up = fromCentre.normalized;
             Vector3d upFixed = new Vector3d(Vector3d.Dot(up, axisX), Vector3d.Dot(up, axisY), Vector3d.Dot(up, axisZ));
             // The sea is laid afresh on a new body, or when up has turned by more than
             // acos(0.999), about 2.6 degrees, since the last frame; the patch position then starts
@@ -714,7 +714,7 @@ namespace NaturalOcean
             // Each ring doubles the reach of the one inside, and the innermost spans 96 cells.
             // Example: R 600 km, h 1000 m, cell 4 m: horizon about 36.7 km, 36.7k/384 is about 95,
             // log2 rounds up to 7, plus 1 gives 8 rings, within [4, 12].
-            int rings = Mathf.Clamp(Mathf.CeilToInt(Mathf.Log((float)horizon / (cellSize * 192f * 0.5f), 2f)) + 1, 4, 12);
+            int rings = Mathf.Clamp(Mathf.CeilToInt(Mathf.Log((float)horizon / (cellSize * Surface.Cells * 0.5f), 2f)) + 1, 4, Surface.Rings);
             Vector3 mid = (Vector3)(body.position + up * radius);
             float laid = surface.Lay(mid, (Vector3)first, (Vector3)up, (Vector3)second, at, cellSize, rings);
             Material m = surface.Material;
@@ -726,11 +726,11 @@ namespace NaturalOcean
             m.SetVector(idMapAt, Vector4.zero);
             m.SetVector("_OceanAxisB", new Vector4((float)second.x, (float)second.y, (float)second.z, Mathf.Max(1f, (float)(horizon * 1.6) / laid)));
             m.SetVector("_OceanLay", new Vector4(0.00055555557f, 3.5f, 64f, 6f));
-            m.SetVector("_OceanTwin", new Vector4(0.8f, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
-            for (int i = 0; i < 8; i++)
+            m.SetVector("_OceanTwin", new Vector4(Waves.TwinSize, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
+            for (int i = 0; i < Waves.Patches; i++)
             {
                 double side = Waves.Sides[i];
-                double twinSide = side * 0.8f;
+                double twinSide = side * Waves.TwinSize;
                 Vector2 shift = Waves.TwinShift(i);
                 // x and y are how far the spot has gone through one patch side, in [0, 1). z and w
                 // do the same for the twin layer, turned by the twin angle, laid on sides 0.8 as
@@ -978,9 +978,9 @@ namespace NaturalOcean
             Vector3d camAt = (Vector3d)near.transform.position;
             float waterHere = HeightAt(camAt);
             Vector2d camSpot;
-            float bed = seabed != null && SpotOf(camAt, out camSpot) ? seabed.At(camSpot.x, camSpot.y) : -1000f;
+            float bed = seabed != null && SpotOf(camAt, out camSpot) ? seabed.At(camSpot.x, camSpot.y) : Seabed.Unknown;
             // -1000 from the seabed means no depth there, so the body's terrain stands in.
-            if (bed == -1000f) bed = (float)body.TerrainAltitude(lat, lon, true);
+            if (bed == Seabed.Unknown) bed = (float)body.TerrainAltitude(lat, lon, true);
             SeaSound.Step((float)height - waterHere, waves.HeightNow, bed, height < waterHere, near.transform.position);
             if (Time.unscaledTime - reportAt > 0.5f)
             {
