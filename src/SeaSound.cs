@@ -247,10 +247,10 @@ namespace NaturalOcean
 			quiet.pitch = pitch;
 			Camera listener = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
 			// A sound not placed in the world plays at once.
-			float cam = listener != null && fromThere ? (listener.transform.position - at).magnitude : 0f;
-			if (cam > 4000f) return;
+			float distance = listener != null && fromThere ? (listener.transform.position - at).magnitude : 0f;
+			if (distance > 4000f) return;
 			// 1,000m at 343m/s is a delay of about 2.9s.
-			quiet.PlayDelayed(cam / Speed(at));
+			quiet.PlayDelayed(distance / Speed(at));
 			}
 
 		// The speed of sound where the sound is made, 343 m/s without an atmosphere.

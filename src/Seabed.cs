@@ -201,8 +201,8 @@ namespace NaturalOcean
                 if (i0 - cellX[k] < -63 || i0 - cellX[k] >= 62 || j0 - cellZ[k] < -63 || j0 - cellZ[k] >= 62) continue;
                 float u = (float)(fx - i0), v = (float)(fz - j0);
                 float[] h = height[k];
-                int ao = Wrap(i0), bo = Wrap(i0 + 1), x0 = Wrap(j0), x1 = Wrap(j0 + 1);
-                return h[x0 * 128 + ao] * (1 - u) * (1 - v) + h[x0 * 128 + bo] * u * (1 - v) + h[x1 * 128 + ao] * (1 - u) * v + h[x1 * 128 + bo] * u * v;
+                int c0 = Wrap(i0), c1 = Wrap(i0 + 1), r0 = Wrap(j0), r1 = Wrap(j0 + 1);
+                return h[r0 * 128 + c0] * (1 - u) * (1 - v) + h[r0 * 128 + c1] * u * (1 - v) + h[r1 * 128 + c0] * (1 - u) * v + h[r1 * 128 + c1] * u * v;
             }
             return Unknown;
         }
@@ -532,8 +532,8 @@ namespace NaturalOcean
             if (i0 - cellX[l] < -63 || i0 - cellX[l] >= 62 || j0 - cellZ[l] < -63 || j0 - cellZ[l] >= 62) return Far;
             float u = (float)(fx - i0), v = (float)(fz - j0);
             float[] t = time[l];
-            int ao = Wrap(i0), bo = Wrap(i0 + 1), x0 = Wrap(j0), x1 = Wrap(j0 + 1);
-            return t[x0 * 128 + ao] * (1 - u) * (1 - v) + t[x0 * 128 + bo] * u * (1 - v) + t[x1 * 128 + ao] * (1 - u) * v + t[x1 * 128 + bo] * u * v;
+            int c0 = Wrap(i0), c1 = Wrap(i0 + 1), r0 = Wrap(j0), r1 = Wrap(j0 + 1);
+            return t[r0 * 128 + c0] * (1 - u) * (1 - v) + t[r0 * 128 + c1] * u * (1 - v) + t[r1 * 128 + c0] * (1 - u) * v + t[r1 * 128 + c1] * u * v;
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace NaturalOcean
         private bool SweepRows(int l, int corner, int fromRow, int toRow)
         {
             float step = Cell[l];
-            float[] url = time[l], h = height[l], s = smooth[l];
+            float[] time = this.time[l], h = height[l], s = smooth[l];
             long cx = cellX[l], cz = cellZ[l];
             // Bit 0 of corner picks the x direction and bit 1 the z direction. Row rr then runs up
             // from -64 or down from 63.
@@ -560,30 +560,30 @@ namespace NaturalOcean
                     int cx0 = fx ? cc - 64 : 63 - cc;
                     int col = Wrap(cx + cx0);
                     int o = north + col;
-                    float t = url[o];
+                    float t = time[o];
                     float best;
                     // Dry ground with little water around it is the shore itself.
                     float fg = h[o], sm = s[o];
                     if (fg >= 0f && sm < 0.6f) { best = 0f; }
                     else
                     {
-                        float xm = cx0 > -64 ? url[north + Wrap(cx + cx0 - 1)] : Far;
-                        float xp = cx0 < 63 ? url[north + Wrap(cx + cx0 + 1)] : Far;
-                        float zm = south >= 0 ? url[south + col] : Far;
-                        float zp = back >= 0 ? url[back + col] : Far;
-                        float lo = Mathf.Min(xm, xp), hi = Mathf.Min(zm, zp);
+                        float xm = cx0 > -64 ? time[north + Wrap(cx + cx0 - 1)] : Far;
+                        float xp = cx0 < 63 ? time[north + Wrap(cx + cx0 + 1)] : Far;
+                        float zm = south >= 0 ? time[south + col] : Far;
+                        float zp = back >= 0 ? time[back + col] : Far;
+                        float tx = Mathf.Min(xm, xp), tz = Mathf.Min(zm, zp);
                         // The shallow-water wave speed over the cell, from its smoothed depth.
-                        float floor = gravity * Mathf.Clamp(Mathf.Max(s[o], fg >= 0f ? 0.3f : 0f), 0.05f, 25f);
+                        float speedSq = gravity * Mathf.Clamp(Mathf.Max(s[o], fg >= 0f ? 0.3f : 0f), 0.05f, 25f);
                         // The time to cross one cell, and the two-neighbour update of the
                         // eikonal equation.
-                        float fl = step / Mathf.Sqrt(floor);
-                        // floor is the squared wave speed g * d, with depth clamped to [0.05, 25]
+                        float fl = step / Mathf.Sqrt(speedSq);
+                        // speedSq is the squared wave speed g * d, with depth clamped to [0.05, 25]
                         // and dry cells counted as at least 0.3 m. With g 9.81 and 25 m the speed
                         // is about 15.7 m/s, so a 2 m cell takes fl of about 0.128 s.
-                        float dl = Mathf.Abs(lo - hi);
+                        float dl = Mathf.Abs(tx - tz);
                         // When the neighbour times differ by at least fl, the front comes from the
                         // earlier one alone; otherwise it comes from both, through the root.
-                        best = dl >= fl ? Mathf.Min(lo, hi) + fl : 0.5f * (lo + hi + Mathf.Sqrt(2f * fl * fl - dl * dl));
+                        best = dl >= fl ? Mathf.Min(tx, tz) + fl : 0.5f * (tx + tz + Mathf.Sqrt(2f * fl * fl - dl * dl));
                         if (l + 1 < Maps)
                         {
                             const int margin = 62;
@@ -598,7 +598,7 @@ namespace NaturalOcean
                     }
                     // Falls under a millisecond are ignored so the sweeps settle. A fall to
                     // exactly zero is always written.
-                    if (best < t - 1e-3f || (best == 0f && t != 0f)) { url[o] = best; rawTime[4 * o + l] = Cascade.Half(best); changed = true; }
+                    if (best < t - 1e-3f || (best == 0f && t != 0f)) { time[o] = best; rawTime[4 * o + l] = Cascade.Half(best); changed = true; }
                 }
             }
             if (changed) timesChanged = true;

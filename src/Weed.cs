@@ -120,7 +120,7 @@ namespace NaturalOcean
             {
                 var row0 = (int)Math.Floor(body.GetLatitude(eye) / step);
                 long winner = 0;
-                var went = double.MaxValue;
+                var nearest = double.MaxValue;
                 var wrow = 0;
                 var wcolumn = 0;
                 // This gives ceil(58 / 16) + 1 = 5, so an 11 × 11 block of plots is scanned each
@@ -137,15 +137,15 @@ namespace NaturalOcean
                         if (plots.ContainsKey(key)) continue;
                         var middle = body.GetWorldSurfacePosition((row + .5) * step, (column + .5) * s, 0);
                         var distance = (middle - eye).magnitude;
-                        if (distance >= Reach || distance >= went) continue; // the nearest one in reach, or none
-                        went = distance;
+                        if (distance >= Reach || distance >= nearest) continue; // the nearest one in reach, or none
+                        nearest = distance;
                         winner = key;
                         wrow = row;
                         wcolumn = column;
                     }
                 }
 
-                if (went < double.MaxValue) plots[winner] = Make(body, wrow, wcolumn, step);
+                if (nearest < double.MaxValue) plots[winner] = Make(body, wrow, wcolumn, step);
             }
 
             // Let go of whatever the eye is done with, and work out what is out there.
