@@ -483,7 +483,7 @@ namespace NaturalOcean
             // Gravity is held at 0.1 or more.
             work.SetVector(idFront, new Vector4(Eased, Runs, (float)chance.NextDouble(), Mathf.Max(gravity, 0.1f)));
             if (Lace != null) work.SetTexture(idLace, Lace);
-            work.SetVector(idMode, new Vector4(moved, ready, (float)Across, 0f));
+            work.SetVector(idMode, new Vector4(moved, ready, Across, 0f));
             work.SetVector(idRagged, new Vector4(Show, Lace != null ? Ragged : 0f, -Mathf.Sin(windTo), Mathf.Cos(windTo)));
             // Rows are zero up to a wind of 7 and ramp in fully by 22. At 22: 1 × 0.018 × 22 ×
             // Rows = 0.396 × Rows.
@@ -527,7 +527,7 @@ namespace NaturalOcean
             // A small copy of the new map for reading back, taken at a shift that changes each frame.
             int shift = Across / SeenAcross;
             seenShiftX = chance.Next(shift); seenShiftZ = chance.Next(shift);
-            float noMips = write.mipMapBias;
+            float oldBias = write.mipMapBias;
             // Shrinking 512 to 64 would make trilinear filtering read a smaller mip and average
             // the cells. The bias forces the full-size level, and it is put back straight after.
             write.mipMapBias = -8f;
@@ -535,7 +535,7 @@ namespace NaturalOcean
             // / 512, and the offset moves it to (8i + shift + 0.5) / 512, the centre of cell 8i +
             // shift. SeenWhere relies on exactly this.
             Graphics.Blit(write, seen, Vector2.one, new Vector2((seenShiftX + 0.5f - shift * 0.5f) / Across, (seenShiftZ + 0.5f - shift * 0.5f) / Across));
-            write.mipMapBias = noMips;
+            write.mipMapBias = oldBias;
             // The cells recorded are where each level was last centred, which is what the map now
             // holds, even for a level skipped this frame.
             for (int l = 0; l < Maps; l++) { seenX[l] = cellX[l]; seenZ[l] = cellZ[l]; }

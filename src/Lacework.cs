@@ -167,10 +167,10 @@ namespace NaturalOcean
             float[] blob = Blotches(size, 97);
             float[] lum = new float[size * size];
 
-            var lum_ = new System.Random(5);
+            var rng = new System.Random(5);
 
             for (int i = 0; i < lum.Length; i++)
-                lum[i] = (float)lum_.NextDouble();
+                lum[i] = (float)rng.NextDouble();
 
             var pixels = new byte[size * size * 4];
 
