@@ -34,7 +34,7 @@ namespace NaturalOcean
 		static System.Type scatterers;
 		static FieldInfo scatterersMaterial;
 		static FieldInfo scatterersUnder;
-		static FieldInfo scatterersIs;
+		static FieldInfo scatterersIsUnder;
 		static MethodInfo scatterersToggle;
 		static CelestialBody soughtOn;
 		static float seekEvery;
@@ -103,7 +103,7 @@ namespace NaturalOcean
 				scatterers = scatterer;
 				scatterersMaterial = scatterer.GetField("m_oceanMaterial", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
 				scatterersUnder = scatterer.GetField("underwaterMode", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
-				scatterersIs = scatterer.GetField("isUnderwater", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
+				scatterersIsUnder = scatterer.GetField("isUnderwater", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
 				scatterersToggle = scatterer.GetMethod("toggleUnderwaterMode", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
 				try {
 					System.Reflection.Assembly a = asm.assembly;
@@ -305,9 +305,9 @@ namespace NaturalOcean
 				UnityEngine.Object node = nodes[i];
 				if (node == null) continue;
 				try {
-					bool dry = (bool)scatterersUnder.GetValue(node);
-						if (dry) scatterersToggle.Invoke(node, null);
-						if (scatterersIs != null && (bool)scatterersIs.GetValue(node)) scatterersIs.SetValue(node, false);
+					bool underwater = (bool)scatterersUnder.GetValue(node);
+						if (underwater) scatterersToggle.Invoke(node, null);
+						if (scatterersIsUnder != null && (bool)scatterersIsUnder.GetValue(node)) scatterersIsUnder.SetValue(node, false);
 				} catch (Exception) { }
 				}
 			}
@@ -326,7 +326,7 @@ namespace NaturalOcean
 			keptNow.Clear();
 			for (int s = 0; s < stockSeas.Count; s++) {
 				PQS sea = stockSeas[s];
-				if (sea == (UnityEngine.Object)null) continue;
+				if (sea == null) continue;
 				if (sea.quads != null) for (int i = 0; i < sea.quads.Length; i++) PutAway(sea, sea.quads[i], 0);
 				}
 			// A renderer switched off last pass but not reached this pass is drawn again.
@@ -341,9 +341,9 @@ namespace NaturalOcean
 		// The whole subtree of a sea's piece is switched off, down to a depth of 32.
 		static void PutAway(PQS sea, PQ piece, int deep) {
 			// Pieces of another sphere, or deeper than 32 levels, are not followed.
-			if (piece == (UnityEngine.Object)null || piece.sphereRoot != (UnityEngine.Object)sea || deep > 32) return;
+			if (piece == null || piece.sphereRoot != sea || deep > 32) return;
 			MeshRenderer r = piece.meshRenderer;
-			if (r != (UnityEngine.Object)null) {
+			if (r != null) {
 				// Written only when it changes.
 				if (!r.forceRenderingOff) r.forceRenderingOff = true;
 				keptNow.Add(r);

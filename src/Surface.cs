@@ -249,13 +249,13 @@ namespace NaturalOcean {
                 // that draws the sea gets the whole rings.
                 if (!Flight (other, out _)) { Whole (); return; }
             }
-            int tiles = 0;
+            int views = 0;
             float horizon = Reach;
             var vessel = FlightGlobals.ActiveVessel;
             // Adds 0.04 s of travel at surface speed, for example 4 more at 100 m/s.
             if (vessel != null) horizon = horizon + (float) vessel.srfSpeed * 0.04f;
             // Only two slots exist in seaPlanes, so at most two flight cameras are tested.
-            for (int i = 0; i < fc.cameras.Length && tiles < 2; i++) {
+            for (int i = 0; i < fc.cameras.Length && views < 2; i++) {
                 var cam = fc.cameras[i];
                 if (cam == null || !cam.isActiveAndEnabled) continue;
                 GeometryUtility.CalculateFrustumPlanes (cam, planes);
@@ -263,15 +263,15 @@ namespace NaturalOcean {
                     var normal = planes[p].normal;
                     // Re-expresses the plane in the first/up/second axes about mid, so boxes can
                     // be built from ring offsets directly.
-                    seaPlanes[tiles][p] = new Vector4 (
+                    seaPlanes[views][p] = new Vector4 (
                         Vector3.Dot (normal, first),
                         Vector3.Dot (normal, up),
                         Vector3.Dot (normal, second),
                         planes[p].distance + Vector3.Dot (normal, mid));
                 }
-                tiles++;
+                views++;
             }
-            if (tiles == 0) { Whole (); return; }
+            if (views == 0) { Whole (); return; }
             pushed = Mathf.Max (1f, Material.GetVector (idAxisB).w);
             radius = Mathf.Max (Material.GetVector (idMid).w, 1f);
             for (int n = 1; n < count; n++) {
@@ -300,7 +300,7 @@ namespace NaturalOcean {
                     // and d = 10000, the dip is about 83.
                     lo.y -= worst / (radius + Mathf.Sqrt (Mathf.Max (radius * radius - worst, 0f)));
                     bool show = false;
-                    for (int tile = 0; tile < tiles && !show; tile++) show = Inside (seaPlanes[tile], lo, hi);
+                    for (int view = 0; view < views && !show; view++) show = Inside (seaPlanes[view], lo, hi);
                     seen[k] = show;
                     if (show) any++;
                 }
