@@ -464,7 +464,7 @@ namespace NaturalOcean
             work.SetTexture(idPrev, read);
             work.SetTexture("_OceanSlope", waves.Slope);
             work.SetVector("_OceanLay", new Vector4(1f / 1800f, 3.5f, 64f, 6f));
-            work.SetVector("_OceanTwin", new Vector4(0.8f, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
+            work.SetVector("_OceanTwin", new Vector4(Waves.TwinSize, Waves.TwinCos, Waves.TwinSin, Waves.TwinWeight));
             for (int k = 0; k < 5; k++) work.SetVector(Sea.IdAt[k], sea.GetVector(Sea.IdAt[k]));
             work.SetVector(idTexel, texels);
             work.SetVector(idCellA, new Vector4(cell[0], cell[1], cell[2], cell[3]));
